@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("LorbeLia")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+321d301648fa1e467b8f45e8db0fe998938dea12")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+8f9a5f956604f04b7a11a42b53ac5e7d3e320e5d")]
 [assembly: System.Reflection.AssemblyProductAttribute("LorbeLia")]
 [assembly: System.Reflection.AssemblyTitleAttribute("LorbeLia")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
