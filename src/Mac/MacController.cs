@@ -2,7 +2,6 @@ using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Threading;
 using LorbeLia.Mac.Platform;
-using LorbeLia.Mac.Ui;
 using LorbeLia.Windows;
 using LorbeLia.Windows.Interop;
 using LorbeLia.Windows.Logic;
@@ -442,7 +441,7 @@ internal sealed partial class MacController : IDisposable
         }
         catch (CoreException ex)
         {
-            MacLog.Write($"vault call failed: {ex.Code}");
+            MacLog.Write($"vault call failed: {ex.Code} " + Environment.StackTrace);
             // The retry delay from the core is passed through to the page.
             return VaultResult<T>.Fail(ex.Code, ex.RetryAfterSeconds);
         }
@@ -685,7 +684,7 @@ private void InitVault()
             // The guard is disarmed whatever the decision, so each write is judged at most once.
             _vaultClip.Disarm();
         }
-        if (decision != ClearDecision.ClearNow) return;
+        if (decision != ClearDecision.Clear) return;
         try
         {
             MacPasteboard.Clear();

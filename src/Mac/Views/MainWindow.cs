@@ -179,7 +179,7 @@ sealed class MainWindow : Window
         var u = _shell.Update;
         var check = Ui.Button(UpdateView.ButtonText(u), async () =>
             Report(await _shell.UpdateActionAsync(u.ButtonAction)),
-            u.ButtonAction != UpdateButtonAction.Check);
+            u.ButtonAction != UpdateInfo.Action.Check);
         var autoUpdate = new CheckBox
         {
             Content = "自动下载更新",

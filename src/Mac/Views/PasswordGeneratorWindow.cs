@@ -156,7 +156,7 @@ internal sealed class PasswordGeneratorWindow : Window
         Words: (int)_words.Value,
         Separator: _separator.Text ?? "",
         Capitalize: _capitalize.IsChecked == true,
-        IncludeNumber: _number.IsChecked == true);
+        Number: _number.IsChecked == true);
 
     private void UpdateLabels()
     {

@@ -74,7 +74,7 @@ internal sealed class VaultMainPanel : Grid
         var lockNow = DialogKit.Btn("立即锁定");
         var moreMenu = new MenuFlyout();
         moreMenu.Items.Add(MenuItem("导入…", () => ImportAsync()));
-        moreMenu.Items.Add(MenuItem("导出…", () => ExportWindow.ShowAsync(Owner, _shell, outsideVault: true)));
+        moreMenu.Items.Add(MenuItem("导出…", () => ExportWindow.ShowAsync(Owner, _shell)));
         moreMenu.Items.Add(new Separator());
         moreMenu.Items.Add(MenuItem("更改主密码…", () => ChangeMasterWindow.ShowAsync(Owner, _shell)));
         moreMenu.Items.Add(MenuItem("密码库设置…", () => SettingsAsync()));
@@ -403,7 +403,7 @@ internal sealed class VaultMainPanel : Grid
         if (_filter == QuickFilter.Trash) return;
         // A new entry defaults to the selected group and to the kind implied by the current
         // filter.
-        string? id = await EntryEditorWindow.ShowAsync(Owner, _shell, _groups, entryId: "", defaultGroup: _groupId, kind: QuickFilters.KindOf(_filter));
+        string? id = await EntryEditorWindow.ShowAsync(Owner, _shell, _groups, editId: "", defaultGroupId: _groupId, defaultKind: QuickFilters.KindOf(_filter));
         if (id == null) return;
         // Filters and search are reset so the new entry is visible even if they would have hidden
         // it.
@@ -418,7 +418,7 @@ internal sealed class VaultMainPanel : Grid
         if (_filter == QuickFilter.Trash) return;
         string? id = SelectedId;
         if (id == null) { _shell.ShowStatus("请先选择一个条目。"); return; }
-        string? saved = await EntryEditorWindow.ShowAsync(Owner, _shell, _groups, entryId: id, defaultGroup: "", kind: "");
+        string? saved = await EntryEditorWindow.ShowAsync(Owner, _shell, _groups, editId: id, defaultGroupId: "", defaultKind: "");
         if (saved == null) return;
         // ApplyListAsync skips ShowAsync when the pane already shows the matched id. Clearing
         // first lets the edited entry load again.
@@ -435,7 +435,7 @@ internal sealed class VaultMainPanel : Grid
         bool permanent = _filter == QuickFilter.Trash;
         bool ok = await VaultUi.ConfirmAsync(this,
             permanent ? "永久删除这个条目？这无法撤销（只有备份里还留有旧文件）。" : "把这个条目移入回收站？之后还可以从回收站还原。",
-            "LorbeLia", permanent ? "永久删除" : "删除", danger: permanent);
+            "LorbeLia", permanent ? "永久删除" : "删除", warning: permanent);
         if (!ok) return;
         VaultResult<bool> result = await _shell.VaultCallAsync(a => a.Delete(id));
         if (!result.Ok) { await VaultUi.ErrorAsync(this, result.Error, "LorbeLia"); return; }
@@ -467,7 +467,7 @@ internal sealed class VaultMainPanel : Grid
         int count = trash.Ok ? trash.Value!.Count : _entries.Count;
         if (count == 0) { _shell.ShowStatus("回收站已经是空的。"); return; }
         bool ok = await VaultUi.ConfirmAsync(this, Strings.EmptyTrashConfirm(count), "LorbeLia",
-            "清空回收站", danger: true);
+            "清空回收站", warning: true);
         if (!ok) return;
         VaultResult<int> result = await _shell.VaultCallAsync(a => a.EmptyTrash());
         if (!result.Ok) { await VaultUi.ErrorAsync(this, result.Error, "LorbeLia"); return; }
@@ -527,7 +527,7 @@ internal sealed class VaultMainPanel : Grid
             await VaultUi.InfoAsync(this, "只能删除空分组。请先把里面的条目删除（进入回收站）。", "LorbeLia");
             return;
         }
-        bool ok = await VaultUi.ConfirmAsync(this, "删除分组：" + node.Name + "？", "LorbeLia", "删除分组", danger: false);
+        bool ok = await VaultUi.ConfirmAsync(this, "删除分组：" + node.Name + "？", "LorbeLia", "删除分组", warning: false);
         if (!ok) return;
         VaultResult<bool> result = await _shell.VaultCallAsync(a => a.GroupDelete(node.Id));
         if (!result.Ok) { await VaultUi.ErrorAsync(this, result.Error, "LorbeLia"); return; }

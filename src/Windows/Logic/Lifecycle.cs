@@ -80,10 +80,10 @@ public sealed class ClipboardClearGuard
 public static class LockPolicy
 {
     /// <summary>
-    /// Any trigger not listed here never locks.
+    /// Any trigger not listed here (unlock, resume, other) never locks.
     /// </summary>
-    public static bool ShouldLock(LockTrigger t) => t is LockTrigger.Session or LockTrigger.Suspend
-        or LockTrigger.Logoff or LockTrigger.Shutdown or LockTrigger.RemoteDisconnect;
+    public static bool ShouldLock(LockTrigger t) => t is LockTrigger.SessionLock or LockTrigger.SessionLogoff
+        or LockTrigger.UserSwitch or LockTrigger.RemoteDisconnect or LockTrigger.Suspend or LockTrigger.Shutdown;
     /// <summary>
     /// Every trigger except Suspend is reported as "session", including logoff and shutdown.
     /// </summary>

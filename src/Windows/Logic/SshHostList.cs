@@ -40,10 +40,10 @@ public sealed class SshEffectiveHost
 
     public SshHostForm ToForm(string alias) => new(
         Alias: alias,
-        HostName: First("hostname"),
-        Username: First("user"),
+        Host: First("hostname"),
+        User: First("user"),
         Port: int.TryParse(First("port"), out int port) ? port : 22,
-        Proxy: Optional("proxyjump"),
+        Jump: Optional("proxyjump"),
         HostKeyAlias: Optional("hostkeyalias")
     );
 

@@ -66,3 +66,25 @@ public sealed record SshConfigTargets(IReadOnlyList<SshConfigTarget> Targets, bo
         JsonRead.Arr(r, "targets").Select(SshConfigTarget.FromJson).ToList(),
         JsonRead.Bool(r, "partial", false));
 }
+
+/// <summary>Directory scan result.</summary>
+public sealed record SshScan(
+    string Dir, IReadOnlyList<SshScanItem> Items, int Skipped, bool VaultUnlocked)
+{
+    /// <summary>
+    /// Init-only rather than positional, so a scan built with the constructor alone has an empty
+    /// host list and ConfigPartial false.
+    /// </summary>
+    public IReadOnlyList<SshConfigHost> ConfigHosts { get; init; } = [];
+    public bool ConfigPartial { get; init; }
+
+    public static SshScan FromJson(JsonElement r) => new(
+        JsonRead.Str(r, "dir"),
+        JsonRead.Arr(r, "items").Select(SshScanItem.FromJson).ToList(),
+        (int)JsonRead.Long(r, "skipped"),
+        JsonRead.Bool(r, "vault_unlocked"))
+    {
+        ConfigHosts = JsonRead.Arr(r, "config_hosts").Select(SshConfigHost.FromJson).ToList(),
+        ConfigPartial = JsonRead.Bool(r, "config_partial"),
+    };
+}

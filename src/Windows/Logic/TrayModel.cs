@@ -1,4 +1,3 @@
-using LorbeLia.Core.Windows;
 using LorbeLia.Windows.Update;
 
 namespace LorbeLia.Windows.Logic;

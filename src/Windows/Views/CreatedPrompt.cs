@@ -24,7 +24,7 @@ internal static class CreatedPrompt
             {
                 Ui.Text("密码库已创建", "title"),
                 Ui.Text("现在导出一份加密备份吧：万一这台电脑出问题，凭备份文件和主密码仍能恢复全部内容。\n备份文件用你另外设定的密码加密。", "secondary"),
-                new InfoBar { Severity = Severity.Danger, Message = "主密码不会保存在任何地方，也没有“找回密码”功能。\n如果忘记主密码（以及你选用的密钥文件），密码库里的所有内容将永远无法打开，开发者和本程序都帮不上忙。\n建议创建后立刻导出一份加密备份，并把主密码记在安全的地方。" },
+                new InfoBar { Severity = Severity.Error, Message = "主密码不会保存在任何地方，也没有“找回密码”功能。\n如果忘记主密码（以及你选用的密钥文件），密码库里的所有内容将永远无法打开，开发者和本程序都帮不上忙。\n建议创建后立刻导出一份加密备份，并把主密码记在安全的地方。" },
                 DialogKit.ButtonRow(skip, export),
             },
         };

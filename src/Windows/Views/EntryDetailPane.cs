@@ -510,7 +510,7 @@ internal sealed class EntryDetailPane : Border
         // agent is not listening.
         if (k.Agent && state.Supported && !state.Listening)
         {
-            copyPanel.Children.Add(new InfoBar { Severity = Severity.Informational, IsOpen = true, IsClosable = false, Message = "SSH 代理还没开启，这把钥匙暂时不会提供给 ssh。" });
+            copyPanel.Children.Add(new InfoBar { Severity = Severity.Info, IsOpen = true, IsClosable = false, Message = "SSH 代理还没开启，这把钥匙暂时不会提供给 ssh。" });
             copyPanel.Children.Add(Ui.TextButton("开启 SSH 代理", () => _ = EnableAgentAsync(), "soft", "sm")
                 .With(b => b.Margin = new Thickness(0, 0, 0, 8)));
         }

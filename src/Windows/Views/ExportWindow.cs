@@ -40,7 +40,7 @@ internal static class ExportWindow
             {
                 new InfoBar
                 {
-                    Severity = Severity.Danger,
+                    Severity = Severity.Error,
                     Title = "警告：CSV 导出是明文",
                     Message = "CSV 文件里的所有密码、API 密钥和笔记都是没有加密的明文。\n任何能拿到这个文件的人（包括云盘、备份软件、恶意程序）都能直接看到全部内容。\n只在必须迁移到别的软件时使用，导出后请立刻导入并安全删除这个文件。",
                 },

@@ -144,7 +144,7 @@ internal static class HealthWindow
     public static async Task<string?> PickAsync(Window owner, ShellController shell)
     {
         string? picked = null;
-        var summary = new InfoBar { Severity = Severity.Informational, Message = "正在读取密码库…" };
+        var summary = new InfoBar { Severity = Severity.Info, Message = "正在读取密码库…" };
         var list = new StackPanel { Spacing = 10 };
         var close = DialogKit.Btn("关闭", 90);
         var buttons = DialogKit.ButtonRow(close);

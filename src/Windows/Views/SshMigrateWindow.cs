@@ -34,7 +34,7 @@ internal sealed class SshMigrateWindow
         _recycle = new() { Spacing = 8, IsVisible = false };
         _summary = Ui.Text("正在读取 SSH 配置并查找私钥…", "secondary");
         _config = new() { IsVisible = false, HorizontalAlignment = HorizontalAlignment.Stretch };
-        _info = new() { Severity = Severity.Informational, IsOpen = false, IsClosable = false };
+        _info = new() { Severity = Severity.Info, IsOpen = false, IsClosable = false };
         _error = new() { Severity = Severity.Error, IsOpen = false };
         _import = DialogKit.Btn("导入选中的密钥", 120, "primary");
         _recycleButton = DialogKit.Btn("把可以安全删除的私钥文件移到回收站", 0, "danger-soft");

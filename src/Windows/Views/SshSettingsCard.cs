@@ -206,7 +206,7 @@ internal sealed class SshSettingsCard : Card
         _issues.Children.Clear();
         foreach (var issue in SshEnv.Check(_facts, status))
         {
-            var row = new InfoBar { Severity = issue.IsWarning ? Severity.Warning : Severity.Informational, IsOpen = true, IsClosable = false, Title = issue.Title, Message = issue.Text };
+            var row = new InfoBar { Severity = issue.IsWarning ? Severity.Warning : Severity.Info, IsOpen = true, IsClosable = false, Title = issue.Title, Message = issue.Text };
             if (issue.Fix == "git_ssh")
             {
                 row.Actions = Ui.TextButton("让 Git 使用 Windows OpenSSH", () => _ = FixGitAsync(), "soft", "sm");

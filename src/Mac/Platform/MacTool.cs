@@ -1,0 +1,34 @@
+using System.Diagnostics;
+
+namespace LorbeLia.Mac.Platform;
+
+/// <summary>Runs the macOS command-line tools the platform classes use, by their macOS path. On any
+/// other system the stand-in of the same name runs instead: the build copies stubs/mac-host beside
+/// the program as mac-host/ (README).</summary>
+static class MacTool
+{
+    private static readonly string StandIns = Path.Combine(AppContext.BaseDirectory, "mac-host");
+
+    /// <summary>Waits for the tool and returns its exit code and output. Throws Win32Exception when
+    /// the tool cannot be started.</summary>
+    public static (int Exit, string Out, string Err) Run(string tool, IEnumerable<string> args, string? stdin = null)
+    {
+        var psi = OperatingSystem.IsMacOS()
+            ? new ProcessStartInfo(tool)
+            : new ProcessStartInfo("/bin/sh") { ArgumentList = { Path.Combine(StandIns, Path.GetFileName(tool)) } };
+        foreach (var arg in args) psi.ArgumentList.Add(arg);
+        psi.UseShellExecute = false;
+        psi.RedirectStandardOutput = psi.RedirectStandardError = true;
+        psi.RedirectStandardInput = stdin != null;
+        using var process = Process.Start(psi) ?? throw new InvalidOperationException("cannot start " + tool);
+        if (stdin != null)
+        {
+            process.StandardInput.Write(stdin);
+            process.StandardInput.Close();
+        }
+        var err = process.StandardError.ReadToEndAsync();
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return (process.ExitCode, output, err.Result);
+    }
+}
