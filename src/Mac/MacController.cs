@@ -441,7 +441,7 @@ internal sealed partial class MacController : IDisposable
         }
         catch (CoreException ex)
         {
-            MacLog.Write($"vault call failed: {ex.Code} " + Environment.StackTrace);
+            MacLog.Write($"vault call failed: {ex.Code}");
             // The retry delay from the core is passed through to the page.
             return VaultResult<T>.Fail(ex.Code, ex.RetryAfterSeconds);
         }

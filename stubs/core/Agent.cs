@@ -124,7 +124,7 @@ static partial class Core
         var v = V();
         var r = FindRequest(relay, p);
         var key = GitHubKeys(v).FirstOrDefault(e => e.Id == Str(p, "credential_id")) ?? throw Bad("credential_id is not a GitHub API-key entry");
-        var summary = GitHubSummary(r.Repository, key.Password);
+        var summary = ValidRepository(r.Repository) ? GitHubSummary(r.Repository, key.Password) : null;
         var state = summary is null ? "failed" : "done";
         StoreIo(() => { AgentRespond(relay, r, state, summary); return true; });
         return new JsonObject { ["state"] = state };

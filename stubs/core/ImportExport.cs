@@ -58,7 +58,7 @@ static partial class Core
             Id = IdOf(k.Uuid), GroupId = groupId, Title = k.Get("Title"), Username = k.Get("UserName"),
             Password = k.Get("Password"), Url = k.Get("URL"), Notes = k.Get("Notes"),
             CreatedAt = k.Created, ModifiedAt = k.Modified, ExpiresAt = k.Expires ? k.Expiry : 0,
-            Tags = [.. k.Tags.Split([';', ','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Distinct()],
+            Tags = [.. k.Tags.Split([';', ','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Distinct().Take(MaxTags - 1)],
             Attachments = [.. k.Binaries.Select(b => new Attachment { Name = b.Name, Data = b.Data })],
             History = [.. k.History.Select(h => FromKdbx(h, groupId))],
         };

@@ -54,6 +54,8 @@ static class Kdbx
     static readonly byte[] Argon2id = Convert.FromHexString("9E298B1956DB4773B23DFC3EC6F0A1E6");
     const long EpochSeconds = 62135596800; // 0001-01-01 to 1970-01-01
 
+    static readonly XmlReaderSettings Safe = new() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
+
     static CoreError Bad(string why) => new("INVALID_FORMAT", "not a readable KDBX 4 file: " + why);
 
     // ---- keys ----
@@ -66,7 +68,7 @@ static class Kdbx
         {
             try
             {
-                var x = XDocument.Parse(text).Root;
+                var x = XDocument.Load(XmlReader.Create(new StringReader(text), Safe)).Root;
                 var data = x?.Element("Key")?.Element("Data");
                 if (x?.Name == "KeyFile" && data != null)
                 {
@@ -278,8 +280,7 @@ static class Kdbx
         }
         if (streamId != 3 && streamId != 0) throw Bad("unsupported inner stream (ChaCha20 only)");
 
-        var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
-        var doc = XDocument.Load(XmlReader.Create(inner, settings));
+        var doc = XDocument.Load(XmlReader.Create(inner, Safe));
         ChaCha20? stream = null;
         if (streamId == 3)
         {
@@ -414,7 +415,7 @@ static class Kdbx
             foreach (var b in binaries) Inner(3, [0, .. b]);
             Inner(0, []);
             iw.Flush();
-            using var xw = XmlWriter.Create(gz, new XmlWriterSettings { Encoding = new UTF8Encoding(false), Indent = true });
+            using var xw = XmlWriter.Create(gz, new XmlWriterSettings { Encoding = new UTF8Encoding(false), Indent = true, NewLineHandling = NewLineHandling.Entitize });
             doc.Save(xw);
         }
         var payload = Crypt(cipher, key, iv, raw.ToArray(), true);

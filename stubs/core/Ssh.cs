@@ -35,10 +35,13 @@ static partial class Core
         Stopping += () =>
         {
             _sshAgent?.Stop();
-            (_sshAgent, _sshKeys, _sshKeysState, _sshLog) = (null, null, "empty", null);
+            (_sshAgent, _sshKeys, _sshKeysState, _sshGraceUntil, _sshLog) = (null, null, "empty", 0, null);
             _sshGraceTimer?.Dispose();
             SshParsed.Clear();
         };
+        // No start hook: the agent follows the settings from the first status call on (both
+        // programs make one while starting) and after every settings.set.
+        Extend("status", _ => SshAgentSync());
         Extend("settings.set", _ => SshAgentSync());
         Extend("vault.status", _ => SshAgentSync());
         Extend("entry.get", o =>
@@ -46,15 +49,7 @@ static partial class Core
             if (Str(o, "id") is { Length: > 0 } id && _vault?.Entries.Find(e => e.Id == id) is { Kind: "ssh" } e)
                 o["ssh"] = SshInfo(e);
         });
-        Extend("diagnostics.get", o =>
-        {
-            var s = SshStatus(new());
-            o["ssh"] = new JsonObject
-            {
-                ["enabled"] = s["enabled"]!.DeepClone(), ["state"] = s["state"]!.DeepClone(), ["pipe"] = s["pipe"]!.DeepClone(),
-                ["keys_loaded"] = s["keys_loaded"]!.DeepClone(), ["keys_state"] = s["keys_state"]!.DeepClone(), ["error"] = s["error"]!.DeepClone(),
-            };
-        });
+        Extend("diagnostics.get", o => o["ssh"] = SshStatus(new()));
         return Area(
             ("ssh.status", SshStatus), ("ssh.keys", SshKeys), ("ssh.recent", SshRecent), ("ssh.selftest", SshSelfTest),
             ("ssh.inspect", SshInspect), ("ssh.import", SshImport), ("ssh.generate", SshGenerate),
@@ -63,7 +58,7 @@ static partial class Core
             ("ssh.export", SshExport), ("ssh.scan", SshScan), ("ssh.config_targets", SshConfigTargets),
             ("ssh.write_pub", SshWritePub),
             // The agent runs inside this process, so an update cannot keep it alive.
-            ("ssh.prepare_update", _ => { SshAgentSync(); return new JsonObject { ["preserving"] = false }; }));
+            ("ssh.prepare_update", _ => new JsonObject { ["preserving"] = false }));
     }
 
     // ---- the agent's life ----
@@ -71,8 +66,20 @@ static partial class Core
     static string SshHome => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
     static string SshKnownHosts => Path.Combine(SshHome, ".ssh", "known_hosts");
 
-    static string SshPipe => Setting("ssh_agent_pipe") is { Length: > 0 } p ? p
-        : OperatingSystem.IsWindows() ? @"\\.\pipe\openssh-ssh-agent" : Path.Combine(DataDir, "ssh-agent.sock");
+    /// <summary>
+    /// Where the agent listens: the ssh_agent_pipe setting, else the OpenSSH agent pipe on Windows
+    /// and a socket in data_dir elsewhere (a Windows pipe name given there becomes a socket in data_dir).
+    /// </summary>
+    static string SshPipe
+    {
+        get
+        {
+            var p = Setting("ssh_agent_pipe");
+            if (OperatingSystem.IsWindows()) return p.Length > 0 ? p : @"\\.\pipe\openssh-ssh-agent";
+            if (p.StartsWith(@"\\.\pipe\", StringComparison.OrdinalIgnoreCase)) p = Path.Combine(DataDir, p[9..] + ".sock");
+            return p.Length > 0 ? p : Path.Combine(DataDir, "ssh-agent.sock");
+        }
+    }
 
     /// <summary>Starts, stops or moves the agent to match the settings.</summary>
     static void SshAgentSync()

@@ -271,7 +271,11 @@ sealed class SshAgent(Func<IReadOnlyList<AgentKey>?> keys, Func<bool> allowForwa
                 if (r.Byte() == 50)
                 {
                     var user = r.Text();
-                    if (r.Text() == "ssh-connection" && r.Text() == "publickey") { use["kind"] = "userauth"; use["user"] = user; }
+                    if (r.Text() == "ssh-connection" && r.Text() is "publickey" or "publickey-hostbound-v00@openssh.com")
+                    {
+                        use["kind"] = "userauth";
+                        use["user"] = user;
+                    }
                 }
             }
         }

@@ -10,7 +10,6 @@ namespace LorbeLia.Core;
 sealed class SshReader(byte[] data, int pos = 0)
 {
     int _pos = pos;
-    public bool End => _pos >= data.Length;
     public int Remaining => data.Length - _pos;
 
     public uint U32()

@@ -211,7 +211,6 @@ static partial class Core
     {
         var (m, gen, ct) = (_upLatest!, _upGen, _upCts.Token);
         ClearUpdates();
-        Directory.CreateDirectory(UpdatesDir);
         var path = ReadyPath(UpdatesDir, m);
         (_upState, _upError, _upReady) = ("downloading", null, "");
         Interlocked.Exchange(ref _upReceived, 0);
@@ -221,6 +220,7 @@ static partial class Core
             CoreError? err = null;
             try
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                 await Fetch(new Uri(Str(m, "url")), path + ".part", m, ct);
                 File.Move(path + ".part", path, overwrite: true);
             }
@@ -282,9 +282,10 @@ static partial class Core
         return Convert.ToHexStringLower(await SHA256.HashDataAsync(f, ct));
     }
 
+    /// <summary>Drops earlier downloads (best effort: a file in use stays until the next time).</summary>
     static void ClearUpdates()
     {
-        try { Directory.Delete(UpdatesDir, recursive: true); } catch (DirectoryNotFoundException) { }
+        try { Directory.Delete(UpdatesDir, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 
     static JsonObject UpEvent(JsonObject m) => new()

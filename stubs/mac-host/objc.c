@@ -57,7 +57,14 @@ void *objc_getClass(const char *name)
     return NULL;
 }
 
-void *sel_registerName(const char *name) { return (void *)name; }
+/* Selectors are interned: the same name always gives the same pointer, kept for good. */
+void *sel_registerName(const char *name)
+{
+    static char *names[64];
+    int i = 0;
+    for (; i < 64 && names[i]; i++) if (!strcmp(names[i], name)) return names[i];
+    return i < 64 ? (names[i] = strdup(name)) : strdup(name);
+}
 
 void *objc_autoreleasePoolPush(void) { return (void *)pool_len; }
 

@@ -51,6 +51,19 @@ public sealed class RegistryKey : IDisposable
         return new RegistryKey(path, writable);
     }
 
+    /// <summary>Removes a key that has no subkeys.</summary>
+    public void DeleteSubKey(string subkey, bool throwOnMissingSubKey)
+    {
+        string path = _path + "\\" + subkey.Trim('\\');
+        Update(store =>
+        {
+            if (store.Keys.Any(k => k.StartsWith(path + "\\", StringComparison.OrdinalIgnoreCase)))
+                throw new InvalidOperationException("The registry key has subkeys.");
+            if (!store.Remove(path) && throwOnMissingSubKey)
+                throw new ArgumentException("The registry key does not exist.", nameof(subkey));
+        });
+    }
+
     public object? GetValue(string? name)
     {
         lock (Gate) return Load().TryGetValue(_path, out var values) && values.TryGetValue(name ?? "", out var value) ? value : null;

@@ -19,6 +19,8 @@ public class BackupImportTests
         return path;
     }
 
+    private static string Temp(string ext) => Path.Combine(Path.GetTempPath(), "lorbelia-test-" + Guid.NewGuid().ToString("N") + ext);
+
     private static EntryDetail ByTitle(VaultApi a, string title) => a.Get(a.List(Q()).Single(e => e.Title == title).Id);
 
     [Fact]
@@ -161,76 +163,84 @@ public class BackupImportTests
     [MemberData(nameof(KeyFiles))]
     public void KdbxExportImportsIntoAnotherVault(string keyKind)
     {
-        using var s = new CoreSession();
-        var a = s.Api;
-        var work = a.GroupAdd("", "Work");
-        var id = a.Add(new EntryDraft
-        {
-            Title = "Server", Username = "root", Password = "pä$$ wörd", Url = "https://srv", Notes = "two\nlines", GroupId = work,
-            TagsText = "ops, db", Totp = "JBSWY3DPEHPK3PXP",
-            Fields = [new DraftField { Name = "PIN", Value = "1234", Protected = true }, new DraftField { Name = "Port", Value = "22" }],
-        });
-        a.Update(id, new EntryDraft { Title = "Server", Username = "root", Password = "pä$$ wörd", Totp = "JBSWY3DPEHPK3PXP",
-            Url = "https://srv", Notes = "two\nlines", TagsText = "ops, db",
-            Fields = [new DraftField { Name = "PIN", Value = "1234", Protected = true }, new DraftField { Name = "Port", Value = "22" }] });
-        var att = Path.Combine(s.Dir, "a.bin");
-        System.IO.File.WriteAllBytes(att, [1, 2, 3]);
-        a.AttachAdd(id, "a.bin", att);
-        a.Add(new EntryDraft { Kind = EntryKinds.Note, Title = "Diary", Notes = "secret" });
-        var path = Path.Combine(s.Dir, "out.kdbx");
+        var path = Temp(".kdbx");
         var fileCreds = new VaultCreds("file pw", KeyFile(keyKind));
-        Assert.Equal("VAULT_WRONG_CREDENTIALS", CoreSession.Code(() => a.ExportFile(path, new VaultCreds("bad"), fileCreds)));
-        a.ExportFile(path, M, fileCreds, keyKind == "other" ? "chacha20" : "");
-
-        using var t = new CoreSession();
-        var b = t.Api;
-        Assert.Equal("VAULT_WRONG_CREDENTIALS", CoreSession.Code(() => b.ImportFile(path, new VaultCreds("file pw"))));
-        var st = b.ImportFile(path, fileCreds);
-        Assert.Equal((2, 1), (st.EntriesAdded, st.GroupsAdded));
-        var e = ByTitle(b, "Server");
-        Assert.Equal((id, "root", "https://srv", "two\nlines"), (e.Summary.Id, e.Summary.Username, e.Summary.Url, e.Notes));
-        Assert.Equal(["db", "ops"], e.Summary.Tags.Order());
-        Assert.Equal("Work", b.Groups().Single(g => g.Id == e.Summary.GroupId).Name);
-        Assert.Equal("pä$$ wörd", b.Reveal(id, "password"));
-        Assert.Equal("1234", b.Reveal(id, "field:PIN"));
-        Assert.Equal("JBSWY3DPEHPK3PXP", b.Reveal(id, "totp_secret"));
-        Assert.Equal(new AttachmentInfo("a.bin", 3), Assert.Single(e.Attachments));
-        Assert.Equal(1, e.History);
-        Assert.Equal(EntryKinds.Note, ByTitle(b, "Diary").Summary.Kind);
-
-        // importing the same file again changes nothing
-        var again = a.ImportFile(path, fileCreds);
-        Assert.Equal((0, 0, 0), (again.EntriesAdded, again.EntriesUpdated, again.GroupsAdded));
-        Assert.Equal("import", a.BackupList()[0].Reason);
+        var fields = new List<DraftField> { new() { Name = "PIN", Value = "1234", Protected = true }, new() { Name = "Port", Value = "22" } };
+        string id;
+        using (var s = new CoreSession())
+        {
+            var a = s.Api;
+            var work = a.GroupAdd("", "Work");
+            var draft = new EntryDraft { Title = "Server", Username = "root", Password = "pä$$ wörd", Url = "https://srv",
+                Notes = "two\nlines", GroupId = work, TagsText = "ops, db", Totp = "JBSWY3DPEHPK3PXP", Fields = fields };
+            id = a.Add(draft);
+            a.Update(id, draft);
+            var att = Path.Combine(s.Dir, "a.bin");
+            System.IO.File.WriteAllBytes(att, [1, 2, 3]);
+            a.AttachAdd(id, "a.bin", att);
+            a.Add(new EntryDraft { Kind = EntryKinds.Note, Title = "Diary", Notes = "secret" });
+            Assert.Equal("VAULT_WRONG_CREDENTIALS", CoreSession.Code(() => a.ExportFile(path, new VaultCreds("bad"), fileCreds)));
+            a.ExportFile(path, M, fileCreds, keyKind == "other" ? "chacha20" : "");
+            // importing it back into the same vault changes nothing
+            var again = a.ImportFile(path, fileCreds);
+            Assert.Equal((0, 0, 0), (again.EntriesAdded, again.EntriesUpdated, again.GroupsAdded));
+            Assert.Equal("import", a.BackupList()[0].Reason);
+        }
+        try
+        {
+            using var t = new CoreSession();
+            var b = t.Api;
+            Assert.Equal("VAULT_WRONG_CREDENTIALS", CoreSession.Code(() => b.ImportFile(path, new VaultCreds("file pw"))));
+            var st = b.ImportFile(path, fileCreds);
+            Assert.Equal((2, 1), (st.EntriesAdded, st.GroupsAdded));
+            var e = ByTitle(b, "Server");
+            Assert.Equal((id, "root", "https://srv", "two\nlines"), (e.Summary.Id, e.Summary.Username, e.Summary.Url, e.Notes));
+            Assert.Equal(["db", "ops"], e.Summary.Tags.Order());
+            Assert.Equal("Work", b.Groups().Single(g => g.Id == e.Summary.GroupId).Name);
+            Assert.Equal("pä$$ wörd", b.Reveal(id, "password"));
+            Assert.Equal("1234", b.Reveal(id, "field:PIN"));
+            Assert.Equal("22", e.Fields.Single(f => f.Name == "Port").Value);
+            Assert.Equal("JBSWY3DPEHPK3PXP", b.Reveal(id, "totp_secret"));
+            Assert.Equal(new AttachmentInfo("a.bin", 3), Assert.Single(e.Attachments));
+            Assert.Equal(1, e.History);
+            Assert.Equal(EntryKinds.Note, ByTitle(b, "Diary").Summary.Kind);
+        }
+        finally { System.IO.File.Delete(path); }
     }
 
     [Fact]
     public void CsvImportReadsBrowserBitwardenOnePasswordAndLastPassHeaders()
     {
-        using var s = new CoreSession();
-        var a = s.Api;
-        Assert.Equal((1, 0), a.ImportCsv(File(s, "chrome.csv", "name,url,username,password,note\r\nGH,https://github.com,me,\"p,\"\"w\",\"multi\nline\"\r\n")));
-        Assert.Equal("p,\"w", a.Reveal(ByTitle(a, "GH").Summary.Id, "password"));
-        Assert.Equal("multi\nline", ByTitle(a, "GH").Notes);
-        Assert.Equal((1, 1), a.ImportCsv(File(s, "bw.csv",
-            "folder,favorite,type,name,notes,fields,reprompt,login_uri,login_username,login_password,login_totp\n"
-            + "Mail,,login,Inbox,,,0,https://mail,bob,pw,JBSWY3DPEHPK3PXP\n,,note,Memo,remember,,0,,,,\n")));
-        Assert.True(ByTitle(a, "Inbox").Summary.HasTotp);
-        Assert.Equal("Mail", a.Groups().Single(g => g.Id == ByTitle(a, "Inbox").Summary.GroupId).Name);
-        Assert.Equal((1, 0), a.ImportCsv(File(s, "1p.csv", "Title,Url,Username,Password,OTPAuth,Favorite,Archived,Tags,Notes\nBank,https://bank,ann,x,,false,false,money,\n")));
-        Assert.Equal(["money"], ByTitle(a, "Bank").Summary.Tags);
-        Assert.Equal((1, 1), a.ImportCsv(File(s, "lp.csv", "url,username,password,totp,extra,name,grouping,fav\nhttp://sn,,,,note text,Safe,Notes,0\nhttps://a.com,u,p,,,,Work,0\n")));
-        Assert.Equal(EntryKinds.Note, ByTitle(a, "Safe").Summary.Kind);
-        Assert.Equal("u", ByTitle(a, "a.com").Summary.Username);
-        Assert.Equal("INVALID_FORMAT", CoreSession.Code(() => a.ImportCsv(File(s, "x.csv", "foo,bar\n1,2\n"))));
+        var csv = Temp(".csv");
+        using (var s = new CoreSession())
+        {
+            var a = s.Api;
+            Assert.Equal((1, 0), a.ImportCsv(File(s, "chrome.csv", "name,url,username,password,note\r\nGH,https://github.com,me,\"p,\"\"w\",\"multi\nline\"\r\n")));
+            Assert.Equal("p,\"w", a.Reveal(ByTitle(a, "GH").Summary.Id, "password"));
+            Assert.Equal("multi\nline", ByTitle(a, "GH").Notes);
+            Assert.Equal((1, 1), a.ImportCsv(File(s, "bw.csv",
+                "folder,favorite,type,name,notes,fields,reprompt,login_uri,login_username,login_password,login_totp\n"
+                + "Mail,,login,Inbox,,,0,https://mail,bob,pw,JBSWY3DPEHPK3PXP\n,,note,Memo,remember,,0,,,,\n")));
+            Assert.True(ByTitle(a, "Inbox").Summary.HasTotp);
+            Assert.Equal("Mail", a.Groups().Single(g => g.Id == ByTitle(a, "Inbox").Summary.GroupId).Name);
+            Assert.Equal((1, 0), a.ImportCsv(File(s, "1p.csv", "Title,Url,Username,Password,OTPAuth,Favorite,Archived,Tags,Notes\nBank,https://bank,ann,x,,false,false,money,\n")));
+            Assert.Equal(["money"], ByTitle(a, "Bank").Summary.Tags);
+            Assert.Equal((1, 1), a.ImportCsv(File(s, "lp.csv", "url,username,password,totp,extra,name,grouping,fav\nhttp://sn,,,,note text,Safe,Notes,0\nhttps://a.com,u,p,,,,Work,0\n")));
+            Assert.Equal(EntryKinds.Note, ByTitle(a, "Safe").Summary.Kind);
+            Assert.Equal("u", ByTitle(a, "a.com").Summary.Username);
+            Assert.Equal("INVALID_FORMAT", CoreSession.Code(() => a.ImportCsv(File(s, "x.csv", "foo,bar\n1,2\n"))));
 
+            Assert.Equal("VAULT_WRONG_CREDENTIALS", CoreSession.Code(() => a.ExportCsv(csv, new VaultCreds("bad"))));
+            a.ExportCsv(csv, M);
+        }
         // our own CSV export reads back
-        var csv = Path.Combine(s.Dir, "out.csv");
-        Assert.Equal("VAULT_WRONG_CREDENTIALS", CoreSession.Code(() => a.ExportCsv(csv, new VaultCreds("bad"))));
-        a.ExportCsv(csv, M);
-        using var t = new CoreSession();
-        Assert.Equal((4, 2), t.Api.ImportCsv(csv));
-        Assert.Equal("p,\"w", t.Api.Reveal(ByTitle(t.Api, "GH").Summary.Id, "password"));
+        try
+        {
+            using var t = new CoreSession();
+            Assert.Equal((4, 2), t.Api.ImportCsv(csv));
+            Assert.Equal("p,\"w", t.Api.Reveal(ByTitle(t.Api, "GH").Summary.Id, "password"));
+        }
+        finally { System.IO.File.Delete(csv); }
     }
 
     [Fact]
@@ -266,32 +276,34 @@ public class BackupImportTests
     [Fact]
     public void OtpMigrationImportAndLinkExport()
     {
-        using var s = new CoreSession();
-        var a = s.Api;
-        var group = a.GroupAdd("", "2FA");
-        byte[] payload = [.. Otp("hello12345"u8.ToArray(), "ACME:ann@x", "", 1, 1, 2), .. Otp("abcdefghij"u8.ToArray(), "bob", "Bank", 2, 2, 2),
-            .. Otp("countercnt"u8.ToArray(), "hot", "H", 1, 1, 1), .. Var(2, 1)];
-        string[] links =
-        [
-            "otpauth-migration://offline?data=" + Uri.EscapeDataString(Convert.ToBase64String(payload)),
-            "otpauth://totp/Git:me?secret=JBSWY3DPEHPK3PXP&issuer=Git",
-            "otpauth://totp/Again?secret=JBSWY3DPEHPK3PXP",
-            "not a link",
-        ];
-        Assert.Equal((3, 1, 2), a.ImportOtp(links, group));
-        var acme = ByTitle(a, "ACME");
-        Assert.Equal(("ann@x", group, true), (acme.Summary.Username, acme.Summary.GroupId, acme.Summary.HasTotp));
-        Assert.Equal(6, a.Totp(acme.Summary.Id).Code.Length);
-        Assert.Equal(8, a.Totp(ByTitle(a, "Bank").Summary.Id).Code.Length);
+        OtpExportItem[] items;
+        using (var s = new CoreSession())
+        {
+            var a = s.Api;
+            var group = a.GroupAdd("", "2FA");
+            byte[] payload = [.. Otp("hello12345"u8.ToArray(), "ACME:ann@x", "", 1, 1, 2), .. Otp("abcdefghij"u8.ToArray(), "bob", "Bank", 2, 2, 2),
+                .. Otp("countercnt"u8.ToArray(), "hot", "H", 1, 1, 1), .. Var(2, 1)];
+            string[] links =
+            [
+                "otpauth-migration://offline?data=" + Uri.EscapeDataString(Convert.ToBase64String(payload)),
+                "otpauth://totp/Git:me?secret=JBSWY3DPEHPK3PXP&issuer=Git",
+                "otpauth://totp/Again?secret=JBSWY3DPEHPK3PXP",
+                "not a link",
+            ];
+            Assert.Equal((3, 1, 2), a.ImportOtp(links, group));
+            var acme = ByTitle(a, "ACME");
+            Assert.Equal(("ann@x", group, true), (acme.Summary.Username, acme.Summary.GroupId, acme.Summary.HasTotp));
+            Assert.Equal(6, a.Totp(acme.Summary.Id).Code.Length);
+            Assert.Equal(8, a.Totp(ByTitle(a, "Bank").Summary.Id).Code.Length);
 
-        Assert.Equal("VAULT_WRONG_CREDENTIALS", CoreSession.Code(() => a.ExportOtp(new VaultCreds("bad"), null)));
-        var (items, unsupported) = a.ExportOtp(M, null);
-        Assert.Equal(0, unsupported);
-        Assert.Equal(["ACME", "Bank", "Git"], items.Select(i => i.Title));
-        Assert.StartsWith("otpauth://totp/Bank:bob?secret=MFRGGZDFMZTWQ2LK&issuer=Bank&algorithm=SHA256&digits=8", items[1].Link);
-        var one = a.ExportOtp(M, acme.Summary.Id).Items;
-        Assert.Equal("otpauth://totp/ACME:ann%40x?secret=NBSWY3DPGEZDGNBV&issuer=ACME", Assert.Single(one).Link);
-
+            Assert.Equal("VAULT_WRONG_CREDENTIALS", CoreSession.Code(() => a.ExportOtp(new VaultCreds("bad"), null)));
+            (items, var unsupported) = a.ExportOtp(M, null);
+            Assert.Equal(0, unsupported);
+            Assert.Equal(["ACME", "Bank", "Git"], items.Select(i => i.Title));
+            Assert.StartsWith("otpauth://totp/Bank:bob?secret=MFRGGZDFMZTWQ2LK&issuer=Bank&algorithm=SHA256&digits=8", items[1].Link);
+            var one = a.ExportOtp(M, acme.Summary.Id).Items;
+            Assert.Equal("otpauth://totp/ACME:ann%40x?secret=NBSWY3DPGEZDGNBV&issuer=ACME", Assert.Single(one).Link);
+        }
         // the exported links import into another vault unchanged
         using var t = new CoreSession();
         Assert.Equal((3, 0, 0), t.Api.ImportOtp(items.Select(i => i.Link).ToArray(), ""));

@@ -26,7 +26,7 @@ public class LogicRuleTests
     }
 
     [Fact]
-    public void BoolDefaultApplesOnlyWhenAbsent()
+    public void BoolDefaultAppliesOnlyWhenAbsent()
     {
         Assert.True(JsonRead.Bool(Parse("{}"), "x", defaultValue: true));
         Assert.False(JsonRead.Bool(Parse("""{"x":false}"""), "x", defaultValue: true));

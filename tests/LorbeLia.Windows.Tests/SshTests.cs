@@ -43,7 +43,7 @@ public sealed class SshTests : IDisposable
     readonly SshApi _ssh;
     readonly VaultApi _vault;
     readonly VaultCreds _master = new(CoreSession.Master);
-        string Sock => Path.Combine(_s.Dir, "agent.sock");
+    string Sock => Path.Combine(_s.Dir, "agent.sock");
 
     public SshTests()
     {

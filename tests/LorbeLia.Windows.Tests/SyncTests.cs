@@ -120,6 +120,15 @@ public sealed class SyncTests : IDisposable
         Assert.Contains(new VaultApi(A).History(shared), v => v.Title == "shared by A");
         Assert.True(_a.SawEvent("sync.changed"));
 
+        // While unlocked, a change reaches the other device by itself.
+        Add(A, "automatic");
+        var until = Environment.TickCount64 + 15000;
+        while (!Titles(b).Contains("automatic"))
+        {
+            Assert.True(Environment.TickCount64 < until, "no automatic sync");
+            Thread.Sleep(200);
+        }
+
         // Disconnect keeps both copies.
         b.Call("sync.disconnect", null);
         Assert.False(JsonRead.Bool(b.Call("sync.status", null), "enabled"));

@@ -31,7 +31,7 @@ internal static class BackupsWindow
             DialogKit.Text("每次保存、删除、导入、恢复或改主密码之前，程序都会自动拍一张加密快照（保留最近 20 张，加上每天、每周各一张）。快照用拍摄当时的主密码加密。", VaultUi.MutedBrush, 12, top: 4),
             DialogKit.Text(UndoNote, VaultUi.NoteBrush, 12, top: 6, bottom: 10),
             Ui.With(Ui.Row(now, verify, preview), r => r.Spacing = 8),
-            Ui.With(Columns("时间", "原因", "大小", true), c => c.Margin = new Thickness(12, 10, 12, 4)),
+            Ui.With(Columns("时间", "原因", "大小", true), c => c.Margin = new Thickness(8, 10, 8, 4)),
             list, empty, status,
             DialogKit.ButtonRow(close));
         var w = DialogKit.Create(shell, "备份与恢复", 600, body);
@@ -155,7 +155,8 @@ internal static class BackupsWindow
         var w = DialogKit.Create(shell, "恢复预览", 620, content, 640, scroll: true);
         cancel.Click += (_, _) => w.Close();
 
-        RestoreMode Mode() => radios.First(kv => kv.Value.IsChecked == true).Key;
+        // While one radio takes over from another, both can be briefly unchecked.
+        RestoreMode Mode() => radios.FirstOrDefault(kv => kv.Value.IsChecked == true).Key;
         void Refresh()
         {
             var mode = Mode();
@@ -163,7 +164,7 @@ internal static class BackupsWindow
             confirmPane.IsVisible = mode == RestoreMode.Replace;
             foreach (var check in checks) check.IsEnabled = mode == RestoreMode.Entries;
         }
-        foreach (var radio in radios.Values) radio.IsCheckedChanged += (_, _) => { if (radio.IsChecked == true) Refresh(); };
+        foreach (var radio in radios.Values) radio.IsCheckedChanged += (_, _) => Refresh();
         Refresh();
 
         restore.Click += async (_, _) =>

@@ -33,7 +33,7 @@ internal sealed class VaultPage : Grid
             if (_screen == VaultScreen.Unlocked && _mainLoaded) _ = _mainPanel.ReloadAsync();
         };
         _lockPanel.Succeeded += async created => await OnSucceededAsync(created);
-        _mainPanel.LockedDetected += () => ShowLocked("", 0);
+        _mainPanel.LockedDetected += () => { if (_screen == VaultScreen.Unlocked) ShowLocked("", 0); };
     }
 
     /// <summary>这一页轮到时调用。</summary>
