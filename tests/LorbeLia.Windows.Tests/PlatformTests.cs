@@ -14,12 +14,22 @@ public class PlatformTests
         first.ActivationRequested += activated.Set;
         Assert.True(first.TryAcquire());
 
-        // The mutex belongs to a thread, so each later "launch" runs on a thread of its own.
-        Assert.False(Task.Run(() => { using var second = new SingleInstance(suffix); return second.TryAcquire(); }).Result);
+        Assert.False(LaunchOnOwnThread(suffix));
         Assert.True(activated.Wait(TimeSpan.FromSeconds(10)));
 
         first.Dispose();
-        Assert.True(Task.Run(() => { using var next = new SingleInstance(suffix); return next.TryAcquire(); }).Result);
+        Assert.True(LaunchOnOwnThread(suffix));
+    }
+
+    // A mutex belongs to a thread (and a thread may take it again), so each later launch gets a
+    // thread of its own.
+    private static bool LaunchOnOwnThread(string suffix)
+    {
+        bool acquired = false;
+        var thread = new Thread(() => { using var instance = new SingleInstance(suffix); acquired = instance.TryAcquire(); });
+        thread.Start();
+        thread.Join();
+        return acquired;
     }
 
     [Fact]

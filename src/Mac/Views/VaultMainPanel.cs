@@ -93,6 +93,8 @@ internal sealed class VaultMainPanel : Grid
         _filterList.SelectedIndex = 0;
         _groupList.ItemTemplate = new FuncDataTemplate<GroupNode>((n, _) =>
         {
+            // A container being recycled when the list is emptied is built with no item.
+            if (n is null) return new Panel();
             // Each tree level indents by 12 px. A depth-2 group gets a 24 px left margin.
             var tb = new TextBlock { Text = n.Name, Margin = new Thickness(n.Depth * 12, 0, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis };
             return tb;
@@ -109,7 +111,7 @@ internal sealed class VaultMainPanel : Grid
         leftColumn.Children.Add(Ui.With(_groupList, g => Grid.SetRow(g, 3)));
 
         // 中栏：搜索 + 清单
-        _entryList.ItemTemplate = new FuncDataTemplate<EntryRow>((row, _) => EntryRowView(row));
+        _entryList.ItemTemplate = new FuncDataTemplate<EntryRow>((row, _) => row is null ? new Panel() : EntryRowView(row));
         // With horizontal scrolling off, long titles are trimmed with an ellipsis instead of
         // widening the list.
         ScrollViewer.SetHorizontalScrollBarVisibility(_entryList, ScrollBarVisibility.Disabled);
