@@ -36,7 +36,7 @@ public partial class MainWindow : Window
         Icon = Views.AppIconImage.Create();
         Shell.Logo = new Avalonia.Controls.Shapes.Path
         {
-            Data = Views.AppIconImage.Mark(0.75),
+            Data = Views.AppIconImage.Mark(0.75, 0),
             Fill = Avalonia.Media.Brushes.White, Width = 18, Height = 18
         };
 
@@ -98,7 +98,7 @@ public partial class MainWindow : Window
     {
         // Group headers can be selected, but they must not change the current page.
         if (e.Property == AppShell.SelectedNavItemProperty && Shell.SelectedNavItem is NavPage { IsHeader: false } page)
-            OnPageChanged(page.Page);
+            OnPageChanged(page.Page!.Value);
 
         // Saves only when the value really differs. The initial assignment from the saved prefs
         // matches them, so it causes no write.

@@ -29,6 +29,8 @@ static class MacTool
         var err = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
+        // What a stand-in reports (a notification, an opened URL) shows in the program's terminal.
+        if (!OperatingSystem.IsMacOS()) Console.Error.Write(err.Result);
         return (process.ExitCode, output, err.Result);
     }
 }

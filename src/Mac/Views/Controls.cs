@@ -53,7 +53,9 @@ internal sealed class CredsBox : StackPanel
         }, RoutingStrategies.Tunnel);
         _password.TextChanged += (_, _) =>
         {
-            ShowError(null);
+            // Typing clears a stale error. The event also comes (later) when code empties the box,
+            // which must not hide the error shown after a failed attempt.
+            if (Password.Length > 0) ShowError(null);
             PasswordChanged?.Invoke();
         };
     }

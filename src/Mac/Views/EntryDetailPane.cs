@@ -601,7 +601,7 @@ sealed class EntryDetailPane : Border
         long length;
         try { length = new FileInfo(path).Length; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        { await Fail("无法读取这个密钥文件。"); return; }
+        { await Fail("无法读取这个文件。"); return; }
         // 5 × 1024 × 1024 = 5,242,880 bytes per file; checked here before the vault is asked to
         // add it.
         if (length > 5L * 1024 * 1024)

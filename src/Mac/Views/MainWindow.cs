@@ -180,6 +180,7 @@ sealed class MainWindow : Window
         var check = Ui.Button(UpdateView.ButtonText(u), async () =>
             Report(await _shell.UpdateActionAsync(u.ButtonAction)),
             u.ButtonAction != UpdateInfo.Action.Check);
+        check.IsVisible = UpdateView.IsActionable(u);
         var autoUpdate = new CheckBox
         {
             Content = "自动下载更新",

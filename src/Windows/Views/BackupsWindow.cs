@@ -58,9 +58,9 @@ internal static class BackupsWindow
                 Ui.Text("每次保存、删除、导入、恢复或改主密码之前，程序都会自动拍一张加密快照（保留最近 20 张，加上每天、每周各一张）。快照用拍摄当时的主密码加密。", "caption", "tertiary"),
                 new InfoBar { Severity = Severity.Info, Message = "恢复之前程序会先给当前库拍一张快照，所以恢复本身也可以撤销（在列表里选“恢复前”的那一张再恢复一次）。" },
                 new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8,
-                    Children = { now = Ui.Button("save", "立即备份", () => { }, "primary"),
-                        verify = Ui.Button("shield-check", "验证", () => { }),
-                        preview = Ui.Button(AppIcons.Of(IconKind.Eye), "预览差异", () => { }) }},
+                    Children = { (now = Ui.Button("save", "立即备份", () => { }, "primary")),
+                        (verify = Ui.Button("shield-check", "验证", () => { })),
+                        (preview = Ui.Button(AppIcons.Of(IconKind.Eye), "预览差异", () => { })) }},
                 header,
             }};
 
@@ -81,8 +81,8 @@ internal static class BackupsWindow
         // list in that cell and is shown only when a load returns no rows.
         dock.Children.Add(new Panel { Children = { list, empty } });
 
-        w = DialogKit.Create(shell, "备份与恢复", 640, dock,
-            width: 600, resizable: false);
+        w = DialogKit.Create(shell, "备份与恢复", 600, dock,
+            640);
 
         close.Click += (_, _) => w.Close();
 

@@ -100,7 +100,7 @@ internal static class ChangeMasterWindow
             }
             const string note = "整个库会用新的主密码重新加密。注意：已有的旧备份仍然需要旧的主密码才能打开，" +
                                 "请把旧密码保留到你确认不再需要旧备份为止。";
-            if (!await VaultUi.ConfirmAsync(w, note, "更改主密码", "更改", danger: true))
+            if (!await VaultUi.ConfirmAsync(w, note, "更改主密码", "更改", warning: true))
             {
                 return;
             }

@@ -212,6 +212,7 @@ internal sealed class NavPage : Lucine.NavItem, System.ComponentModel.INotifyPro
         Page = page;
         Title = title;
         IconKey = iconKey;
+        Icon = iconKey;
         View = view;
         Tag = page;
         // The factory hands back the same view instance every time, so page state survives

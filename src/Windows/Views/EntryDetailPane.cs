@@ -300,7 +300,7 @@ internal sealed class EntryDetailPane : Border
         }
         if (d.Summary.Tags.Count > 0)
         {
-            var wrap = new WrapPanel { Orientation = A.Orientation.Horizontal };
+            var wrap = new WrapPanel { Orientation = Orientation.Horizontal };
             foreach (var tag in d.Summary.Tags)
                 wrap.Children.Add(new Badge { Content = "#" + tag, Margin = new Thickness(0, 2, 6, 2) });
             fields.Children.Add(FieldBlock("标签", wrap, null));
@@ -368,7 +368,7 @@ internal sealed class EntryDetailPane : Border
         // either is missing, the row stays concealed.
         bool revealed = row.Concealed && _reveal.IsRevealed(row.Key, now) && _revealed.ContainsKey(row.Key);
         string display = DetailRows.Display(row, revealed ? _revealed[row.Key] : null);
-        var actions = new StackPanel { Orientation = A.Orientation.Horizontal, Spacing = 2 };
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
         if (row.Concealed)
             actions.Children.Add(Ui.IconButton(
                 revealed ? "eye-off" : AppIcons.Of(IconKind.ViewShow),
@@ -400,13 +400,13 @@ internal sealed class EntryDetailPane : Border
         _totpPaused = Ui.Text("已暂停刷新（一段时间没有操作）。动一下鼠标继续。", "caption", "tertiary");
         _totpPaused.IsVisible = false;
         var left = new StackPanel { Spacing = 2 };
-        var codeRow = new StackPanel { Orientation = A.Orientation.Horizontal };
+        var codeRow = new StackPanel { Orientation = Orientation.Horizontal };
         codeRow.Children.Add(_ring);
         codeRow.Children.Add(_totpText);
         left.Children.Add(codeRow);
         left.Children.Add(_totpPaused);
         var copy = Ui.IconButton(AppIcons.Of(IconKind.Copy), "复制", () => _ = CopyAsync("totp", "一次性验证码"), "sm");
-        var transfer = new StackPanel { Orientation = A.Orientation.Horizontal, Spacing = 4 };
+        var transfer = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         transfer.Children.Add(copy);
         // Captured at build time, so the export button acts on the entry it was built for.
         var detail = _detail;
@@ -437,7 +437,7 @@ internal sealed class EntryDetailPane : Border
             var name = new TextBlock { Text = att.Name + "  ·  " + Formatting.Bytes(att.Size), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
             Grid.SetColumn(name, 1);
             row.Children.Add(name);
-            var actions = new StackPanel { Orientation = A.Orientation.Horizontal, Spacing = 2 };
+            var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
             actions.Children.Add(Ui.IconButton("save", "另存为…", () => _ = SaveAttachmentAsync(att), "sm"));
             actions.Children.Add(Ui.IconButton(AppIcons.Of(IconKind.Minus), "移除", () => _ = RemoveAttachmentAsync(att), "sm"));
             Grid.SetColumn(actions, 2);
@@ -490,7 +490,7 @@ internal sealed class EntryDetailPane : Border
             : k.Loaded && state.InGrace
                 ? SshUi.Badge(Strings.SshBadgeGrace(DateTimeOffset.FromUnixTimeSeconds(state.ExpiresAt)), "warning")
                 : k.Loaded ? SshUi.Badge("已加载", "success") : SshUi.Badge("未加载", "");
-        var agent = new StackPanel { Orientation = A.Orientation.Horizontal, Spacing = 8, Children =
+        var agent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children =
         {
             Ui.Text("提供给 SSH 代理", "medium"),
             badge,
@@ -517,7 +517,7 @@ internal sealed class EntryDetailPane : Border
         if (k.Usable) copyPanel.Children.Add(BuildHosts(k));
         panel.Children.Add(Section(copyPanel));
 
-        var actions = new WrapPanel { Orientation = A.Orientation.Horizontal };
+        var actions = new WrapPanel { Orientation = Orientation.Horizontal };
         if (k.Usable)
         {
             void add(Button b) { b.Margin = new Thickness(0, 0, 8, 6); actions.Children.Add(b); }
@@ -545,7 +545,7 @@ internal sealed class EntryDetailPane : Border
         header.Children.Add(edit);
         box.Children.Add(header);
 
-        var badges = new WrapPanel { Orientation = A.Orientation.Horizontal };
+        var badges = new WrapPanel { Orientation = Orientation.Horizontal };
         if (k.Hosts.Count == 0)
             badges.Children.Add(new Badge { Content = "任何主机", Margin = new Thickness(0, 2, 6, 2) });
         foreach (string host in k.Hosts)
@@ -736,7 +736,7 @@ internal sealed class EntryDetailPane : Border
         // An unreadable or inaccessible file is reported instead of being passed on.
         try { length = new System.IO.FileInfo(path).Length; }
         catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException)
-        { await Fail("无法读取这个密钥文件。"); return; }
+        { await Fail("无法读取这个文件。"); return; }
         // The limit is 5 × 1024 × 1024 = 5,242,880 bytes. It is checked here before the file is
         // handed to the vault.
         if (length > 5L * 1024 * 1024)

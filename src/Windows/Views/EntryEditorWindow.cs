@@ -8,7 +8,6 @@ using Avalonia.Controls.Primitives;
 using LorbeLia.Windows.Logic;
 using LorbeLia.Windows.Services;
 using Lumen.UI.Controls;
-using Lumen.UI.Components;
 using Lumen.UI.Icons;
 using System;
 using System.Collections.Generic;
@@ -532,7 +531,7 @@ internal sealed class EntryEditorWindow : SmallWindow
         Dispatcher.UIThread.Post(async () =>
         {
             if (!await VaultUi.ConfirmAsync(this, "这个条目有尚未保存的修改，确定放弃吗？",
-                    "放弃修改？", "放弃更改", destructive: true))
+                    "放弃修改？", "放弃更改", warning: true))
                 return;
             _discardConfirmed = true;
             Close();

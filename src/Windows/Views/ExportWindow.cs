@@ -89,7 +89,7 @@ internal static class ExportWindow
             string? problem = isKdbx
                 ? ExportForm.CheckKdbx(master.Password, filePw.Password, filePwConfirm.Password)
                 : ExportForm.CheckCsv(master.Password) ?? (ExportForm.CsvConfirmed(confirmWord.Text ?? "") ? null : "请输入确认字样。");
-            if (problem != null) { error.Say(problem); return; }
+            if (problem != null) { error.Say(problem, false); return; }
 
             // CSV needs an extra yes/no after the typed word. Declining returns before any file is
             // picked.
@@ -113,7 +113,7 @@ internal static class ExportWindow
                 : await shell.VaultCallAsync(api => api.ExportCsv(path, credentials));
             ClearCredentials();
             go.IsEnabled = true;
-            if (!result.Ok) { error.Say(result.Error ?? "密码库操作失败。"); return; }
+            if (!result.Ok) { error.Say(result.Error ?? "密码库操作失败。", false); return; }
             // The confirm word is reset only on success, so each further CSV export has to be
             // confirmed again.
             confirmWord.Text = "";

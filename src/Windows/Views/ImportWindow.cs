@@ -117,21 +117,21 @@ internal static class ImportWindow
                 // typed again.
                 creds.Clear(true);
                 go.IsEnabled = true;
-                if (!result.Ok) { error.Say(result.Error ?? "密码库操作失败。"); return; }
+                if (!result.Ok) { error.Say(result.Error ?? "密码库操作失败。", false); return; }
                 message = "导入完成\n" + StatsText.Describe(result.Value!);
             }
             else if (kind.SelectedIndex == 2)
             {
                 var result = await shell.VaultCallAsync(api => api.ImportBitwardenJson(file));
                 go.IsEnabled = true;
-                if (!result.Ok) { error.Say(result.Error ?? "密码库操作失败。"); return; }
+                if (!result.Ok) { error.Say(result.Error ?? "密码库操作失败。", false); return; }
                 message = Strings.ImportedBitwarden(result.Value.Item1, result.Value.Item2, result.Value.Item3);
             }
             else
             {
                 var result = await shell.VaultCallAsync(api => api.ImportCsv(file));
                 go.IsEnabled = true;
-                if (!result.Ok) { error.Say(result.Error ?? "密码库操作失败。"); return; }
+                if (!result.Ok) { error.Say(result.Error ?? "密码库操作失败。", false); return; }
                 message = Strings.ImportedCsv(result.Value.Item1, result.Value.Item2);
             }
             done = true;

@@ -161,7 +161,7 @@ internal static class HealthWindow
                 c.Children.Add(summary);
             }));
             p.Children.Add(new ScrollViewer { Content = list });
-        }), maxHeight: 600);
+        }), 600);
         close.Click += (_, _) => w.Close();
 
         // The report loads after the window opens, so "正在读取密码库…" shows until the call returns. On

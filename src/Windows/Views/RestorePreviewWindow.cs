@@ -104,11 +104,11 @@ internal static class RestorePreviewWindow
         error = new StatusBar();
         content.Children.Add(error);
 
-        restore = DialogKit.Btn("恢复", width: 90, extraClasses: "primary");
-        var cancel = DialogKit.Btn("取消", width: 90);
+        restore = DialogKit.Btn("恢复", 90, "primary");
+        var cancel = DialogKit.Btn("取消", 90);
         content.Children.Add(DialogKit.ButtonRow(cancel, restore));
 
-        w = DialogKit.Create(shell, "恢复预览", 600, content, width: 680, resizable: true);
+        w = DialogKit.Create(shell, "恢复预览", 680, content, 600);
 
         cancel.Click += (_, _) => w.Close();
 

@@ -96,7 +96,7 @@ internal sealed class SshExportWindow
             _master.ShowError("请输入主密码。"); return;
         }
 
-        var path = await Ui.PickSaveFileAsync(_window, "导出私钥", _suggested, SshUi.SshDir);
+        var path = await Ui.PickSaveFileAsync(_window, "导出私钥", _suggested, SshUi.SshDir, null);
         // A null path means the picker was cancelled; nothing is exported and the dialog stays
         // open.
         if (path is null)

@@ -109,7 +109,7 @@ internal sealed class SshSettingsCard : Card
         layout.Children.Add(SettingRows.SettingRow("启用 SSH 代理", "监听 Windows ssh 的默认代理地址，不用改任何配置。", _enable));
         layout.Children.Add(state);
         layout.Children.Add(Ui.TextButton("配置 SSH 主机",
-            () => Windows.SshHostSetupWindow.ShowAsync(_shell.Main, _shell), "soft", "sm"));
+            () => SshHostSetupWindow.ShowAsync(_shell.Main!, _shell), "soft", "sm"));
         layout.Children.Add(_issues);
         layout.Children.Add(new Separator());
         layout.Children.Add(SettingRows.SettingRow("密码库锁定后保留钥匙",
@@ -275,7 +275,7 @@ internal sealed class SshSettingsCard : Card
         // by FixGitSshAsync.
         const string command = "git config --global core.sshCommand C:/Windows/System32/OpenSSH/ssh.exe";
         if (!await VaultUi.ConfirmAsync(this, Strings.SshFixGitText(command), "修改 Git 的全局配置？",
-            "让 Git 使用 Windows OpenSSH", dangerous: false))
+            "让 Git 使用 Windows OpenSSH", warning: false))
         {
             return;
         }
@@ -298,7 +298,7 @@ internal sealed class SshSettingsCard : Card
     {
         var text = "将以管理员身份运行：\nsc.exe stop ssh-agent\nsc.exe config ssh-agent start= disabled\n\nWindows 会弹出权限确认。";
         if (!await VaultUi.ConfirmAsync(this, text, "停止 Windows 的 SSH 代理服务？",
-            "停止并禁用该服务…", dangerous: true))
+            "停止并禁用该服务…", warning: true))
         {
             return;
         }
@@ -318,7 +318,7 @@ internal sealed class SshSettingsCard : Card
             // A radius of at least half the 7‑pixel side turns the square into a round dot.
             CornerRadius = new CornerRadius(4);
             VerticalAlignment = VerticalAlignment.Center;
-            Bind(BackgroundProperty, GetResourceObservable(ok ? "Lumen.Brush.Success" : "Lumen.Brush.Danger"));
+            Bind(BackgroundProperty, this.GetResourceObservable(ok ? "Lumen.Brush.Success" : "Lumen.Brush.Danger"));
         }
     }
 }

@@ -20,7 +20,7 @@ internal static class SshUi
         new() { Text = text, TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap, FontSize = 12, Classes = { "mono" } };
 
     public static Badge Badge(string text, string kind) =>
-        new() { Content = text, VerticalAlignment = VerticalAlignment.Center }.With(b =>
+        new Badge { Content = text, VerticalAlignment = VerticalAlignment.Center }.With(b =>
         {
             // An empty kind adds no style class.
             if (kind.Length > 0) b.Classes.Add(kind);
@@ -31,7 +31,7 @@ internal static class SshUi
         PasswordChar = '•', IsUndoEnabled = false, PlaceholderText = placeholder, MinWidth = 180,
     };
 
-    public static Border Block(Control child, double padding = 12) => new()
+    public static Border Block(Control child, double padding = 12) => new Border
     {
         CornerRadius = new CornerRadius(10), Padding = new Thickness(padding),
         BorderThickness = new Thickness(1), Child = child,

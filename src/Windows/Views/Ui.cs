@@ -23,6 +23,20 @@ internal static class Ui
         return block;
     }
 
+    /// <summary>Puts a control in a grid column and returns it, for use inside initializers.</summary>
+    public static T At<T>(T c, int column) where T : Control
+    {
+        Grid.SetColumn(c, column);
+        return c;
+    }
+
+    /// <summary>Docks a control to one side of its DockPanel and returns it.</summary>
+    public static T Dock<T>(T c, Dock dock) where T : Control
+    {
+        DockPanel.SetDock(c, dock);
+        return c;
+    }
+
     /// <summary>应用图标，尺寸由调用方给。</summary>
     public static Icon Icon(string key, double size = 16)
         => new() { NameKey = key, Size = size };

@@ -202,7 +202,7 @@ internal sealed class VaultLockPanel : ScrollViewer
     {
         _unlockCreds.Clear();
         _createCreds.Clear();
-        _createConfirm.Clear(clearKeyFile: false);
+        _createConfirm.Clear(keyFileToo: false);
         _tick.Stop();
         _rate.Clear();
     }
@@ -222,7 +222,7 @@ internal sealed class VaultLockPanel : ScrollViewer
         _unlockCreds.ShowError(null);
         VaultResult<long> result = await _shell.VaultCallAsync(a => a.Unlock(creds));
         // Erase the password; the key file stays selected for a retry.
-        _unlockCreds.Clear(clearKeyFile: false);
+        _unlockCreds.Clear(keyFileToo: false);
         SetBusy(false);
         if (result.Ok)
         {
@@ -325,7 +325,7 @@ internal sealed class VaultLockPanel : ScrollViewer
         // after success.
         if (!result.Ok) { _createError.Message = result.Error ?? "密码库操作失败。"; _createError.IsOpen = true; return; }
         _createCreds.Clear();
-        _createConfirm.Clear(clearKeyFile: false);
+        _createConfirm.Clear(keyFileToo: false);
         Succeeded?.Invoke(true);
     }
 }

@@ -300,7 +300,7 @@ internal sealed class VaultMainPanel : Grid
     {
         // The counter is bumped before any await, so a reload started later always wins and older
         // results are dropped at the check below.
-        int gen = ++_loadGeneration;
+        int gen = ++_loadGeneration; AppLog.Write("DEBUGRELOAD " + new System.Diagnostics.StackTrace());
         var query = QuickFilters.ToQuery(_filter, SearchText);
         var listTask = _shell.VaultCallAsync(a => a.List(query));
         var groupsTask = _shell.VaultCallAsync(a => a.Groups());
@@ -486,7 +486,7 @@ internal sealed class VaultMainPanel : Grid
     {
         if (_filter == QuickFilter.Trash) return;
         if (SelectedId is not { } id) { _shell.ShowStatus("请先选择一个条目。", StatusKind.Info); return; }
-        var saved = await EntryEditorWindow.ShowAsync(Owner, _shell, _groups, id);
+        var saved = await EntryEditorWindow.ShowAsync(Owner, _shell, _groups, id, null, "");
         if (saved is not null)
         {
             // The pane is cleared first because ApplyListAsync only calls ShowAsync when the
@@ -506,7 +506,7 @@ internal sealed class VaultMainPanel : Grid
         if (!await VaultUi.ConfirmAsync(this,
             purge ? "永久删除这个条目？这无法撤销（只有备份里还留有旧文件）。"
                 : "把这个条目移入回收站？之后还可以从回收站还原。",
-            "请确认", purge ? "永久删除" : "删除", danger: true)) return;
+            "请确认", purge ? "永久删除" : "删除", warning: true)) return;
         var r = await _shell.VaultCallAsync(a => a.Delete(id));
         if (!r.Ok) { await VaultUi.ErrorAsync(this, r.Error); return; }
         _detail.Clear();
@@ -538,7 +538,7 @@ internal sealed class VaultMainPanel : Grid
             _shell.ShowStatus("回收站已经是空的。", StatusKind.Info);
             return;
         }
-        if (!await VaultUi.ConfirmAsync(this, Strings.EmptyTrashConfirm(count), "请确认", "清空回收站", danger: true))
+        if (!await VaultUi.ConfirmAsync(this, Strings.EmptyTrashConfirm(count), "请确认", "清空回收站", warning: true))
             return;
         var r = await _shell.VaultCallAsync(a => a.EmptyTrash());
         if (!r.Ok) { await VaultUi.ErrorAsync(this, r.Error); return; }
@@ -550,7 +550,7 @@ internal sealed class VaultMainPanel : Grid
     // Groups ----------------------------------------------------------------------
 
     private Task<string?> AskGroupNameAsync(string title, string initial) =>
-        Ui.PromptAsync(this, title, "分组名称：", initial, GroupNames.Normalize, "分组名不能为空，且不能超过 128 字节。");
+        Ui.PromptAsync(this, title, "分组名称：", initial, GroupNames.Normalize, "分组名不能为空，且不能超过 128 字节。", "确定");
 
     private async Task NewGroupAsync()
     {
@@ -584,7 +584,7 @@ internal sealed class VaultMainPanel : Grid
             await VaultUi.InfoAsync(this, "只能删除空分组。请先把里面的条目删除（进入回收站）。", "LorbeLia");
             return;
         }
-        if (!await VaultUi.ConfirmAsync(this, "删除分组：" + node.Name + "？", "请确认", "删除分组", danger: true)) return;
+        if (!await VaultUi.ConfirmAsync(this, "删除分组：" + node.Name + "？", "请确认", "删除分组", warning: true)) return;
         var r = await _shell.VaultCallAsync(a => a.GroupDelete(node.Id));
         if (!r.Ok) { await VaultUi.ErrorAsync(this, r.Error); return; }
         // The deleted group's id is dropped so the reload does not try to scope or reselect it.

@@ -1,4 +1,3 @@
-using Lumen.Theming;
 using Lumen.UI.Controls;
 using Avalonia;
 using Avalonia.Collections;
@@ -62,7 +61,7 @@ internal sealed class SshHostSetupWindow
         {
             RowDefinitions = new RowDefinitions("*,Auto"),
             Children = { new ScrollViewer { Content = new StackPanel { Spacing = 12, Children = { _inputs, _info } }, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto }, buttons }
-        }, minHeight: 680, canResize: false);
+        }, 680);
         // Closing is cancelled while an operation runs, so a deployment cannot be abandoned
         // halfway.
         _window.Closing += (_, e) => e.Cancel = _busy;
