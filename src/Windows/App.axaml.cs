@@ -186,6 +186,8 @@ public class App : Application
         if (shell.StartupWarning is { } warning)
         {
             shell.Balloon("LorbeLia", warning, () => shell.ShowMainWindow());
+            // The balloon is skipped when notifications are off; the status bar keeps the warning.
+            shell.ShowStatus(warning, StatusKind.Warning);
         }
         await shell.RunFirstRunIfNeededAsync(options.Minimized).ConfigureAwait(true);
     }

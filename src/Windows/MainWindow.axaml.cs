@@ -60,6 +60,12 @@ public partial class MainWindow : Window
         LockButtonText.Text = "锁定";
         ToolTip.SetTip(LockButton, "立即锁定密码库（Ctrl+L）");
         ToolTip.SetTip(ThemeButton, "切换深色 / 浅色");
+        // The toggle switches the theme after its Click; the choice is saved once it has.
+        ThemeButton.Click += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        {
+            _shell.Prefs.Theme = Application.Current?.ActualThemeVariant == Avalonia.Styling.ThemeVariant.Dark ? "dark" : "light";
+            _shell.Prefs.Save(App.DataDir);
+        });
 
         shell.StateChanged += RefreshChrome;
         shell.StatusMessage += ShowToast;

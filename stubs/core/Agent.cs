@@ -107,10 +107,10 @@ static partial class Core
         ["entries"] = new JsonArray([.. GitHubKeys(V()).Select(e => (JsonNode?)new JsonObject { ["id"] = e.Id, ["title"] = e.Title })]),
     };
 
-    /// <summary>The request named by id, which the UI sends as the whole request object from agent.next.</summary>
+    /// <summary>The request named by id (the id of a request from agent.next).</summary>
     static AgentRequest FindRequest(string relay, JsonObject p)
     {
-        var id = p["id"] is JsonObject o ? Str(o, "id") : Str(p, "id");
+        var id = Str(p, "id");
         var r = StoreIo(() => AgentRequests(relay).Find(r => r.Id == id && Mine(relay, r)))
             ?? throw new CoreError("AGENT_EXPIRED", "the request is gone or its token was revoked");
         if (r.Expires > Now()) return r;

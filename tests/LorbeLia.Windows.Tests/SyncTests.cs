@@ -204,7 +204,7 @@ public sealed class SyncTests : IDisposable
             ctx.Response.Close();
             return seen;
         });
-        Assert.Equal("done", Str(A, "agent.approve", "state", new { id = pending, credential_id = keyId }));
+        Assert.Equal("done", Str(A, "agent.approve", "state", new { id = JsonRead.Str(pending, "id"), credential_id = keyId }));
         Assert.Equal(("/repos/octo/demo", "Bearer ghp_secret"), served.Result);
         var answer = Answer("r1");
         Assert.Equal(("done", "octo/demo"), (JsonRead.Str(answer, "state"), JsonRead.Str(JsonRead.Obj(answer, "summary"), "full_name")));
@@ -212,9 +212,9 @@ public sealed class SyncTests : IDisposable
 
         Ask("r2", token);
         pending = JsonRead.Obj(A.Call("agent.next", null), "request");
-        A.Call("agent.deny", new { id = pending });
+        A.Call("agent.deny", new { id = JsonRead.Str(pending, "id") });
         Assert.Equal("denied", JsonRead.Str(Answer("r2"), "state"));
-        Assert.Equal("AGENT_EXPIRED", Code(() => A.Call("agent.approve", new { id = pending, credential_id = keyId })));
+        Assert.Equal("AGENT_EXPIRED", Code(() => A.Call("agent.approve", new { id = JsonRead.Str(pending, "id"), credential_id = keyId })));
         Assert.Equal(JsonValueKind.Undefined, JsonRead.Obj(A.Call("agent.next", null), "request").ValueKind);
 
         // Revoking is allowed while locked and answers the token's pending requests.

@@ -391,7 +391,7 @@ internal sealed class ShellController : IDisposable
         bool ok = await Task.Run(() => AutoStartRegistry.Set(on));
         _tray.SetAutoStartChecked(AutoStartRegistry.IsEnabled());
         StateChanged?.Invoke();
-        return ok ? null : "核心内部错误";
+        return ok ? null : "无法写入开机自启设置。";
     }
 
     public bool AutoStartEnabled => AutoStartRegistry.IsEnabled();
@@ -453,7 +453,7 @@ internal sealed class ShellController : IDisposable
                 {
                     // Only the launch matters here. The using disposes this app's handle to the
                     // applier process at once.
-                    using (UpdateApplier.LaunchApplier(staged, target, pid, agentPaused)) { }
+                    using (UpdateApplier.LaunchApplier(staged, target, pid)) { }
                 }
                 catch
                 {
@@ -1086,11 +1086,11 @@ internal sealed class ShellController : IDisposable
             // the dialog was open.
             if (chosen is null || !VaultUnlocked || !Prefs.AgentRequests)
             {
-                await SessionCallAsync("agent.deny", new { id = pending });
+                await SessionCallAsync("agent.deny", new { id = JsonRead.Str(pending, "id") });
                 return;
             }
             JsonElement r = await SessionCallAsync(
-                "agent.approve", new { id = pending, credential_id = chosen });
+                "agent.approve", new { id = JsonRead.Str(pending, "id"), credential_id = chosen });
             if (JsonRead.Str(r, "state", "") == "done")
                 ShowStatus("已将仓库概要返回给连接器。", StatusKind.Success);
             else ShowStatus("读取失败，请检查 GitHub 令牌的仓库访问权限。", StatusKind.Error);

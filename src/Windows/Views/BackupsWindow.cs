@@ -142,9 +142,10 @@ internal static class BackupsWindow
                 "预览会用当前的主密码打开这份备份。如果它是用别的主密码做的（比如改主密码之前），请在下面填那个密码；留空就是用当前的。",
                 "这份备份的主密码（留空 = 当前主密码）", true);
             if (creds == null) return;
-            // An empty password becomes null, meaning the current master password. The same value
-            // goes on to the restore, so preview and restore open the backup the same way.
-            var real = creds.Password.Length == 0 ? null : creds;
+            // An empty password with no key file becomes null, meaning the current master
+            // credentials. The same value goes on to the restore, so preview and restore open the
+            // backup the same way.
+            var real = creds.Password.Length == 0 && creds.KeyFile is not { Length: > 0 } ? null : creds;
             status.Busy("请稍候…");
             var r = await shell.VaultCallAsync(a => a.PreviewRestore(row.Name, real));
             if (!r.Ok) { status.Say(r.Error ?? "密码库操作失败。", false); return; }

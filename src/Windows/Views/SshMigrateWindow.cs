@@ -196,7 +196,7 @@ internal sealed class SshMigrateWindow
             {
                 // 重复不算失败：密钥已经在库里，照常写 .pub。
                 if (result.Code == "SSH_KEY_DUPLICATE") { row.ImportedId = result.DuplicateId; row.Status = "已在密码库"; row.StatusKind = ""; }
-                else { row.Status = result.Error.Length > 18 ? "失败" : result.Error; row.StatusKind = "danger"; skipped++; continue; }
+                else { row.Pass.Text = ""; row.Status = result.Error.Length > 18 ? "失败" : result.Error; row.StatusKind = "danger"; skipped++; continue; }
             }
             else
             {

@@ -36,6 +36,7 @@ internal sealed class VaultMainPanel : Grid
     private QuickFilter _filter = QuickFilter.All;
     private string _groupId = "";
     private int _loadGeneration;
+    private string? _pendingSelect;
     private bool _suppress;
 
     /// <summary>Raised once when a reload discovers the vault locked (e.g. autolock fired).</summary>
@@ -198,10 +199,11 @@ internal sealed class VaultMainPanel : Grid
             if (e.Key == Avalonia.Input.Key.Enter) { e.Handled = true; await EditAsync(); }
             else if (e.Key == Avalonia.Input.Key.Delete) { e.Handled = true; await DeleteAsync(); }
         };
-        // Programmatic clears run under _suppress, so they do not schedule a reload.
+        // TextChanged is raised after the change, outside _suppress: a clear by Reset arrives once
+        // the panel is hidden (locked or no vault yet) and must not schedule a reload.
         _searchBox.TextChanged += (_, _) =>
         {
-            if (_suppress) return;
+            if (_suppress || !IsVisible) return;
             // Restarting on every keystroke debounces typing: the reload runs 250 ms after the
             // last change.
             _searchTimer.Stop();
@@ -261,6 +263,7 @@ internal sealed class VaultMainPanel : Grid
         // Bumping the generation makes any reload still in flight discard its results instead of
         // repopulating the lists after the vault relocks.
         _loadGeneration++;
+        _pendingSelect = null;
         _searchTimer.Stop();
         _detail.Clear();
         _entries = Array.Empty<EntrySummary>();
@@ -300,7 +303,11 @@ internal sealed class VaultMainPanel : Grid
     {
         // The counter is bumped before any await, so a reload started later always wins and older
         // results are dropped at the check below.
-        int gen = ++_loadGeneration; AppLog.Write("DEBUGRELOAD " + new System.Diagnostics.StackTrace());
+        int gen = ++_loadGeneration;
+        // A plain reload (vault.changed) that overtakes one meant to select an entry, such as the
+        // jump to a just-saved entry, keeps that entry as its target.
+        selectId ??= _pendingSelect;
+        _pendingSelect = selectId;
         var query = QuickFilters.ToQuery(_filter, SearchText);
         var listTask = _shell.VaultCallAsync(a => a.List(query));
         var groupsTask = _shell.VaultCallAsync(a => a.Groups());
@@ -310,6 +317,7 @@ internal sealed class VaultMainPanel : Grid
         // same time. Checking only after both finish means a slow group call can't apply stale
         // groups either.
         if (gen != _loadGeneration) return; // a newer reload superseded this one
+        _pendingSelect = null;
         if (!list.Ok)
         {
             if (list.ErrorCode == "VAULT_LOCKED")
