@@ -54,8 +54,9 @@ public class DialogHost : ContentControl
         var entry = new Open(content, card, new Panel { Children = { backdrop, card } }, new TaskCompletionSource<object?>());
         backdrop.PointerPressed += (_, _) => { if (CloseOnClickAway) Finish(entry, null); };
         _open.Add(entry);
-        _layer.Children.Add(entry.Frame);
+        // Visible before the frame goes in, so content can take the focus when it is attached.
         _layer.IsVisible = true;
+        _layer.Children.Add(entry.Frame);
         return entry.Done.Task;
     }
 

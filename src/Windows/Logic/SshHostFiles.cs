@@ -228,9 +228,9 @@ public sealed class SshHostFiles(string sshFolder)
             Write(file, previous, string.Join("\n", lines) + "\n");
             var mainConfig = Path.Combine(_files._folder, "config");
             var main = Read(mainConfig);
-            // The Include line is prepended, after any BOM, only when no trimmed line equals it
-            // exactly.
-            if (main?.Split('\n').Any(line => line.Trim() == _files.Include) != true)
+            // The Include line is prepended, after any BOM, only when no line, trimmed of a BOM and
+            // whitespace, equals it exactly.
+            if (main?.Split('\n').Any(line => line.TrimStart('\uFEFF').Trim() == _files.Include) != true)
             {
                 var bom = main?.StartsWith('\uFEFF') == true ? "\uFEFF" : "";
                 Write(mainConfig, main, bom + _files.Include + "\n" + (main ?? "")[bom.Length..]);

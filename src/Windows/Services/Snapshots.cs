@@ -42,6 +42,8 @@ internal static class Snapshots
 
         // Seed a sample vault. A vault that already holds entries gets no fixture.
         try { await SeedCoreDataAsync(shell); } catch (Exception e) { AppLog.Error("snapshot seed", e); }
+        // The seed opened the vault behind the page; re-entering the page makes it read the status.
+        main.ShowPage(MainPage.Diagnostics);
 
         foreach (var mode in new[] { ThemeMode.Light, ThemeMode.Dark })
         {

@@ -102,7 +102,8 @@ internal sealed class StrengthBar : Border
 
     /// <summary>
     /// Bound to the theme resource rather than given a fixed brush, so unlit segments follow a
-    /// theme change; Set on a lit segment replaces the binding with its tint.
+    /// theme change; Set binds a lit segment to its tint in place of it (a plain value would be
+    /// overwritten when the resource binding next produces).
     /// </summary>
     private static void Track(Border segment) =>
         segment[!Border.BackgroundProperty] = segment.GetResourceObservable("Lumen.Brush.Track").ToBinding();
@@ -112,7 +113,7 @@ internal sealed class StrengthBar : Border
         var lit = StrengthDisplay.Segments(label);
         var tint = VaultUi.Brush(StrengthDisplay.Color(label));
         for (var i = 0; i < _segments.Length; i++)
-            if (i < lit) _segments[i].Background = tint; else Track(_segments[i]);
+            if (i < lit) _segments[i][!Border.BackgroundProperty] = new Avalonia.Data.Binding { Source = tint }; else Track(_segments[i]);
         var estimate = StrengthDisplay.Bits(bits);
         // An empty estimate drops the separator, giving the label alone; otherwise "label  ·
         // estimate".

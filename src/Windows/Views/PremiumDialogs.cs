@@ -52,10 +52,12 @@ internal sealed class CredsBox : StackPanel
         {
             if (e.Key == Key.Enter) { e.Handled = true; Submit?.Invoke(); }
         }, RoutingStrategies.Tunnel, handledEventsToo: false);
-        // Any edit clears the error so a stale message doesn't stay under new input.
+        // Typing clears the error so a stale message doesn't stay under new input. TextChanged
+        // arrives after the change, so the clear that follows a failed attempt must not drop the
+        // error shown for it.
         _password.TextChanged += (_, _) =>
         {
-            _field.Error = null;
+            if (_password.Text?.Length > 0) _field.Error = null;
             PasswordChanged?.Invoke();
         };
     }

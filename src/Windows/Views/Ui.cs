@@ -169,8 +169,9 @@ internal static class Ui
                     e.Handled = true;
                 }
             };
-        // Focus and select-all on show, so typing replaces the initial text at once.
-        panel.AttachedToVisualTree += (_, _) =>
+        // Focus and select-all on show, so typing replaces the initial text at once. The box's
+        // own attach is used: the panel's comes before its children are in the tree.
+        box.AttachedToVisualTree += (_, _) =>
         {
             box.Focus();
             box.SelectAll();

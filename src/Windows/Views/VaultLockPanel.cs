@@ -48,7 +48,9 @@ internal sealed class VaultLockPanel : ScrollViewer
         _shell = shell;
 
         _lockedNote = new InfoBar { Severity = Severity.Info, IsOpen = false };
-        _unlockButton = new Button { Content = "解锁", MinWidth = 120, IsDefault = true, Classes = { "primary", "block" } };
+        // No IsDefault: hidden with its pane it would still take Enter from the whole window;
+        // Enter in the password box unlocks through CredsBox.Submit.
+        _unlockButton = new Button { Content = "解锁", MinWidth = 120, Classes = { "primary", "block" } };
         _unlockStatus = Ui.Text("", "caption", "secondary");
 
         _createConfirm = new CredsBox { Caption = "再输入一次", ShowKeyFile = false };
