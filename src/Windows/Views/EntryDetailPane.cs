@@ -78,6 +78,8 @@ internal sealed class EntryDetailPane : Border
     {
         _shown = true;
         if (_detail != null) _timer.Start();
+        // SshChanged skips a hidden pane, so an SSH entry is reloaded to show agent changes made meanwhile.
+        if (_detail?.Ssh != null) _ = ShowAsync(_detail.Id);
     }
 
     /// <summary>The pane is hidden: stop the timer and drop revealed plaintext and codes.</summary>

@@ -74,6 +74,9 @@ internal sealed class SettingsPage : UserControl
             if (_loading) return;
             string? error = await _shell.SetAutoStartAsync(_autoStart.IsChecked ?? false);
             if (error is not null) Fail(error);
+            // A refusal returns synchronously; flipping the switch back inside its own change
+            // event leaves its knob drawn on the wrong side, so let that event finish first.
+            await Task.Yield();
             // Re-read the real state instead of trusting the toggle. If the change failed, the
             // switch flips back, and Load keeps that from starting another change.
             Load(() => _autoStart.IsChecked = _shell.AutoStartEnabled);
