@@ -24,8 +24,8 @@
 //                                               | expired | cancelled | idle
 //   agent.next        -                         {request?: {id, client: codex|grok, repository, expires (Unix s)}}
 //   agent.credentials -                         {entries: [{id, title}]}  (API-key entries for https://github.com or api.github.com)
-//   agent.approve     {id: the request object, credential_id}  {state: done|failed}
-//   agent.deny        {id: the request object}  {}
+//   agent.approve     {id (the request's id), credential_id}  {state: done|failed}
+//   agent.deny        {id (the request's id)}  {}
 //   agent.connect     {client}                  {token, expires}  (30 days, replaces this device's token for the client)
 //   agent.revoke      {client}                  {}  (allowed while locked)
 //   events: account.changed, sync.changed (no payload)

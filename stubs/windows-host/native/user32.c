@@ -1,7 +1,9 @@
 /* Stands in for user32.dll on Linux (.NET loads it as user32.dll.so): the functions LorbeLia
  * P/Invokes. The clipboard is a real store inside the process, with Windows' rules: open by one
  * window at a time, EmptyClipboard makes the opener the owner, only an owner sets data (the
- * store takes the memory), and the sequence number changes on every change. Message boxes are
+ * store takes the memory), and the sequence number changes on every change. When a change is
+ * closed, its text (or nothing) is handed on to the X11 desktop clipboard through xclip, where
+ * DISPLAY and xclip exist, so other programs can paste it. Message boxes are
  * written to stderr; taskbar flash and capture exclusion are accepted; windows are bare handles. */
 #include <pthread.h>
 #include <stdio.h>
@@ -47,7 +49,17 @@ static struct { uint32_t format; HANDLE data; } slots[SLOTS];
 static WCHAR *names[NAMES];
 static int name_count, is_open;
 static HWND opener, owner;
-static uint32_t sequence = 1;
+static uint32_t sequence = 1, opened_at;
+
+/* Hands the text (UTF-8, NULL = empty) on to the desktop clipboard; xclip keeps serving it. */
+static void publish(const char *text)
+{
+    if (!getenv("DISPLAY") || system("command -v xclip >/dev/null 2>&1") != 0) return;
+    FILE *pipe = popen("xclip -selection clipboard -i >/dev/null 2>&1", "w");
+    if (!pipe) return;
+    if (text) fputs(text, pipe);
+    pclose(pipe);
+}
 
 static int same_name(const WCHAR *a, const WCHAR *b)
 {
@@ -83,6 +95,7 @@ BOOL OpenClipboard(HWND window)
 {
     pthread_mutex_lock(&gate);
     BOOL ok = !is_open || opener == window;
+    if (ok && !is_open) opened_at = sequence;
     if (ok) { is_open = 1; opener = window; }
     pthread_mutex_unlock(&gate);
     return ok;
@@ -90,11 +103,16 @@ BOOL OpenClipboard(HWND window)
 
 BOOL CloseClipboard(void)
 {
+    char *text = NULL;
     pthread_mutex_lock(&gate);
-    BOOL ok = is_open;
+    BOOL ok = is_open, changed = ok && sequence != opened_at;
+    for (int i = 0; changed && i < SLOTS; i++)
+        if (slots[i].data && slots[i].format == 13 /* CF_UNICODETEXT */) text = utf16_to_utf8(slots[i].data);
     is_open = 0;
     opener = NULL;
     pthread_mutex_unlock(&gate);
+    if (changed) publish(text);
+    free(text);
     return ok;
 }
 
