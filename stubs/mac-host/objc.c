@@ -3,7 +3,8 @@
  * LorbeLia.Mac.Platform sends to AppKit:
  *   NSPasteboard generalPasteboard, changeCount, clearContents, setString:forType: - the pasteboard
  *     is the file "pasteboard" (its text), "types" (its other types) and "changecount" in the 0700
- *     folder $XDG_RUNTIME_DIR/lorbelia-mac-host (or /tmp/lorbelia-mac-host-<uid>);
+ *     folder $XDG_RUNTIME_DIR/lorbelia-mac-host (or /tmp/lorbelia-mac-host-<uid>); its text is also
+ *     handed on to the X11 desktop clipboard through xclip, where DISPLAY and xclip exist;
  *   NSString stringWithUTF8String: - a copy, wiped and freed when its autorelease pool pops;
  *   NSWindow setSharingType: - X11 has no capture exclusion, so the request is reported on stderr. */
 #include <fcntl.h>
@@ -77,6 +78,16 @@ void objc_autoreleasePoolPop(void *mark)
     }
 }
 
+/* Hands the text on to the desktop clipboard, so other programs can paste it; xclip keeps serving it. */
+static void publish(const char *text)
+{
+    if (!getenv("DISPLAY") || system("command -v xclip >/dev/null 2>&1") != 0) return;
+    FILE *pipe = popen("xclip -selection clipboard -i >/dev/null 2>&1", "w");
+    if (!pipe) return;
+    fputs(text, pipe);
+    pclose(pipe);
+}
+
 /* Every message the program sends has at most two pointer-sized arguments. */
 void *objc_msgSend(void *self, const char *sel, void *a, void *b)
 {
@@ -90,10 +101,14 @@ void *objc_msgSend(void *self, const char *sel, void *a, void *b)
         if (!strcmp(sel, "clearContents")) {
             write_file("pasteboard", "", 0);
             write_file("types", "", 0);
+            publish("");
             return (void *)change_count(1);
         }
         if (!strcmp(sel, "setString:forType:")) {
-            if (!strcmp(b, "public.utf8-plain-text")) return (void *)(long)write_file("pasteboard", a, 0);
+            if (!strcmp(b, "public.utf8-plain-text")) {
+                publish(a);
+                return (void *)(long)write_file("pasteboard", a, 0);
+            }
             return (void *)(long)(write_file("types", b, 1) && write_file("types", "\n", 1));
         }
     }
