@@ -68,7 +68,7 @@ static partial class Core
     static string TakeBackup(string reason)
     {
         Directory.CreateDirectory(BackupDir);
-        var at = DateTime.UtcNow;
+        var at = DateTime.UnixEpoch.AddMilliseconds(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         var all = BackupFiles();
         // names stay unique and in order even for several snapshots within one millisecond
         if (all.Count > 0 && all[0].At >= at) at = all[0].At.AddMilliseconds(1);
