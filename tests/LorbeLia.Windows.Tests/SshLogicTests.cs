@@ -58,6 +58,17 @@ public sealed class SshLogicTests : IDisposable
     }
 
     [Fact]
+    public void AgentSocketOffWindows()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        var (files, sock) = (new SshHostFiles(_dir), Path.Combine(_dir, "ssh-agent.sock"));
+        using (var c = files.Begin()) { c.Set(new("web", "h", "u", 22), new(Id, sock), "ssh-ed25519 AAAA"); c.Commit(); }
+        Assert.Contains($"  IdentityAgent \"{sock}\"\n", Read(Path.Combine(_dir, "lorbelia", "hosts", "host-web.conf")));
+        Assert.Equal(new SshManagedIdentity(Id, sock), files.Identity("web"));
+        Assert.False(SshHostFiles.ValidPipe("ssh-agent.sock"));
+    }
+
+    [Fact]
     public void TakeoverRules()
     {
         File.WriteAllText(Config, "IdentityFile ~/.ssh/all\nHost web db\n  HostName h\n  IdentityFile ~/.ssh/w\n");

@@ -141,7 +141,9 @@ public sealed class SshHostFiles(string sshFolder)
         }
         return true;
     }
-    public static bool ValidPipe(string path) => AgentPipe.IsMatch(path);
+    // Off Windows the core's agent is a Unix socket; its absolute path may hold no quote,
+    // backslash, control character, % or $, which OpenSSH would read as quoting or expansion.
+    public static bool ValidPipe(string path) => AgentPipe.IsMatch(path) || !OperatingSystem.IsWindows() && AgentSocket.IsMatch(path);
     public static bool ValidId(string value) => Id.IsMatch(value);
     private static string? Read(string path)
     {
@@ -185,6 +187,7 @@ public sealed class SshHostFiles(string sshFolder)
     const string SharedIdentityMatch = "Match originalhost *";
     static readonly Regex Id = new(@"\A[0-9a-f]{32}\z", RegexOptions.CultureInvariant);
     static readonly Regex AgentPipe = new(@"\A\\\\\.\\pipe\\[A-Za-z0-9._-]+\z", RegexOptions.CultureInvariant);
+    static readonly Regex AgentSocket = new(@"\A(?:/[^/\x00-\x1f""\\%$]+)+\z", RegexOptions.CultureInvariant);
     static readonly Regex HostHeader = new(@"^[ \t]*host(?:[ \t]*=[ \t]*|[ \t]+)(?<patterns>[^#\r\n]+)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     static readonly Regex SimplePattern = new(@"\A!?[A-Za-z0-9_.*?%-]+\z", RegexOptions.CultureInvariant);
     static readonly Regex Section = new(@"^[ \t]*(?:host|match)(?:[ \t=]|$)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);

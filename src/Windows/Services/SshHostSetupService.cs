@@ -12,8 +12,14 @@ internal sealed class SshHostSetupService(SshApi ssh, string sshFolder, string s
 {
     public static SshHostSetupService ForUser(SshApi ssh) => new SshHostSetupService(ssh,
         System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh"),
-        System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),
-            "System32", "OpenSSH", "ssh.exe"), true);
+        OperatingSystem.IsWindows() ? System.IO.Path.Combine(Environment.GetFolderPath(
+            Environment.SpecialFolder.Windows), "System32", "OpenSSH", "ssh.exe") : UnixSsh(), true);
+
+    // Off Windows the system's OpenSSH client is used: the first ssh on PATH.
+    private static string UnixSsh() => (Environment.GetEnvironmentVariable("PATH") ?? "")
+        .Split(System.IO.Path.PathSeparator).Where(System.IO.Path.IsPathFullyQualified)
+        .Select(d => System.IO.Path.Combine(d, "ssh")).FirstOrDefault(System.IO.File.Exists)
+        ?? "/usr/bin/ssh";
 
     private readonly SshHostFiles _files = new SshHostFiles(sshFolder);
 
@@ -214,7 +220,7 @@ internal sealed class SshHostSetupService(SshApi ssh, string sshFolder, string s
     {
         SshHostForm.Check(form);
         if (!System.IO.File.Exists(sshExe)) throw new System.IO.IOException(
-            "找不到 Windows OpenSSH 客户端。");
+            OperatingSystem.IsWindows() ? "找不到 Windows OpenSSH 客户端。" : "找不到 OpenSSH 客户端（ssh）。");
         // An alias defined outside the managed files is allowed only for takeover, and takeover
         // requires one.
         var existing = (await HostsAsync()).Any(h => h.Alias.Equals(form.Alias,

@@ -250,7 +250,8 @@ internal sealed class SshMigrateWindow
             if (row.Recycle!.Allowed)
             {
                 row.RecyclePick.IsChecked = false;
-                row.RecyclePick.Content = row.Item.Path;
+                // A TextBlock shows the path as it is; as plain content "_" would be an access-key mark.
+                row.RecyclePick.Content = new TextBlock { Text = row.Item.Path };
                 // The recycle button is enabled only while at least one file is ticked.
                 row.RecyclePick.IsCheckedChanged += (_, _) => _recycleButton.IsEnabled = _rows.Any(r => r.RecyclePick.IsChecked == true);
                 panel.Children.Add(row.RecyclePick);
