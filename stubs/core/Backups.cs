@@ -1,11 +1,10 @@
 // Replaces the native core library (lorbelia_core): automatic encrypted backups (snapshots) of the
 // vault file and restore from them. A snapshot is a byte copy of the vault file taken just before
 // it is rewritten (the Saving hook: save, delete, import, restore, rekey, ...), so each stays
-// encrypted under the master password of its time. Files: <data_dir>/backups/<utc time>_<reason>.lbv.
+// encrypted under the master password of its time. Files: <data_dir>/backups/<utc time>_<reason>.kdbx.
 // Kept: the 20 newest, plus the newest of each of the last 7 days and of each of the last 8 weeks
 // that have snapshots.
 using System.Globalization;
-using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 
 namespace LorbeLia.Core;
@@ -53,7 +52,7 @@ static partial class Core
     {
         if (!Directory.Exists(BackupDir)) return [];
         var list = new List<(string, long, string, long, DateTime)>();
-        foreach (var f in new DirectoryInfo(BackupDir).GetFiles("*.lbv"))
+        foreach (var f in new DirectoryInfo(BackupDir).GetFiles("*.kdbx"))
         {
             var stem = Path.GetFileNameWithoutExtension(f.Name);
             int us = stem.IndexOf('_');
@@ -72,7 +71,7 @@ static partial class Core
         var all = BackupFiles();
         // names stay unique and in order even for several snapshots within one millisecond
         if (all.Count > 0 && all[0].At >= at) at = all[0].At.AddMilliseconds(1);
-        var name = $"{at.ToString(TimeFormat, CultureInfo.InvariantCulture)}_{reason}.lbv";
+        var name = $"{at.ToString(TimeFormat, CultureInfo.InvariantCulture)}_{reason}.kdbx";
         File.Copy(VaultPath, Path.Combine(BackupDir, name));
         all = BackupFiles();
         var keep = new HashSet<string>(all.Take(KeepLatest).Select(b => b.Name));
@@ -108,25 +107,9 @@ static partial class Core
         var name = Req(p, "name");
         if (Path.GetFileName(name) != name || !BackupFiles().Any(b => b.Name == name)) throw NotFound("backup");
         var path = Path.Combine(BackupDir, name);
-        if (p.ContainsKey("password")) return VaultKey.Open(path, Creds.From(p), DeviceKey).Vault;
-        // The file layout is VaultFile.cs's: "LBV1" | int32 header length | header | nonce | tag | body.
-        var (kdf, _) = VaultKey.Header(path);
-        if (!kdf.Salt.AsSpan().SequenceEqual(_key!.Kdf.Salt))
-            throw new CoreError("VAULT_WRONG_CREDENTIALS", "the backup was taken under another master password");
-        var file = File.ReadAllBytes(path);
-        int n = BitConverter.ToInt32(file, 4);
-        var rest = file.AsSpan(8 + n);
-        var plain = new byte[rest.Length - 28];
-        try
-        {
-            using var gcm = new AesGcm(_key.Key, 16);
-            gcm.Decrypt(rest[..12], rest[28..], rest[12..28], plain, file.AsSpan(8, n));
-        }
-        catch (AuthenticationTagMismatchException)
-        {
-            throw new CoreError("VAULT_WRONG_CREDENTIALS", "the backup does not open with the current master password");
-        }
-        return Vault.FromJson(JsonNode.Parse(plain) as JsonObject ?? throw new CoreError("VAULT_CORRUPT", "bad backup"));
+        if (p.ContainsKey("password")) return VaultKey.Open(path, Creds.From(p)).Vault;
+        return FromKdbx(Kdbx.Read(File.ReadAllBytes(path), kdf => Kdf.FromParams(kdf).Salt.AsSpan().SequenceEqual(_key!.Kdf.Salt)
+            ? _key.Key : throw new CoreError("VAULT_WRONG_CREDENTIALS", "the backup was taken under another master password")));
     }
 
     static JsonNode BackupVerify(JsonObject p)

@@ -23,6 +23,8 @@ static partial class Core
     const string KindKey = "LorbeLia.Kind";
     /// <summary>CustomData flag: the "otp" link only wraps the entry's bare Base32 secret.</summary>
     const string BareTotpKey = "LorbeLia.BareTotp";
+    /// <summary>CustomData of a KDBX entry: the group a trashed entry came from, and a history version's group.</summary>
+    const string PrevGroupKey = "LorbeLia.PrevGroup", GroupKey = "LorbeLia.Group";
     static readonly string[] KdbxStandard = ["Title", "UserName", "Password", "URL", "Notes", "otp"];
 
     static readonly bool ImportExportArea = Area(
@@ -36,7 +38,7 @@ static partial class Core
     static byte[] UuidOf(string id) => id.Length == 32 && id.All(Uri.IsHexDigit)
         ? Convert.FromHexString(id) : SHA256.HashData(Encoding.UTF8.GetBytes(id))[..16];
 
-    static Vault FromKdbx(KdbxDb db)
+    internal static Vault FromKdbx(KdbxDb db)
     {
         var o = new Vault { RootId = IdOf(db.Root.Uuid), TrashId = db.RecycleBin is { } rb ? IdOf(rb) : NewId() };
         void Walk(KdbxGroup g, string parent, bool inBin)
@@ -55,7 +57,8 @@ static partial class Core
     {
         var e = new Entry
         {
-            Id = IdOf(k.Uuid), GroupId = groupId, Title = k.Get("Title"), Username = k.Get("UserName"),
+            Id = IdOf(k.Uuid), GroupId = k.CustomData.GetValueOrDefault(GroupKey) ?? groupId,
+            PrevGroupId = k.CustomData.GetValueOrDefault(PrevGroupKey) ?? "", Title = k.Get("Title"), Username = k.Get("UserName"),
             Password = k.Get("Password"), Url = k.Get("URL"), Notes = k.Get("Notes"),
             CreatedAt = k.Created, ModifiedAt = k.Modified, ExpiresAt = k.Expires ? k.Expiry : 0,
             Tags = [.. k.Tags.Split([';', ','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Distinct().Take(MaxTags - 1)],
@@ -80,7 +83,7 @@ static partial class Core
         return e;
     }
 
-    static KdbxDb ToKdbx(Vault v)
+    internal static KdbxDb ToKdbx(Vault v)
     {
         var seen = new HashSet<string>();
         KdbxGroup Build(Group g)
@@ -113,7 +116,9 @@ static partial class Core
         if (e.Totp.Length > 0)
             k.Strings.Add(("otp", bare ? "otpauth://totp/" + Uri.EscapeDataString(e.Title) + "?secret=" + Uri.EscapeDataString(e.Totp) : e.Totp, true));
         if (bare) k.CustomData[BareTotpKey] = "1";
-        if (e.Kind != "login") k.CustomData[KindKey] = e.Kind;
+        k.CustomData[KindKey] = e.Kind;
+        if (e.PrevGroupId.Length > 0) k.CustomData[PrevGroupKey] = e.PrevGroupId;
+        if (!withHistory) k.CustomData[GroupKey] = e.GroupId;
         if (withHistory) k.History = [.. e.History.Select(h => ToKdbx(h, false))];
         return k;
     }

@@ -1,5 +1,5 @@
 // Replaces the native core library (lorbelia_core): the KeePass KDBX 4 format, read and written
-// for import and export. Outer header + SHA-256 + HMAC-SHA256, HMAC block stream, AES-256-CBC or
+// for the vault file, import and export. Outer header + SHA-256 + HMAC-SHA256, HMAC block stream, AES-256-CBC or
 // ChaCha20, gzip, inner header (ChaCha20 protected-value stream, binaries), XML. KDF Argon2d,
 // Argon2id or AES-KDF; composite key = SHA-256(SHA-256(password) [+ key-file key]).
 using System.Buffers.Binary;
@@ -41,6 +41,8 @@ sealed class KdbxDb
     public string Name = "";
     public KdbxGroup Root = new();
     public byte[]? RecycleBin;
+    /// <summary>The header's KDF parameters (as read) and public custom data (read and written), both variant dictionaries.</summary>
+    public Dictionary<string, object> Kdf = new(), Public = new();
 }
 
 /// <summary>KeePass KDBX 4 reader and writer.</summary>
@@ -96,6 +98,15 @@ static class Kdbx
         if (keyFile is { Length: > 0 }) parts.AddRange(KeyFileKey(keyFile));
         return SHA256.HashData(parts.ToArray());
     }
+
+    /// <summary>Argon2d (version 0x13) KDF parameters.</summary>
+    public static Dictionary<string, object> Argon2dParams(byte[] salt, ulong memoryBytes, ulong iterations, uint parallelism) => new()
+    {
+        ["$UUID"] = Argon2d, ["S"] = salt, ["P"] = parallelism, ["M"] = memoryBytes, ["I"] = iterations, ["V"] = 0x13u,
+    };
+
+    /// <summary>The key that a password and key file become under these KDF parameters.</summary>
+    public static byte[] TransformKey(string password, byte[]? keyFile, Dictionary<string, object> kdf) => Transform(Composite(password, keyFile), kdf);
 
     static byte[] Transform(byte[] composite, Dictionary<string, object> kdf)
     {
@@ -161,7 +172,7 @@ static class Kdbx
         return d;
     }
 
-    static byte[] WriteVariants(IEnumerable<(string Name, object Value)> items)
+    static byte[] WriteVariants(IEnumerable<KeyValuePair<string, object>> items)
     {
         var ms = new MemoryStream();
         var w = new BinaryWriter(ms);
@@ -172,6 +183,7 @@ static class Kdbx
             {
                 uint u => ((byte)0x04, BitConverter.GetBytes(u)),
                 ulong u => ((byte)0x05, BitConverter.GetBytes(u)),
+                bool b => ((byte)0x08, [(byte)(b ? 1 : 0)]),
                 _ => ((byte)0x42, (byte[])value),
             };
             var n = Encoding.UTF8.GetBytes(name);
@@ -201,8 +213,12 @@ static class Kdbx
     // ---- read ----
 
     public static KdbxDb Read(byte[] file, string password, byte[]? keyFile)
+        => Read(file, kdf => Transform(Composite(password, keyFile), kdf));
+
+    /// <summary>Reads with the key that key() gives for the file's KDF parameters; without key() only the header (Kdf, Public).</summary>
+    public static KdbxDb Read(byte[] file, Func<Dictionary<string, object>, byte[]>? key)
     {
-        try { return ReadCore(file, password, keyFile); }
+        try { return ReadCore(file, key); }
         catch (Exception e) when (e is EndOfStreamException or ArgumentException or InvalidCastException
                                       or KeyNotFoundException or InvalidDataException or FormatException
                                       or XmlException or OverflowException or IndexOutOfRangeException)
@@ -211,14 +227,14 @@ static class Kdbx
         }
     }
 
-    static KdbxDb ReadCore(byte[] file, string password, byte[]? keyFile)
+    static KdbxDb ReadCore(byte[] file, Func<Dictionary<string, object>, byte[]>? key)
     {
         var r = new BinaryReader(new MemoryStream(file));
         if (file.Length < 12 || r.ReadUInt32() != Sig1 || r.ReadUInt32() != Sig2) throw Bad("bad signature");
         var version = r.ReadUInt32();
         if (version >> 16 != 4) throw Bad($"version {version >> 16} (only KDBX 4 is read)");
         byte[] cipher = [], seed = [], iv = [];
-        Dictionary<string, object> kdf = new();
+        Dictionary<string, object> kdf = new(), pub = new();
         uint compression = 0;
         for (;;)
         {
@@ -232,13 +248,14 @@ static class Kdbx
                 case 4: seed = data; break;
                 case 7: iv = data; break;
                 case 11: kdf = ReadVariants(data); break;
+                case 12: pub = ReadVariants(data); break;
             }
         }
         int headerLen = (int)r.BaseStream.Position;
         var header = file.AsSpan(0, headerLen);
         if (!SHA256.HashData(header).AsSpan().SequenceEqual(r.ReadBytes(32))) throw Bad("header checksum mismatch");
-        var composite = Composite(password, keyFile);
-        var transformed = Transform(composite, kdf);
+        if (key is null) return new KdbxDb { Kdf = kdf, Public = pub };
+        var transformed = key(kdf);
         var hmacKey = SHA512.HashData([.. seed, .. transformed, 1]);
         if (!HMACSHA256.HashData(BlockKey(hmacKey, ulong.MaxValue), header).AsSpan().SequenceEqual(r.ReadBytes(32)))
             throw new CoreError("VAULT_WRONG_CREDENTIALS", "wrong password or key file for this KDBX file");
@@ -259,8 +276,7 @@ static class Kdbx
             if (size == 0) break;
             payload.Write(block);
         }
-        var key = SHA256.HashData([.. seed, .. transformed]);
-        var plain = Crypt(cipher, key, iv, payload.ToArray(), false);
+        var plain = Crypt(cipher, SHA256.HashData([.. seed, .. transformed]), iv, payload.ToArray(), false);
         Stream inner = new MemoryStream(plain);
         if (compression == 1) inner = new GZipStream(inner, CompressionMode.Decompress);
         var ir = new BinaryReader(inner);
@@ -297,7 +313,7 @@ static class Kdbx
 
         var root = doc.Root ?? throw Bad("empty document");
         var meta = root.Element("Meta");
-        var db = new KdbxDb { Name = meta?.Element("DatabaseName")?.Value ?? "" };
+        var db = new KdbxDb { Name = meta?.Element("DatabaseName")?.Value ?? "", Kdf = kdf, Public = pub };
         if (meta?.Element("RecycleBinEnabled")?.Value != "False" && meta?.Element("RecycleBinUUID") is { } rb)
             db.RecycleBin = Convert.FromBase64String(rb.Value);
         var top = root.Element("Root")?.Element("Group") ?? throw Bad("no root group");
@@ -367,14 +383,16 @@ static class Kdbx
     public static byte[] Write(KdbxDb db, string password, byte[]? keyFile, ulong memoryBytes, ulong iterations,
         uint parallelism = 2, bool chacha = false)
     {
+        var kdf = Argon2dParams(RandomNumberGenerator.GetBytes(32), memoryBytes, iterations, parallelism);
+        return Write(db, kdf, TransformKey(password, keyFile, kdf), chacha);
+    }
+
+    /// <summary>Writes under these KDF parameters with the key already transformed by them; db.Public goes into the header.</summary>
+    public static byte[] Write(KdbxDb db, Dictionary<string, object> kdf, byte[] transformed, bool chacha = false)
+    {
         var cipher = chacha ? ChaChaCipher : AesCipher;
         var seed = RandomNumberGenerator.GetBytes(32);
         var iv = RandomNumberGenerator.GetBytes(chacha ? 12 : 16);
-        var kdf = new List<(string, object)>
-        {
-            ("$UUID", Argon2d), ("S", RandomNumberGenerator.GetBytes(32)), ("P", parallelism),
-            ("M", memoryBytes), ("I", iterations), ("V", 0x13u),
-        };
 
         var hs = new MemoryStream();
         var hw = new BinaryWriter(hs);
@@ -385,10 +403,10 @@ static class Kdbx
         Field(4, seed);
         Field(7, iv);
         Field(11, WriteVariants(kdf));
+        if (db.Public.Count > 0) Field(12, WriteVariants(db.Public));
         Field(0, "\r\n\r\n"u8.ToArray());
         var header = hs.ToArray();
 
-        var transformed = Transform(Composite(password, keyFile), kdf.ToDictionary(k => k.Item1, k => k.Item2));
         var hmacKey = SHA512.HashData([.. seed, .. transformed, 1]);
         var key = SHA256.HashData([.. seed, .. transformed]);
 

@@ -23,7 +23,7 @@ static partial class Core
     static int _failures;
     static long _lockoutUntil;
 
-    internal static string VaultPath => Path.Combine(DataDir, "vault.lbv");
+    internal static string VaultPath => Path.Combine(DataDir, "vault.kdbx");
     internal static bool IsUnlocked => _vault is not null;
 
     static readonly bool LifecycleArea = Area(
@@ -118,7 +118,7 @@ static partial class Core
         if (left > 0) throw new CoreError("VAULT_RATE_LIMITED", "too many wrong attempts", left);
         try
         {
-            var opened = VaultKey.Open(VaultPath, c, DeviceKey);
+            var opened = VaultKey.Open(VaultPath, c);
             _failures = 0;
             return opened;
         }
@@ -179,7 +179,7 @@ static partial class Core
         var c = Creds.From(p);
         if (c.Password.Length == 0) throw Bad("empty master password");
         var sw = Stopwatch.StartNew();
-        var key = VaultKey.Make(c, Kdf.New(Str(p, "kdf")), DeviceKey);
+        var key = VaultKey.Make(c, Kdf.New(Str(p, "kdf")));
         var ms = sw.ElapsedMilliseconds;
         (_vault, _key, _failures) = (Vault.New(), key, 0);
         Save("create");
@@ -206,7 +206,7 @@ static partial class Core
         var next = Creds.From(p, "new_password", "new_key_file_b64");
         if (next.Password.Length == 0) throw Bad("empty new master password");
         RaiseSaving("rekey");
-        _key = VaultKey.Make(next, Kdf.New(_key!.Kdf.Preset), DeviceKey);
+        _key = VaultKey.Make(next, Kdf.New(_key!.Kdf.Preset));
         _key.Write(VaultPath, _vault!);
         Emit("vault.changed", new JsonObject { ["reason"] = "rekey" });
         return null;

@@ -1,13 +1,12 @@
 // Replaces the native core library (lorbelia_core): the vault model and its encrypted file.
 //
-// File: "LBV1" | int32 LE header length | header (UTF-8 JSON) | nonce (12) | tag (16) | ciphertext.
-// header = {"v":1, "kdf":{"preset","memory_mib","iterations","parallelism","salt"}, "key_file":bool}.
-// key = Argon2d(password UTF-8 [+ SHA-256 of the key file], salt, secret = the device key) -> 32 bytes;
-// body = AES-256-GCM(key, JSON of the vault, associated data = the header bytes).
+// File: a KeePass KDBX 4 file (Kdbx.cs), opened with the master password and key file alone; the
+// vault maps to it as an export does (ImportExport.cs: ids are UUIDs, the trash is the recycle bin,
+// kinds and trash memos in entry CustomData). KDF Argon2d with the preset's cost; its salt and the
+// transformed key are kept while unlocked, so a save needs no password. The header's public custom
+// data says whether a key file is needed.
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json.Nodes;
-using Konscious.Security.Cryptography;
 
 namespace LorbeLia.Core;
 
@@ -135,92 +134,50 @@ sealed record Kdf(string Preset, int MemoryMiB, int Iterations, int Parallelism,
         return new Kdf(preset, p.Mem, p.It, 2, RandomNumberGenerator.GetBytes(32));
     }
 
-    public JsonObject ToJson() => new()
-    {
-        ["preset"] = Preset, ["memory_mib"] = MemoryMiB, ["iterations"] = Iterations,
-        ["parallelism"] = Parallelism, ["salt"] = Convert.ToBase64String(Salt),
-    };
+    /// <summary>The KDBX 4 KDF parameters: Argon2d with this cost and salt.</summary>
+    public Dictionary<string, object> Params() => Kdbx.Argon2dParams(Salt, (ulong)MemoryMiB << 20, (ulong)Iterations, (uint)Parallelism);
 
-    public static Kdf FromJson(JsonObject o) => new(Core.Str(o, "preset"), (int)Core.Long(o, "memory_mib"),
-        (int)Core.Long(o, "iterations"), (int)Core.Long(o, "parallelism", 1), Convert.FromBase64String(Core.Str(o, "salt")));
-
-    public byte[] Derive(Creds c, byte[] deviceKey)
+    /// <summary>A file's KDF parameters; the preset is the one of the same cost, else "".</summary>
+    public static Kdf FromParams(Dictionary<string, object> p)
     {
-        var pw = Encoding.UTF8.GetBytes(c.Password);
-        if (c.KeyFile is { Length: > 0 } kf) pw = [.. pw, .. SHA256.HashData(kf)];
-        using var a = new Argon2d(pw)
-        {
-            Salt = Salt, Iterations = Iterations, MemorySize = MemoryMiB * 1024,
-            DegreeOfParallelism = Parallelism, KnownSecret = deviceKey,
-        };
-        return a.GetBytes(32);
+        int mem = (int)(Convert.ToUInt64(p.GetValueOrDefault("M", 0UL)) >> 20), it = (int)Convert.ToUInt64(p.GetValueOrDefault("I", 0UL));
+        return new(Presets.FirstOrDefault(x => x.Value == (mem, it)).Key ?? "", mem, it,
+            (int)Convert.ToUInt32(p.GetValueOrDefault("P", 1u)), p.GetValueOrDefault("S") as byte[] ?? []);
     }
 }
 
-/// <summary>An opened vault file: its KDF, whether it needs a key file, and the derived key.</summary>
-sealed record VaultKey(Kdf Kdf, bool KeyFile, byte[] Key)
+/// <summary>An opened vault file: its KDF parameters, whether it needs a key file, and the transformed key.</summary>
+sealed record VaultKey(Dictionary<string, object> Params, bool KeyFile, byte[] Key)
 {
-    static readonly byte[] Magic = "LBV1"u8.ToArray();
+    const string KeyFileFlag = "LorbeLia.KeyFile";
 
-    public static VaultKey Make(Creds c, Kdf kdf, byte[] deviceKey)
-        => new(kdf, c.KeyFile is { Length: > 0 }, kdf.Derive(c, deviceKey));
+    public Kdf Kdf => Kdf.FromParams(Params);
+
+    public static VaultKey Make(Creds c, Kdf kdf)
+        => new(kdf.Params(), c.KeyFile is { Length: > 0 }, Kdbx.TransformKey(c.Password, c.KeyFile, kdf.Params()));
 
     /// <summary>Reads the header only (no key needed): KDF and key-file flag.</summary>
     public static (Kdf Kdf, bool KeyFile) Header(string path)
     {
-        var (h, _, _) = Split(File.ReadAllBytes(path));
-        return (Kdf.FromJson(h["kdf"] as JsonObject ?? throw new CoreError("VAULT_CORRUPT", "no kdf")), Core.Bool(h, "key_file"));
+        var h = Kdbx.Read(File.ReadAllBytes(path), null);
+        return (Kdf.FromParams(h.Kdf), h.Public.GetValueOrDefault(KeyFileFlag) is true);
     }
 
-    /// <summary>Opens a file with credentials; wrong ones (or another device's key) give VAULT_WRONG_CREDENTIALS.</summary>
-    public static (Vault Vault, VaultKey Key) Open(string path, Creds c, byte[] deviceKey)
+    /// <summary>Opens a file with credentials; wrong ones give VAULT_WRONG_CREDENTIALS.</summary>
+    public static (Vault Vault, VaultKey Key) Open(string path, Creds c)
     {
-        var (h, hb, rest) = Split(File.ReadAllBytes(path));
-        var kdf = Kdf.FromJson(h["kdf"] as JsonObject ?? throw new CoreError("VAULT_CORRUPT", "no kdf"));
-        var key = new VaultKey(kdf, Core.Bool(h, "key_file"), kdf.Derive(c, deviceKey));
-        if (rest.Length < 28) throw new CoreError("VAULT_CORRUPT", "vault file is truncated");
-        var plain = new byte[rest.Length - 28];
-        try
-        {
-            using var gcm = new AesGcm(key.Key, 16);
-            gcm.Decrypt(rest[..12], rest[28..], rest[12..28], plain, hb);
-        }
-        catch (AuthenticationTagMismatchException)
-        {
-            throw new CoreError("VAULT_WRONG_CREDENTIALS", "wrong master password or key file");
-        }
-        var doc = JsonNode.Parse(plain) as JsonObject ?? throw new CoreError("VAULT_CORRUPT", "vault body is not an object");
-        return (Vault.FromJson(doc), key);
+        byte[] key = [];
+        var db = Kdbx.Read(File.ReadAllBytes(path), kdf => key = Kdbx.TransformKey(c.Password, c.KeyFile, kdf));
+        return (Core.FromKdbx(db), new VaultKey(db.Kdf, c.KeyFile is { Length: > 0 }, key));
     }
 
-    /// <summary>Encrypts the vault and replaces the file atomically.</summary>
+    /// <summary>Writes the vault as KDBX 4 and replaces the file atomically.</summary>
     public void Write(string path, Vault v)
     {
-        var hb = Encoding.UTF8.GetBytes(new JsonObject { ["v"] = 1, ["kdf"] = Kdf.ToJson(), ["key_file"] = KeyFile }.ToJsonString());
-        var plain = Encoding.UTF8.GetBytes(v.ToJson().ToJsonString());
-        var nonce = RandomNumberGenerator.GetBytes(12);
-        var tag = new byte[16];
-        var cipher = new byte[plain.Length];
-        using (var gcm = new AesGcm(Key, 16)) gcm.Encrypt(nonce, plain, cipher, tag, hb);
-        using var ms = new MemoryStream();
-        ms.Write(Magic);
-        ms.Write(BitConverter.GetBytes(hb.Length));
-        ms.Write(hb);
-        ms.Write(nonce);
-        ms.Write(tag);
-        ms.Write(cipher);
+        var db = Core.ToKdbx(v);
+        db.Public[KeyFileFlag] = KeyFile;
         var tmp = path + ".tmp";
-        File.WriteAllBytes(tmp, ms.ToArray());
+        File.WriteAllBytes(tmp, Kdbx.Write(db, Params, Key));
         File.Move(tmp, path, overwrite: true);
-    }
-
-    static (JsonObject Header, byte[] HeaderBytes, byte[] Body) Split(byte[] file)
-    {
-        if (file.Length < 8 || !file.AsSpan(0, 4).SequenceEqual(Magic)) throw new CoreError("VAULT_CORRUPT", "not a vault file");
-        int n = BitConverter.ToInt32(file, 4);
-        if (n <= 0 || 8 + n > file.Length) throw new CoreError("VAULT_CORRUPT", "bad vault header");
-        var hb = file[8..(8 + n)];
-        var h = JsonNode.Parse(hb) as JsonObject ?? throw new CoreError("VAULT_CORRUPT", "bad vault header");
-        return (h, hb, file[(8 + n)..]);
     }
 }

@@ -42,7 +42,7 @@ public class BackupImportTests
         Assert.Equal((1, 0, 0), (v.Entries, v.Groups, v.InTrash));
         Assert.True(v.ModifiedAt > 0);
         Assert.Equal("VAULT_WRONG_CREDENTIALS", CoreSession.Code(() => a.BackupVerify(list[1].Name, new VaultCreds("nope"))));
-        Assert.Equal("NOT_FOUND", CoreSession.Code(() => a.BackupVerify("../vault.lbv", M)));
+        Assert.Equal("NOT_FOUND", CoreSession.Code(() => a.BackupVerify("../vault.kdbx", M)));
     }
 
     [Fact]
@@ -129,9 +129,9 @@ public class BackupImportTests
         var a = s.Api;
         var dir = Path.Combine(s.Dir, "backups");
         Directory.CreateDirectory(dir);
-        var vault = Path.Combine(s.Dir, "vault.lbv");
+        var vault = Path.Combine(s.Dir, "vault.kdbx");
         var day = DateTime.UtcNow.AddDays(-100).Date;
-        string Name(DateTime t) => t.ToString("yyyyMMdd-HHmmss-fff", CultureInfo.InvariantCulture) + "_save.lbv";
+        string Name(DateTime t) => t.ToString("yyyyMMdd-HHmmss-fff", CultureInfo.InvariantCulture) + "_save.kdbx";
         for (int i = 0; i < 30; i++) System.IO.File.Copy(vault, Path.Combine(dir, Name(day.AddMinutes(i))));
         System.IO.File.Copy(vault, Path.Combine(dir, Name(day.AddDays(-300))));
         a.BackupNow();

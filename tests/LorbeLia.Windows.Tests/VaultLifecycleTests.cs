@@ -93,9 +93,9 @@ public class VaultLifecycleTests
         s.Api.Unlock(new VaultCreds(CoreSession.Master));
         Assert.Equal("kept", Assert.Single(s.Api.List(new VaultQuery("", "", "", ""))).Title);
 
-        // The device key is bound in: another device's key cannot open the file.
+        // The master password alone opens the file, whatever the device key.
         s.Restart(Convert.ToBase64String(new byte[32]));
-        Assert.Equal("VAULT_WRONG_CREDENTIALS", CoreSession.Code(() => s.Api.Unlock(new VaultCreds(CoreSession.Master))));
+        Assert.True(s.Api.Unlock(new VaultCreds(CoreSession.Master)) >= 0);
     }
 
     [Fact]
