@@ -123,6 +123,32 @@ public class BackupImportTests
     }
 
     [Fact]
+    public void VaultFileIsKdbxThatKeepsEverythingOnReopen()
+    {
+        using var s = new CoreSession();
+        var work = s.Api.GroupAdd("", "Work");
+        var draft = new EntryDraft { Title = "Server", Notes = "only notes", GroupId = work, TagsText = "ops", Totp = "JBSWY3DPEHPK3PXP",
+            ExpiresAt = 4102444800, Fields = [new() { Name = "PIN", Value = "1234", Protected = true }] };
+        var id = s.Api.Add(draft);
+        draft.Notes = "edited";
+        s.Api.Update(id, draft);
+        var att = Path.Combine(s.Dir, "a.bin");
+        System.IO.File.WriteAllBytes(att, [1, 2, 3]);
+        s.Api.AttachAdd(id, "a.bin", att);
+        var gone = s.Api.Add(new EntryDraft { Kind = EntryKinds.Note, Title = "Old", Notes = "x", GroupId = work });
+        s.Api.Delete(gone);
+        string Dump() => s.Host.Call("vault.groups", null).GetRawText() + string.Concat(s.Api.List(Q()).Concat(s.Api.List(Q(true))).Select(e =>
+            s.Host.Call("entry.get", new { id = e.Id }).GetRawText() + s.Host.Call("entry.history", new { id = e.Id }).GetRawText()));
+        var before = Dump();
+        s.Restart();
+        s.Api.Unlock(M);
+        Assert.Equal(before, Dump());
+        Assert.Equal(("1234", "JBSWY3DPEHPK3PXP"), (s.Api.Reveal(id, "field:PIN"), s.Api.Reveal(id, "totp_secret")));
+        s.Api.RestoreEntry(gone);
+        Assert.Equal(work, s.Api.Get(gone).Summary.GroupId);
+    }
+
+    [Fact]
     public void PruningKeepsTheLatestTwentyPlusOlderDaysAndWeeks()
     {
         using var s = new CoreSession();
