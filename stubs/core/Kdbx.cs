@@ -423,6 +423,9 @@ static class Kdbx
             stream.Xor(bytes);
             v.Value = Convert.ToBase64String(bytes);
         }
+        // XML 1.0 cannot hold control characters: they are left out, as KeePass and KeePassXC do
+        foreach (var t in doc.DescendantNodes().OfType<XText>().Where(t => t.Value.Any(c => !XmlConvert.IsXmlChar(c) && !char.IsSurrogate(c))).ToList())
+            t.Value = string.Concat(t.Value.Where(c => XmlConvert.IsXmlChar(c) || char.IsSurrogate(c)));
         var raw = new MemoryStream();
         using (var gz = new GZipStream(raw, CompressionLevel.Optimal, leaveOpen: true))
         {
