@@ -42,7 +42,7 @@ public class BackupImportTests
         Assert.Equal((1, 0, 0), (v.Entries, v.Groups, v.InTrash));
         Assert.True(v.ModifiedAt > 0);
         Assert.Equal("VAULT_WRONG_CREDENTIALS", CoreSession.Code(() => a.BackupVerify(list[1].Name, new VaultCreds("nope"))));
-        Assert.Equal("NOT_FOUND", CoreSession.Code(() => a.BackupVerify("../vault.lbv", M)));
+        Assert.Equal("NOT_FOUND", CoreSession.Code(() => a.BackupVerify("../vault.kdbx", M)));
     }
 
     [Fact]
@@ -123,15 +123,41 @@ public class BackupImportTests
     }
 
     [Fact]
+    public void VaultFileIsKdbxThatKeepsEverythingOnReopen()
+    {
+        using var s = new CoreSession();
+        var work = s.Api.GroupAdd("", "Work");
+        var draft = new EntryDraft { Title = "Server", Notes = "only notes", GroupId = work, TagsText = "ops", Totp = "JBSWY3DPEHPK3PXP",
+            ExpiresAt = 4102444800, Fields = [new() { Name = "PIN", Value = "1234", Protected = true }] };
+        var id = s.Api.Add(draft);
+        draft.Notes = "edited";
+        s.Api.Update(id, draft);
+        var att = Path.Combine(s.Dir, "a.bin");
+        System.IO.File.WriteAllBytes(att, [1, 2, 3]);
+        s.Api.AttachAdd(id, "a.bin", att);
+        var gone = s.Api.Add(new EntryDraft { Kind = EntryKinds.Note, Title = "Old", Notes = "x", GroupId = work });
+        s.Api.Delete(gone);
+        string Dump() => s.Host.Call("vault.groups", null).GetRawText() + string.Concat(s.Api.List(Q()).Concat(s.Api.List(Q(true))).Select(e =>
+            s.Host.Call("entry.get", new { id = e.Id }).GetRawText() + s.Host.Call("entry.history", new { id = e.Id }).GetRawText()));
+        var before = Dump();
+        s.Restart();
+        s.Api.Unlock(M);
+        Assert.Equal(before, Dump());
+        Assert.Equal(("1234", "JBSWY3DPEHPK3PXP"), (s.Api.Reveal(id, "field:PIN"), s.Api.Reveal(id, "totp_secret")));
+        s.Api.RestoreEntry(gone);
+        Assert.Equal(work, s.Api.Get(gone).Summary.GroupId);
+    }
+
+    [Fact]
     public void PruningKeepsTheLatestTwentyPlusOlderDaysAndWeeks()
     {
         using var s = new CoreSession();
         var a = s.Api;
         var dir = Path.Combine(s.Dir, "backups");
         Directory.CreateDirectory(dir);
-        var vault = Path.Combine(s.Dir, "vault.lbv");
+        var vault = Path.Combine(s.Dir, "vault.kdbx");
         var day = DateTime.UtcNow.AddDays(-100).Date;
-        string Name(DateTime t) => t.ToString("yyyyMMdd-HHmmss-fff", CultureInfo.InvariantCulture) + "_save.lbv";
+        string Name(DateTime t) => t.ToString("yyyyMMdd-HHmmss-fff", CultureInfo.InvariantCulture) + "_save.kdbx";
         for (int i = 0; i < 30; i++) System.IO.File.Copy(vault, Path.Combine(dir, Name(day.AddMinutes(i))));
         System.IO.File.Copy(vault, Path.Combine(dir, Name(day.AddDays(-300))));
         a.BackupNow();
