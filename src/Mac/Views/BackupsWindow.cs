@@ -18,7 +18,8 @@ internal static class BackupsWindow
     {
         var restored = false;
         var list = new ListBox { Height = 260 };
-        list.ItemTemplate = new FuncDataTemplate<BackupRow>((row, _) => Columns(row.TimeText, row.ReasonText, row.SizeText, false));
+        list.ItemTemplate = new FuncDataTemplate<BackupRow>((row, _) =>
+            row is null ? new Panel() : Columns(row.TimeText, row.ReasonText, row.SizeText, false));
         var empty = DialogKit.Text("还没有备份。", VaultUi.MutedBrush, top: 8);
         empty.IsVisible = false;
         var status = DialogKit.Text("", top: 8);

@@ -104,8 +104,9 @@ internal sealed class EntryEditorWindow : Window
         {
             ItemsSource = _groupChoices,
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            ItemTemplate = new FuncDataTemplate<GroupNode>((n, _) =>
-                new TextBlock { Text = n!.Name, Margin = new Thickness(n.Depth * 12, 0, 0, 0) }),
+            // The box builds its template with no item while the window loads.
+            ItemTemplate = new FuncDataTemplate<GroupNode>((n, _) => n is null ? new Panel() :
+                new TextBlock { Text = n.Name, Margin = new Thickness(n.Depth * 12, 0, 0, 0) }),
         };
         var topRow = new Grid { ColumnDefinitions = new ColumnDefinitions("170,*") };
         topRow.Children.Add(Ui.With(Section(new TextBlock { Text = "类型", Margin = new Thickness(0, 0, 0, 4) }, _kindBox),

@@ -180,7 +180,7 @@ sealed class MainWindow : Window
         var check = Ui.Button(UpdateView.ButtonText(u), async () =>
             Report(await _shell.UpdateActionAsync(u.ButtonAction)),
             u.ButtonAction != UpdateInfo.Action.Check);
-        check.IsVisible = UpdateView.IsActionable(u);
+        check.IsVisible = u.ButtonAction != UpdateInfo.Action.None;
         var autoUpdate = new CheckBox
         {
             Content = "自动下载更新",
