@@ -1,6 +1,7 @@
 #!/usr/bin/env python3
 """Stands in for the update server's publishing step: zips a build folder (LorbeLia.exe at the top,
-file modes kept) and writes manifest.json beside it, for `python3 -m http.server` to serve.
+or LorbeLia.app for the Mac program; file modes kept) and writes manifest.json beside it, for
+`python3 -m http.server` to serve.
 
 usage: make-package.py BUILD_DIR OUT_DIR VERSION_CODE VERSION_NAME [NOTES] [--mandatory]"""
 import hashlib, json, os, sys, zipfile
@@ -9,8 +10,8 @@ args = [a for a in sys.argv[1:] if a != "--mandatory"]
 if len(args) < 4:
     sys.exit(__doc__)
 build, out, code, name = args[:4]
-if not os.path.isfile(os.path.join(build, "LorbeLia.exe")):
-    sys.exit("no LorbeLia.exe in " + build)
+if not any(os.path.isfile(os.path.join(build, p)) for p in ("LorbeLia.exe", "LorbeLia.app/Contents/MacOS/LorbeLia")):
+    sys.exit("no LorbeLia.exe or LorbeLia.app in " + build)
 os.makedirs(out, exist_ok=True)
 pkg = f"LorbeLia-{name}.zip"
 with zipfile.ZipFile(os.path.join(out, pkg), "w", zipfile.ZIP_DEFLATED) as z:

@@ -13,10 +13,9 @@ static class MacTool
     /// the tool cannot be started.</summary>
     public static (int Exit, string Out, string Err) Run(string tool, IEnumerable<string> args, string? stdin = null)
     {
-        var psi = OperatingSystem.IsMacOS()
-            ? new ProcessStartInfo(tool)
-            : new ProcessStartInfo("/bin/sh") { ArgumentList = { Path.Combine(StandIns, Path.GetFileName(tool)) } };
-        foreach (var arg in args) psi.ArgumentList.Add(arg);
+        var command = Command(tool);
+        var psi = new ProcessStartInfo(command[0]);
+        foreach (var arg in command.Skip(1).Concat(args)) psi.ArgumentList.Add(arg);
         psi.UseShellExecute = false;
         psi.RedirectStandardOutput = psi.RedirectStandardError = true;
         psi.RedirectStandardInput = stdin != null;
@@ -33,4 +32,8 @@ static class MacTool
         if (!OperatingSystem.IsMacOS()) Console.Error.Write(err.Result);
         return (process.ExitCode, output, err.Result);
     }
+
+    /// <summary>The command line that runs the tool: its macOS path, or elsewhere /bin/sh and the stand-in.</summary>
+    public static string[] Command(string tool) =>
+        OperatingSystem.IsMacOS() ? [tool] : ["/bin/sh", Path.Combine(StandIns, Path.GetFileName(tool))];
 }

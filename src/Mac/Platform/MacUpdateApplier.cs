@@ -52,10 +52,12 @@ static class MacUpdateApplier
             if mv "$3" "$3.old"; then
               if mv "$2" "$3"; then rm -rf "$3.old"; else mv "$3.old" "$3"; fi
             fi
-            exec /usr/bin/open "$3"
+            bundle=$3; shift 3
+            exec "$@" "$bundle"
             """;
+        // The arguments after the bundle are the open command (MacTool: the stand-in off macOS).
         var psi = new ProcessStartInfo("/bin/sh") { UseShellExecute = false };
-        foreach (var arg in new[] { "-c", script, "lorbelia-update", pid.ToString(), stagedPath, targetBundle })
+        foreach (var arg in new[] { "-c", script, "lorbelia-update", pid.ToString(), stagedPath, targetBundle }.Concat(MacTool.Command("/usr/bin/open")))
             psi.ArgumentList.Add(arg);
         using var _ = Process.Start(psi) ?? throw new InvalidOperationException("could not start the updater");
     }
