@@ -62,12 +62,18 @@ public sealed class PlatformTests
             var zip = Path.Combine(NewDir(), "update.zip");
             using var archive = ZipFile.Open(zip, ZipArchiveMode.Create);
             foreach (var entry in entries)
-                using (var w = new StreamWriter(archive.CreateEntry(entry).Open())) w.Write("x");
+            {
+                var e = archive.CreateEntry(entry);
+                e.ExternalAttributes = 0b111_101_101 << 16;   // rwxr-xr-x, as a packed bundle's executable
+                using (var w = new StreamWriter(e.Open())) w.Write("x");
+            }
             return zip;
         }
 
         var app = MacUpdateApplier.Stage(Package("LorbeLia.app/Contents/MacOS/LorbeLia", "LorbeLia.app/Contents/Info.plist"), staging);
         Assert.True(File.Exists(Path.Combine(app, "Contents", "MacOS", "LorbeLia")));
+        // Unpacking keeps the modes, so the swapped-in bundle can start.
+        Assert.True(File.GetUnixFileMode(Path.Combine(app, "Contents", "MacOS", "LorbeLia")).HasFlag(UnixFileMode.UserExecute));
 
         Assert.Throws<InvalidDataException>(() => MacUpdateApplier.Stage(Package("Other.app/Contents/MacOS/Other"), staging));
         Assert.Throws<InvalidDataException>(() => MacUpdateApplier.Stage(Package("../escape.txt"), staging));
