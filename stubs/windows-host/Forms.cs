@@ -1,8 +1,17 @@
 // Stands in for System.Windows.Forms (Windows Desktop) on Linux: the tray members TrayService and
-// Snapshots use. There is no notification area here, so nothing clicks the icon, a menu item or a
-// balloon, and balloons are written to stderr; the menu lays itself out and draws into a Bitmap.
+// Snapshots use. The notification area is a plain small window (Avalonia) at the screen's bottom
+// right, shown while the icon is visible, with a blank placeholder icon and the tooltip text: a left
+// click raises MouseClick, a right click opens the menu's items, whose click raises the item's Click.
+// A balloon is written to stderr and shown in a small window for its timeout; its click raises
+// BalloonTipClicked, its closing BalloonTipClosed. For snapshots the menu lays itself out and draws
+// into a Bitmap.
 using System.Collections.ObjectModel;
 using System.Drawing;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
 using SkiaSharp;
 
 namespace System.Windows.Forms;
@@ -27,25 +36,102 @@ public delegate void MouseEventHandler(object? sender, MouseEventArgs e);
 public class NotifyIcon : IDisposable
 {
     private string _text = "";
+    private bool _visible;
+    private Window? _window, _balloon;
+    private TextBlock? _label;
 
     public ContextMenuStrip? ContextMenuStrip { get; set; }
     public Icon? Icon { get; set; }
-    public bool Visible { get; set; }
+
+    /// <summary>Shows or closes the notification-area window (and hides a balloon).</summary>
+    public bool Visible
+    {
+        get => _visible;
+        set
+        {
+            _visible = value;
+            if (value && _window is null)
+            {
+                var icon = new Border { Width = 24, Height = 24, Background = Brushes.White, BorderBrush = Brushes.Gray, BorderThickness = new(1) };
+                _label = new TextBlock { Text = _text, VerticalAlignment = VerticalAlignment.Center };
+                Window window = _window = Corner("通知区域", new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { icon, _label } }, 0);
+                window.PointerReleased += (_, e) =>
+                {
+                    if (e.InitialPressMouseButton == MouseButton.Left) MouseClick?.Invoke(this, new MouseEventArgs(MouseButtons.Left));
+                    else if (e.InitialPressMouseButton == MouseButton.Right) ContextMenuStrip?.Open(window);
+                };
+                window.Closed += (_, _) => _window = null;
+                window.Show();
+            }
+            else if (!value)
+            {
+                _balloon?.Close();
+                _window?.Close();
+            }
+        }
+    }
 
     /// <summary>Windows refuses tooltips over 127 characters; so does this.</summary>
     public string Text
     {
         get => _text;
-        set => _text = value.Length <= 127 ? value : throw new ArgumentOutOfRangeException(nameof(value));
+        set
+        {
+            _text = value.Length <= 127 ? value : throw new ArgumentOutOfRangeException(nameof(value));
+            if (_label is not null) _label.Text = value;
+        }
     }
 
-    public event MouseEventHandler? MouseClick { add { } remove { } }
-    public event EventHandler? BalloonTipClicked { add { } remove { } }
-    public event EventHandler? BalloonTipClosed { add { } remove { } }
+    public event MouseEventHandler? MouseClick;
+    public event EventHandler? BalloonTipClicked;
+    public event EventHandler? BalloonTipClosed;
 
+    /// <summary>A new balloon replaces the one shown, which then closes without BalloonTipClosed.</summary>
     public void ShowBalloonTip(int timeout, string tipTitle, string tipText, ToolTipIcon tipIcon)
     {
-        if (Visible) Console.Error.WriteLine($"[tray] {tipTitle}: {tipText}");
+        if (!Visible) return;
+        Console.Error.WriteLine($"[tray] {tipTitle}: {tipText}");
+        Window? previous = _balloon;
+        _balloon = null;
+        previous?.Close();
+        var text = new StackPanel
+        {
+            MaxWidth = 320,
+            Children = { new TextBlock { Text = tipTitle, FontWeight = FontWeight.Bold }, new TextBlock { Text = tipText, TextWrapping = TextWrapping.Wrap } },
+        };
+        Window balloon = _balloon = Corner(tipTitle, text, (int)((_window?.Bounds.Height ?? 0) * (_window?.RenderScaling ?? 1)) + 16);
+        balloon.PointerReleased += (_, _) =>
+        {
+            if (_balloon != balloon) return;
+            _balloon = null;
+            balloon.Close();
+            BalloonTipClicked?.Invoke(this, EventArgs.Empty);
+        };
+        balloon.Closed += (_, _) =>
+        {
+            if (_balloon != balloon) return;
+            _balloon = null;
+            BalloonTipClosed?.Invoke(this, EventArgs.Empty);
+        };
+        DispatcherTimer.RunOnce(() => { if (_balloon == balloon) balloon.Close(); }, TimeSpan.FromMilliseconds(timeout));
+        balloon.Show();
+    }
+
+    /// <summary>A small window that keeps to the screen's bottom right, <paramref name="above"/> pixels up.</summary>
+    private static Window Corner(string title, Control content, int above)
+    {
+        var window = new Window
+        {
+            Title = title, Content = new Border { Padding = new(10), Child = content }, SizeToContent = SizeToContent.WidthAndHeight,
+            CanResize = false, ShowInTaskbar = false, ShowActivated = false, Topmost = true,
+        };
+        window.SizeChanged += (_, _) =>
+        {
+            if (window.Screens.ScreenFromWindow(window) is not { } screen) return;
+            Avalonia.PixelSize size = Avalonia.PixelSize.FromSize(window.ClientSize, screen.Scaling);
+            window.Position = new(screen.WorkingArea.Right - size.Width - 8, screen.WorkingArea.Bottom - size.Height - 8 - above);
+        };
+        return window;
     }
 
     public void Dispose() => Visible = false;
@@ -69,7 +155,9 @@ public class ToolStripMenuItem : ToolStripItem
 
     public bool Checked { get; set; }
 
-    public event EventHandler? Click { add { } remove { } }
+    public event EventHandler? Click;
+
+    public void PerformClick() => Click?.Invoke(this, EventArgs.Empty);
 }
 
 public class ToolStripItemCollection : Collection<ToolStripItem>
@@ -103,6 +191,29 @@ public class ContextMenuStrip : IDisposable
     public void Show(Point position) => _location = position;
 
     public void Hide() { }
+
+    /// <summary>Opens the items at the pointer over <paramref name="target"/>, as they are now.</summary>
+    internal void Open(Control target)
+    {
+        var menu = new ContextMenu();
+        foreach (ToolStripItem item in Items)
+        {
+            if (item is ToolStripSeparator)
+            {
+                menu.Items.Add(new Separator());
+                continue;
+            }
+            var entry = new MenuItem { Header = item.Text, IsEnabled = item.Enabled };
+            if (item is ToolStripMenuItem menuItem)
+            {
+                entry.ToggleType = MenuItemToggleType.CheckBox;
+                entry.IsChecked = menuItem.Checked;
+                entry.Click += (_, _) => menuItem.PerformClick();
+            }
+            menu.Items.Add(entry);
+        }
+        menu.Open(target);
+    }
 
     /// <summary>Draws the menu, laid out as Windows' light menu, into <paramref name="targetBounds"/>.</summary>
     public void DrawToBitmap(Bitmap bitmap, Rectangle targetBounds)
