@@ -3,7 +3,9 @@
  * window at a time, EmptyClipboard makes the opener the owner, only an owner sets data (the
  * store takes the memory), and the sequence number changes on every change. When a change is
  * closed, its text (or nothing) is handed on to the X11 desktop clipboard through xclip, where
- * DISPLAY and xclip exist, so other programs can paste it. Message boxes are
+ * DISPLAY and xclip exist, so other programs can paste it; the sequence number then also changes
+ * when the desktop clipboard's text (read back through xclip -o) differs from what was handed on
+ * or last seen there, as another program copied since. Message boxes are
  * written to stderr; taskbar flash and capture exclusion are accepted; windows are bare handles. */
 #include <pthread.h>
 #include <stdio.h>
@@ -50,6 +52,7 @@ static WCHAR *names[NAMES];
 static int name_count, is_open;
 static HWND opener, owner;
 static uint32_t sequence = 1, opened_at;
+static char *handed; /* the desktop clipboard's text as last handed on or seen; NULL before any */
 
 /* Hands the text (UTF-8, NULL = empty) on to the desktop clipboard; xclip keeps serving it. */
 static void publish(const char *text)
@@ -59,6 +62,26 @@ static void publish(const char *text)
     if (!pipe) return;
     if (text) fputs(text, pipe);
     pclose(pipe);
+    pthread_mutex_lock(&gate);
+    free(handed);
+    handed = strdup(text ? text : "");
+    pthread_mutex_unlock(&gate);
+}
+
+/* The desktop clipboard's text through xclip ("" when it holds none); NULL when it can't be run.
+ * At most a second: when the program's own (Avalonia) window holds the desktop clipboard, its UI
+ * thread, waiting here, can't answer, and "" then tells that something else was copied. */
+static char *desktop_text(void)
+{
+    FILE *pipe = popen("timeout 1 xclip -selection clipboard -o 2>/dev/null", "r");
+    if (!pipe) return NULL;
+    size_t used = 0, size = 256;
+    char *text = malloc(size);
+    for (size_t n; text && (n = fread(text + used, 1, size - used - 1, pipe)) > 0;)
+        if ((used += n) + 1 == size) text = realloc(text, size *= 2);
+    if (text) text[used] = 0;
+    pclose(pipe);
+    return text;
 }
 
 static int same_name(const WCHAR *a, const WCHAR *b)
@@ -167,6 +190,14 @@ HANDLE GetClipboardData(uint32_t format)
 uint32_t GetClipboardSequenceNumber(void)
 {
     pthread_mutex_lock(&gate);
+    char *now = handed ? desktop_text() : NULL;
+    if (now && strcmp(now, handed) != 0) {
+        sequence++;
+        free(handed);
+        handed = now;
+        now = NULL;
+    }
+    free(now);
     uint32_t value = sequence;
     pthread_mutex_unlock(&gate);
     return value;
