@@ -36,6 +36,17 @@ static partial class Core
     /// <summary>The host stops the core.</summary>
     internal static event Action? Stopping;
 
+    /// <summary>
+    /// Runs a repeating timer's tick under Gate, or skips it while a call holds Gate: ticks waiting
+    /// for Gate would fill the thread pool and starve the tasks that call waits for (Argon2's lanes).
+    /// </summary>
+    static void Tick(Action tick)
+    {
+        if (!Monitor.TryEnter(Gate)) return;
+        try { tick(); }
+        finally { Monitor.Exit(Gate); }
+    }
+
     static bool Area(params (string Method, Handler Run)[] handlers)
     {
         _handlers ??= new();

@@ -64,7 +64,7 @@ static partial class Core
                 (_vault, _key, _failures, _lockoutUntil) = (null, null, 0, 0);
                 lock (Events) { Events.Clear(); _dropped = 0; }
                 _started = true;
-                _timer = new Timer(_ => AutolockTick(), null, 500, 500);
+                _timer = new Timer(_ => Tick(AutolockTick), null, 500, 500);
                 Emit("core.started");
                 return null;
             }

@@ -65,7 +65,7 @@ static partial class Core
         Unlocked += () =>
         {
             (_syncDirty, _syncRetryAt) = (true, 0);
-            _syncTimer ??= new Timer(_ => SyncTick(), null, 200, SyncTickMs);
+            _syncTimer ??= new Timer(_ => Tick(SyncTick), null, 200, SyncTickMs);
         };
         Locked += _ => StopSyncTimer();
         Stopping += () => { StopSyncTimer(); EndPairing(); };
