@@ -56,6 +56,7 @@ static partial class Core
         if (!spec.Valid(value)) throw Bad($"bad value for {key}: {value}");
         _settings[key] = value;
         File.WriteAllText(SettingsPath, _settings.ToJsonString());
+        if (key == "vault_autolock_s") _lastActivityMs = Environment.TickCount64; // a new autolock time counts from now
         return null;
     }
 }

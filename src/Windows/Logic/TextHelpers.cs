@@ -37,6 +37,7 @@ public static class ErrorMessages
         "GROUP_NOT_EMPTY" => "分组不是空的，请先移走其中的条目。",
         "NOT_FOUND" => "找不到这一项，它可能已被删除。",
         "INVALID_ARGUMENT" => "输入的内容不正确。",
+        "INVALID_FORMAT" => "无法识别这个文件的格式。",
         "TOO_LARGE" => "文件太大。",
         "IO" => "读写文件失败，请检查路径和权限。",
         "AGENT_EXPIRED" => "这个请求已经过期。",

@@ -242,6 +242,7 @@ internal sealed class FirefoxBridge : IDisposable
         {
             string username = Text(request, "username"), password = Text(request, "password");
             if (password.Length == 0) return ("bad_request", null);
+            if (!_shell.VaultUnlocked) return ("locked", null);
             if (!await AskAsync("Firefox 请求保存登录", page.Host,
                     username.Length > 0 ? "用户名：" + username : "（没有用户名）", "保存").ConfigureAwait(false))
                 return ("declined", null);

@@ -424,14 +424,14 @@ internal sealed class ShellController : IDisposable
         }
         // The status is refreshed after failures too, so the page shows the core's state rather
         // than a stale one.
-        await RefreshUpdateAsync();
+        await _updateProgressReload.RunAsync();
         return error;
     }
 
     public async Task<string?> SetAutoUpdateAsync(bool on)
     {
         string? error = await CallAsync(a => a.UpdateConfigAuto(on));
-        await RefreshUpdateAsync();
+        await _updateProgressReload.RunAsync();
         return error;
     }
 
@@ -483,7 +483,7 @@ internal sealed class ShellController : IDisposable
             return;
         }
         // update.available / ready / failed：刷新权威状态，再按转移补一次提示气泡。
-        RefreshUpdateAsync();
+        _updateProgressReload.RunAsync();
         if (u.Type is "update.available" or "update.ready")
         {
             // A balloon is shown once per type and version. "update.available:2.0" followed by
@@ -514,7 +514,7 @@ internal sealed class ShellController : IDisposable
     {
         // The refreshes run in parallel. Each one only logs a CoreException, so one failure does
         // not stop the others.
-        await Task.WhenAll(RefreshStatusAsync(), RefreshUpdateAsync(), RefreshSshStatusAsync());
+        await Task.WhenAll(RefreshStatusAsync(), _updateProgressReload.RunAsync(), RefreshSshStatusAsync());
         UpdateTray();
         StateChanged?.Invoke();
     }

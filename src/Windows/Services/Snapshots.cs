@@ -54,6 +54,9 @@ internal static class Snapshots
             foreach (var page in Enum.GetValues<MainPage>())
             {
                 main.ShowPage(page);
+                // Back to the top: the dark pass would otherwise keep the SSH card's scroll position.
+                if (page == MainPage.Settings && main.GetVisualDescendants().OfType<SettingsPage>().FirstOrDefault()?.Content is ScrollViewer top)
+                    top.ScrollToHome();
                 // The vault page gets a longer wait than the other pages before capture.
                 await Task.Delay(page == MainPage.Vault ? 1500 : 700);
                 if (page == MainPage.Vault)

@@ -253,6 +253,7 @@ internal static class VaultSettingsWindow
             // shown.
             var error = await shell.CallAsync(h => h.SettingsSet("vault_autolock_s", auto.Value.ToString(inv)))
                         ?? await shell.CallAsync(h => h.SettingsSet("vault_clip_clear_s", clear.Value.ToString(inv)));
+            if (error is null) shell.VaultAutolockSeconds = auto.Value;
             result.Severity = error is null ? Severity.Success : Severity.Error;
             result.Message = error ?? "已保存";
             result.IsOpen = true;

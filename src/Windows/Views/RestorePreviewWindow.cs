@@ -108,7 +108,7 @@ internal static class RestorePreviewWindow
         var cancel = DialogKit.Btn("取消", 90);
         content.Children.Add(DialogKit.ButtonRow(cancel, restore));
 
-        w = DialogKit.Create(shell, "恢复预览", 680, content, 600);
+        w = DialogKit.Create(shell, "恢复预览", 680, content, 600, scroll: true);
 
         cancel.Click += (_, _) => w.Close();
 

@@ -135,11 +135,13 @@ internal sealed class SettingsPage : UserControl
         // The initial value is set before the handler is attached, so it does not fire a
         // registration change.
         var integration = new ToggleSwitch { IsChecked = FirefoxBridge.IsRegistered };
-        integration.IsCheckedChanged += (_, _) =>
+        integration.IsCheckedChanged += async (_, _) =>
         {
             if (_loading) return;
             string? error = _shell.SetFirefoxIntegration(integration.IsChecked ?? false);
             if (error is not null) Fail(error);
+            // As for start at login: flip the switch back only once its own change event is over.
+            await Task.Yield();
             // Reflects the actual registration, so a failed change puts the switch back.
             Load(() => integration.IsChecked = FirefoxBridge.IsRegistered);
         };
@@ -210,8 +212,13 @@ internal sealed class SettingsPage : UserControl
         };
 
         _shell.StateChanged += RefreshLive;
-        // Rebuilt on theme changes because the selected ring depends on the current accent.
-        ThemeManager.Changed += (_, _) => RebuildAccents();
+        // Rebuilt on theme changes because the selected ring depends on the current accent. The
+        // theme selector follows the mode itself, as the header's toggle saves its choice later.
+        ThemeManager.Changed += (_, _) =>
+        {
+            RebuildAccents();
+            Load(() => _theme.SelectedIndex = Application.Current?.RequestedThemeVariant?.Key switch { "Light" => 1, "Dark" => 2, _ => 0 });
+        };
 
         LoadFields();
         RefreshLive();

@@ -192,13 +192,13 @@ internal sealed class VaultMainPanel : Grid
         _groupList.SelectionChanged += async (_, _) => await GroupChangedAsync();
         _entryList.SelectionChanged += async (_, _) => await EntryChangedAsync();
         _entryList.DoubleTapped += async (_, _) => await EditAsync();
-        _entryList.KeyDown += async (_, e) =>
+        _entryList.AddHandler(KeyDownEvent, async (_, e) =>
         {
             // Handled stops Enter and Delete from also reaching other handlers after the action
             // runs.
             if (e.Key == Avalonia.Input.Key.Enter) { e.Handled = true; await EditAsync(); }
             else if (e.Key == Avalonia.Input.Key.Delete) { e.Handled = true; await DeleteAsync(); }
-        };
+        }, handledEventsToo: true);
         // TextChanged is raised after the change, outside _suppress: a clear by Reset arrives once
         // the panel is hidden (locked or no vault yet) and must not schedule a reload.
         _searchBox.TextChanged += (_, _) =>
