@@ -229,6 +229,7 @@ public class BackupImportTests
             Assert.Equal(EntryKinds.Note, ByTitle(a, "Safe").Summary.Kind);
             Assert.Equal("u", ByTitle(a, "a.com").Summary.Username);
             Assert.Equal("INVALID_FORMAT", CoreSession.Code(() => a.ImportCsv(File(s, "x.csv", "foo,bar\n1,2\n"))));
+            Assert.DoesNotContain("INVALID_FORMAT", ErrorMessages.ForCode("INVALID_FORMAT")); // the import window says it in words
 
             Assert.Equal("VAULT_WRONG_CREDENTIALS", CoreSession.Code(() => a.ExportCsv(csv, new VaultCreds("bad"))));
             a.ExportCsv(csv, M);

@@ -142,9 +142,11 @@ public class VaultLifecycleTests
     public void AutolockAfterIdleEmitsLockedEvent()
     {
         using var s = new CoreSession();
-        s.Core.SettingsSet("vault_autolock_s", "1");
-        Assert.Equal(1, s.Api.Status().AutolockS);
-        s.Api.Groups();
+        Thread.Sleep(3200); // idle for longer than the time set next
+        s.Core.SettingsSet("vault_autolock_s", "3");
+        Assert.Equal(3, s.Api.Status().AutolockS);
+        // Changing the time counts as activity: it runs from the change, not from the last vault call.
+        Assert.False(s.SawEvent("vault.locked", "idle", 1500));
         Assert.True(s.SawEvent("vault.locked", "idle", 4000));
         Assert.Equal("VAULT_LOCKED", CoreSession.Code(() => s.Api.Groups()));
     }

@@ -1,4 +1,7 @@
+using System.IO.Pipes;
 using System.Runtime.CompilerServices;
+using System.Text;
+using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -226,6 +229,20 @@ public sealed class WindowJobTests
         var clip = new ClipboardAccess();
         await t.Wait(() => clip.Read(owner.Handle).Text == "s3cret-pw", "secret on the clipboard");
         await t.Wait(() => clip.Read(owner.Handle).Status == ClipReadStatus.Empty, "clipboard cleared", 5000);
+    });
+
+    [Fact]
+    public Task FirefoxSaveWhileLockedAnswersLocked() => Run(async t =>
+    {
+        Click(t._main.FindControl<Button>("LockButton")!);
+        await t.LockedAsync();
+        using var bridge = new FirefoxBridge(t._shell);
+        bridge.Start();
+        using var pipe = new NamedPipeClientStream(".", FirefoxBridge.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+        await pipe.ConnectAsync(5000);
+        await FirefoxBridge.WriteFrameAsync(pipe, Encoding.UTF8.GetBytes("""{"id":1,"type":"save","url":"https://example.com","username":"me","password":"pw"}"""), default);
+        var reply = JsonNode.Parse((await FirefoxBridge.ReadFrameAsync(pipe, default))!)!;
+        Assert.Equal("locked", (string?)reply["error"]);
     });
 
     [Fact]

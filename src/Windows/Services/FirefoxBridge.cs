@@ -40,7 +40,7 @@ internal sealed class FirefoxBridge : IDisposable
 
     // Pipe names are machine-wide, so the name carries the user; the suffix keeps a dev instance
     // (own LORBELIA_DATA_DIR) apart, as SingleInstance does.
-    private static string PipeName => "LorbeLia.firefox." + Environment.UserName + App.InstanceSuffix;
+    internal static string PipeName => "LorbeLia.firefox." + Environment.UserName + App.InstanceSuffix;
 
     private static string HostPath => Path.Combine(AppContext.BaseDirectory,
         OperatingSystem.IsWindows() ? "LorbeLia.exe" : "LorbeLia");
