@@ -40,7 +40,7 @@ internal sealed class FirefoxBridge : IDisposable
 
     // Pipe names are machine-wide, so the name carries the user; the suffix keeps a dev instance
     // (own LORBELIA_DATA_DIR) apart, as SingleInstance does.
-    private static string PipeName => "LorbeLia.firefox." + Environment.UserName + App.InstanceSuffix;
+    internal static string PipeName => "LorbeLia.firefox." + Environment.UserName + App.InstanceSuffix;
 
     private static string HostPath => Path.Combine(AppContext.BaseDirectory,
         OperatingSystem.IsWindows() ? "LorbeLia.exe" : "LorbeLia");
@@ -242,6 +242,7 @@ internal sealed class FirefoxBridge : IDisposable
         {
             string username = Text(request, "username"), password = Text(request, "password");
             if (password.Length == 0) return ("bad_request", null);
+            if (!_shell.VaultUnlocked) return ("locked", null);
             if (!await AskAsync("Firefox 请求保存登录", page.Host,
                     username.Length > 0 ? "用户名：" + username : "（没有用户名）", "保存").ConfigureAwait(false))
                 return ("declined", null);
