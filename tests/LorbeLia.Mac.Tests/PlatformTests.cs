@@ -7,6 +7,7 @@ namespace LorbeLia.Mac.Tests;
 
 /// <summary>The Mac platform classes through the macOS tools and calls they use (on Linux, the
 /// stand-ins of stubs/mac-host beside the test output). One class, so the environment is shared.</summary>
+[Collection("mac")]
 public sealed class PlatformTests
 {
     private static readonly string Root = Directory.CreateTempSubdirectory("lorbelia-mac-tests").FullName;

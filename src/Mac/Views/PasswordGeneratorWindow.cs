@@ -125,8 +125,9 @@ internal sealed class PasswordGeneratorWindow : Window
             Close();
         };
         Opened += async (_, _) => await RegenerateAsync();
-        // The generated value is cleared from the box once the dialog closes.
-        Closed += (_, _) => _result.Text = "";
+        // The generated value is cleared from the box once the dialog closes; the generation is
+        // moved on too, so a reply still on its way is dropped rather than written back.
+        Closed += (_, _) => { _generation++; _result.Text = ""; };
 
         UpdateLabels();
         _ready = true;

@@ -116,7 +116,8 @@ internal sealed class PasswordGenerator : StackPanel
         // Generates each time the dialog enters the visual tree, so every showing starts with a
         // fresh value.
         AttachedToVisualTree += async (_, _) => await RegenerateAsync();
-        DetachedFromVisualTree += (_, _) => _result.Text = ""; // never leave the secret in the control
+        // Never leave the secret in the control; the generation moves on so a late reply is dropped.
+        DetachedFromVisualTree += (_, _) => { _generation++; _result.Text = ""; };
         UpdateLabels();
         // Set last so events raised while the controls are built and given initial values don't
         // trigger generation. The first result comes from AttachedToVisualTree.
