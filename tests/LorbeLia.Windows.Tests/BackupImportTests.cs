@@ -2,6 +2,8 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using LorbeLia.Windows.Logic;
+using LorbeLia.Windows.Views;
+using SkiaSharp;
 
 namespace LorbeLia.Windows.Tests;
 
@@ -335,5 +337,16 @@ public class BackupImportTests
         using var t = new CoreSession();
         Assert.Equal((3, 0, 0), t.Api.ImportOtp(items.Select(i => i.Link).ToArray(), ""));
         Assert.Equal(items[1].Link, t.Api.Reveal(ByTitle(t.Api, "Bank").Summary.Id, "totp_secret"));
+
+        // a link's QR code saved as a PNG with an alpha channel, as screenshots are, scans back to the link
+        var qr = new ZXing.BarcodeWriterPixelData { Format = ZXing.BarcodeFormat.QR_CODE, Options = new() { Width = 300, Height = 300 } }.Write(items[1].Link);
+        var png = Temp(".png");
+        using (var bitmap = new SKBitmap(new SKImageInfo(qr.Width, qr.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul)))
+        {
+            System.Runtime.InteropServices.Marshal.Copy(qr.Pixels, 0, bitmap.GetPixels(), qr.Pixels.Length);
+            System.IO.File.WriteAllBytes(png, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        }
+        Assert.Equal(items[1].Link, OtpTransferWindow.ReadQr(png));
+        System.IO.File.Delete(png);
     }
 }

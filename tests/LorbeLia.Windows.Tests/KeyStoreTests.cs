@@ -77,6 +77,46 @@ public sealed class KeyStoreTests : IDisposable
         Assert.False(File.Exists(Protected));
     }
 
+    /// <summary>The first load's read-back lets a second load write and read back its copy; that second load
+    /// then moves its copy only once the first load is done.</summary>
+    private sealed class SecondLoadInside(string dir) : IKeyProtector
+    {
+        private readonly FakeProtector _inner = new();
+        private readonly ManualResetEventSlim _secondReadBack = new(), _firstDone = new();
+        private int _readBacks;
+        public Task<KeyLoadResult>? Second;
+        public void FirstDone() => _firstDone.Set();
+        public byte[] Protect(byte[] plaintext) => _inner.Protect(plaintext);
+
+        public byte[] Unprotect(byte[] wrapped)
+        {
+            switch (Interlocked.Increment(ref _readBacks))
+            {
+                case 1:
+                    Second = Task.Run(() => new DpapiKeyStore(this, () => Key(8)).LoadOrCreate(dir));
+                    _secondReadBack.Wait(TimeSpan.FromSeconds(10));
+                    break;
+                case 2:
+                    _secondReadBack.Set();
+                    _firstDone.Wait(TimeSpan.FromSeconds(10));
+                    break;
+            }
+            return _inner.Unprotect(wrapped);
+        }
+    }
+
+    [Fact]
+    public async Task TwoFirstLoadsAtOnceAgreeOnOneKey()
+    {
+        var protector = new SecondLoadInside(_dir);
+        var first = new DpapiKeyStore(protector, () => Key(7)).LoadOrCreate(_dir);
+        protector.FirstDone();
+        var second = await protector.Second!;
+        Assert.Equal(first.KeyBase64, second.KeyBase64);
+        Assert.Equal(first.KeyBase64, new DpapiKeyStore(new FakeProtector()).LoadOrCreate(_dir).KeyBase64);
+        Assert.Equal([DpapiKeyStore.FileName], Directory.GetFiles(_dir).Select(Path.GetFileName));
+    }
+
     [Fact]
     public void WrongSizedGeneratorIsRefused()
     {

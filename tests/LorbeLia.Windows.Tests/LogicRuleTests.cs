@@ -252,6 +252,15 @@ public class LogicRuleTests
     [InlineData(300L * 1024 * 1024, "300 MB")]
     public void BytesAreHumanSized(long bytes, string text) => Assert.Equal(text, Formatting.Bytes(bytes));
 
+    [Theory]
+    [InlineData("""{"type":"vault.locked","id":"e7","reason":"idle"}""", "vault.locked e7")]
+    [InlineData("""{"type":"vault.locked","reason":"idle"}""", "vault.locked")]
+    public void CoreEventsKeepTheirIdForTheLog(string json, string logLine)
+    {
+        var ev = Assert.IsType<VaultLockedEvent>(CoreEventParser.Parse(json));
+        Assert.Equal(("idle", logLine), (ev.Reason, ev.LogLine));
+    }
+
     [Fact]
     public void ClipTextNormalizesLineEnds()
     {

@@ -196,6 +196,40 @@ public sealed class WindowJobTests
         await t.Wait(() => t.Rows.Count == 0, "empty list");
         search.Text = "";
         await t.Wait(() => t.Rows.Count == 2, "full list");
+
+        // the editor asked for with no entry id at all opens for a new entry as well
+        var added = EntryEditorWindow.ShowAsync(t._main, t._shell, [], null, null, "login");
+        var editor = await t.Wait(() => t.Windows.FirstOrDefault(w => w.Title == "新建条目"), "editor");
+        ((TextBox)t.All<FormField>(editor).Single(f => f.Label == "标题").Content!).Text = "Bank";
+        await t.Click("保存", editor);
+        Assert.Equal("Bank", t._shell.Vault.Get((await added)!).Summary.Title);
+    });
+
+    [Fact]
+    public Task RestoredVersionGoesOnlyToTheEntryItWasAskedFor() => Run(async t =>
+    {
+        await t.AddEntryAsync("GitHub", "old-1");
+        await t.AddEntryAsync("Mail", "old-2");
+        var api = t._shell.Vault;
+        foreach (var row in t.Rows)
+        {
+            var draft = EntryDraftLoader.Load(api, row.Id);
+            draft.Password = "new-" + row.Title;
+            api.Update(row.Id, draft);
+        }
+        var (gitHub, mail) = (t.Rows.Single(r => r.Title == "GitHub").Id, t.Rows.Single(r => r.Title == "Mail").Id);
+        t.EntryList.SelectedItem = t.Rows.Single(r => r.Id == gitHub);
+        (await t.Wait(() => t.All<Expander>().FirstOrDefault(e => e.Header as string == "历史版本 (1)"), "history")).IsExpanded = true;
+        var restoreButton = await t.Button("恢复到此版本");
+        Click(restoreButton);
+        var confirm = await t.Wait(() => t.All<Button>().FirstOrDefault(b => Text(b) == "恢复到此版本" && b != restoreButton), "confirm");
+        // another entry is selected while the question is open
+        t.EntryList.SelectedItem = t.Rows.Single(r => r.Id == mail);
+        await t.Wait(() => t.All<EntryDetailPane>().Single().CurrentId == mail, "other entry shown");
+        Click(confirm);
+        await Task.Delay(1000);
+        Assert.Equal(("new-Mail", 1), (api.Reveal(mail, "password"), api.Get(mail).History));
+        Assert.Equal("new-GitHub", api.Reveal(gitHub, "password"));
     });
 
     [Fact]

@@ -117,6 +117,8 @@ internal static class BackupsWindow
     {
         var selection = new RestoreSelection(preview);
         var done = false;
+        // The restore call last started; the window can close while it is still running.
+        Task<VaultResult<MergeStats>>? running = null;
         var checks = new List<CheckBox>();
         var content = Ui.Column(6,
             DialogKit.Text("恢复预览", size: 18, bold: true),
@@ -176,7 +178,8 @@ internal static class BackupsWindow
             if (mode == RestoreMode.Replace && !RestoreModes.ReplaceConfirmed(confirmBox.Text ?? "")) { error.Text = "请输入确认字样。"; return; }
             restore.IsEnabled = false;
             IReadOnlyList<string>? ids = mode == RestoreMode.Entries ? selection.SelectedIds : null;
-            var r = await shell.VaultCallAsync(a => a.Restore(backupName, RestoreModes.Wire(mode), ids, creds));
+            running = shell.VaultCallAsync(a => a.Restore(backupName, RestoreModes.Wire(mode), ids, creds));
+            var r = await running;
             restore.IsEnabled = true;
             if (!r.Ok) { error.Text = r.Error ?? "密码库操作失败。"; return; }
             done = true;
@@ -186,6 +189,9 @@ internal static class BackupsWindow
             w.Close();
         };
         await VaultUi.ShowModalAsync(w, owner);
+        // A restore still running when the window was cancelled or closed is waited for, so the
+        // caller learns of it however the dialog was closed.
+        if (running is not null && (await running).Ok) done = true;
         return done;
     }
 

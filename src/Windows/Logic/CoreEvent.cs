@@ -86,7 +86,7 @@ public static class CoreEventParser
         // because no type field can be read from them.
         if (e.ValueKind != JsonValueKind.Object) return new UnknownEvent();
         var type = JsonRead.Str(e, "type");
-        string? id = null;
+        string? id = JsonRead.Str(e, "id");
         // Exact names are matched before the update. prefix arm, so only unlisted names reach it.
         // Any other name gives UnknownEvent but keeps its Type below. ssh.used and ssh.refused
         // share one record, and only Type tells them apart.

@@ -35,7 +35,9 @@ public sealed record KeyLoadResult(string KeyBase64, KeySource Source, string? W
 public sealed class DpapiKeyStore
 {
     public const string FileName = "devkey.dpapi";
-    private const string TempSuffix = ".tmp";
+    /// <summary>Each store writes through a temp name of its own, so two loads at once never write,
+    /// read back, move or delete each other's copy.</summary>
+    private readonly string TempSuffix = ".tmp." + Guid.NewGuid().ToString("N");
 
     private readonly IKeyProtector _protector;
 
@@ -167,7 +169,8 @@ public sealed class DpapiKeyStore
             catch (IOException) when (File.Exists(protectedPath))
             {
                 // The other caller's move won, so its key is the vault's key. KeySource is Dpapi
-                // because this load did not create the file it returns.
+                // because this load did not create the file it returns. Its own temp copy is removed.
+                SafeDelete(protectedPath + TempSuffix);
                 return Done(ReadProtected(protectedPath), KeySource.Dpapi, warning: null);
             }
 
@@ -252,7 +255,7 @@ public sealed class DpapiKeyStore
         var temp = path + TempSuffix;
         var wrapped = _protector.Protect(key);
 
-        // A leftover temp file from an interrupted run is overwritten, not appended to.
+        // The temp name is this store's own, so another load's write cannot replace it here.
         File.WriteAllBytes(temp, wrapped);
 
         // Prove the wrapped copy round-trips BEFORE it is moved to `path`.

@@ -69,7 +69,7 @@ internal sealed class SecretBox : UserControl
         _box.Classes.Set("mono", _masked);
         // No eye on an unmasked field, since there is nothing to reveal.
         _toggle.IsVisible = _masked;
-        _eye.NameKey = _shown ? "eye-off" : AppIcons.Of(IconKind.Hide);
+        _eye.NameKey = _shown ? "eye-off" : AppIcons.Of(IconKind.ViewShow);
         ToolTip.SetTip(_toggle, _shown ? "隐藏" : "显示");
     }
 }

@@ -205,6 +205,8 @@ internal sealed class EntryEditorWindow : SmallWindow
     public static async Task<string?> ShowAsync(Window owner, ShellController shell,
         IReadOnlyList<GroupInfo> groups, string? editId, string? defaultGroupId, string defaultKind)
     {
+        // A null id asks for a new entry, the same as an empty one.
+        editId ??= "";
         var w = new EntryEditorWindow(shell, groups, editId);
         if (editId.Length == 0)
         {

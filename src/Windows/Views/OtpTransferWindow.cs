@@ -242,7 +242,7 @@ internal static class OtpTransferWindow {
             || (long)codec.Info.Width * codec.Info.Height > 16_000_000) return "";
 
         using var bitmap = new SKBitmap(new SKImageInfo(
-            codec.Info.Width, codec.Info.Height, SKColorType.Bgra8888, SKAlphaType.Opaque));
+            codec.Info.Width, codec.Info.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul));
         // A failed pixel decode is reported like an image without a code.
         if (codec.GetPixels(bitmap.Info, bitmap.GetPixels()) != SKCodecResult.Success) return "";
         var reader = new BarcodeReaderGeneric {

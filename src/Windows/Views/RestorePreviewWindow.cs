@@ -29,6 +29,8 @@ internal static class RestorePreviewWindow
         var confirmBox = null! as TextBox;
         var selection = new RestoreSelection(preview);
         bool done = false;
+        // The restore call last started; the window can close while it is still running.
+        Task<VaultResult<MergeStats>>? running = null;
 
         var content = new StackPanel { Spacing = 8 };
         content.Children.Add(Ui.Text("恢复预览", "title"));
@@ -146,7 +148,8 @@ internal static class RestorePreviewWindow
             restore.IsEnabled = false;
             // `ids` only matters for an entries restore (null otherwise).
             IReadOnlyList<string>? ids = mode == RestoreMode.Entries ? selection.SelectedIds : null;
-            var r = await shell.VaultCallAsync(a => a.Restore(backupName, RestoreModes.Wire(mode), ids, creds));
+            running = shell.VaultCallAsync(a => a.Restore(backupName, RestoreModes.Wire(mode), ids, creds));
+            var r = await running;
             restore.IsEnabled = true;
             if (!r.Ok) { error.Say(r.Error ?? "密码库操作失败。", false); return; }
             // Set as soon as the call succeeds, so the caller learns of the restore however this
@@ -158,6 +161,9 @@ internal static class RestorePreviewWindow
         };
 
         await w.ShowModalAsync(owner);
+        // A restore still running when the window was cancelled or closed is waited for, so the
+        // caller learns of it however the dialog was closed.
+        if (running is not null && (await running).Ok) done = true;
         return done;
     }
 }
