@@ -635,12 +635,11 @@ sealed class EntryDetailPane : Border
     private async Task RemoveAttachmentAsync(AttachmentInfo att)
     {
         if (_detail is null) return;
-        var asked = _detail.Id;
+        var id = _detail.Id;
         if (!await VaultUi.ConfirmAsync(this, "从这个条目移除附件？\n" + att.Name, "LorbeLia", "移除", false)) return;
         // The confirm dialog awaited, and Clear or another selection may have run meanwhile, so
         // the selection is checked again: the removal goes only to the entry it was asked for.
-        if (_detail is null || _detail.Id != asked) return;
-        var id = _detail.Id;
+        if (_detail?.Id != id) return;
         var result = await _shell.VaultCallAsync(a => a.AttachRemove(id, att.Name));
         if (!result.Ok) { await Fail(result.Error); return; }
         await ShowAsync(id);
@@ -650,12 +649,11 @@ sealed class EntryDetailPane : Border
     private async Task RestoreVersionAsync(VersionInfo v)
     {
         if (_detail is null) return;
-        var asked = _detail.Id;
+        var id = _detail.Id;
         if (!await VaultUi.ConfirmAsync(this, "把这个旧版本恢复为当前内容？当前内容会保存进历史。", "LorbeLia", "恢复到此版本", false)) return;
         // Same re-check as in RemoveAttachmentAsync: the selection can be cleared or move to
         // another entry while the dialog is open, and the version belongs to the entry asked for.
-        if (_detail is null || _detail.Id != asked) return;
-        var id = _detail.Id;
+        if (_detail?.Id != id) return;
         var result = await _shell.VaultCallAsync(a => a.HistoryRestore(id, v.Index));
         if (!result.Ok) { await Fail(result.Error); return; }
         // Restored content can still carry a TOTP line and lands with a

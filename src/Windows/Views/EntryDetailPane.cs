@@ -763,12 +763,12 @@ internal sealed class EntryDetailPane : Border
 
     private async Task RemoveAttachmentAsync(AttachmentInfo att)
     {
-        string? asked = _detail?.Id;
-        if (_detail == null || !await VaultUi.ConfirmAsync(this, "从这个条目移除附件？\n" + att.Name, "请确认", "移除", true)) return;
+        if (_detail == null) return;
+        string id = _detail.Id;
+        if (!await VaultUi.ConfirmAsync(this, "从这个条目移除附件？\n" + att.Name, "请确认", "移除", true)) return;
         // The confirmation dialog is awaited, and the pane may be cleared or show another entry
         // meanwhile, so the detail is checked again against the entry the removal was asked for.
-        if (_detail == null || _detail.Id != asked) return;
-        string id = _detail.Id;
+        if (_detail?.Id != id) return;
         var r = await _shell.VaultCallAsync(a => a.AttachRemove(id, att.Name));
         if (!r.Ok) { await Fail(r.Error!); return; }
         await ShowAsync(id);
@@ -777,11 +777,11 @@ internal sealed class EntryDetailPane : Border
 
     private async Task RestoreVersionAsync(VersionInfo v)
     {
-        string? asked = _detail?.Id;
-        if (_detail == null || !await VaultUi.ConfirmAsync(this, "把这个旧版本恢复为当前内容？当前内容会保存进历史。", "请确认", "恢复到此版本", false)) return;
-        // Checked again after the dialog for the same reason as in RemoveAttachmentAsync.
-        if (_detail == null || _detail.Id != asked) return;
+        if (_detail == null) return;
         string id = _detail.Id;
+        if (!await VaultUi.ConfirmAsync(this, "把这个旧版本恢复为当前内容？当前内容会保存进历史。", "请确认", "恢复到此版本", false)) return;
+        // Checked again after the dialog for the same reason as in RemoveAttachmentAsync.
+        if (_detail?.Id != id) return;
         var r = await _shell.VaultCallAsync(a => a.HistoryRestore(id, v.Index));
         if (!r.Ok) { await Fail(r.Error!); return; }
         // Needed because ShowAsync keeps secrets when the id is unchanged. Plaintext revealed from
