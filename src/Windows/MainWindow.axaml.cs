@@ -146,7 +146,7 @@ public partial class MainWindow : Window
         // Ctrl+F does nothing outside the vault page.
         if (e.Key == Avalonia.Input.Key.F && _current == MainPage.Vault)
         {
-            ((ISearchablePage)_vault).FocusSearch();
+            _vault.FocusSearch();
             e.Handled = true;
         }
         else if (e.Key == Avalonia.Input.Key.L)

@@ -4,7 +4,7 @@ using System.Text.Json;
 using LorbeLia.Windows.Interop;
 
 /// <summary>
-/// 核心命令的强类型包装（DESIGN §4.9 但 UI 不直接碰协议）。
+/// 核心命令的强类型包装（UI 不直接碰协议）。
 /// </summary>
 public sealed class CoreApi
 {

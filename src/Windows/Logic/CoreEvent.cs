@@ -3,7 +3,7 @@ namespace LorbeLia.Windows.Logic;
 using System.Text.Json;
 
 /// <summary>
-/// 核心推送事件的基类（DESIGN §4.8）。
+/// 核心推送事件的基类。
 /// </summary>
 public abstract record CoreEvent
 {
@@ -73,10 +73,10 @@ public sealed record SshAgentEvent : CoreEvent
     public string Error { get; init; } = "";
 }
 
-/// <summary>不认识的事件:UI 不崩;前向兼容(DESIGN §4.8)。</summary>
+/// <summary>不认识的事件:UI 不崩;前向兼容。</summary>
 public sealed record UnknownEvent : CoreEvent;
 
-/// <summary>把一条核心事件 JSON 译成 <c>CoreEvent</c>(DESIGN §4.8)。</summary>
+/// <summary>把一条核心事件 JSON 译成 <c>CoreEvent</c>。</summary>
 public static class CoreEventParser
 {
     /// <summary>对已经解析好的 JSON 值做分类（调用方编的事件也走这条）。</summary>
@@ -93,8 +93,8 @@ public static class CoreEventParser
         CoreEvent ev = type switch
         {
             "core.started" => new CoreStartedEvent(),
-            "vault.changed" => new VaultChangedEvent { Reason = Id("reason") },
-            "vault.locked" => new VaultLockedEvent { Reason = Id("reason") },
+            "vault.changed" => new VaultChangedEvent { Reason = Str("reason") },
+            "vault.locked" => new VaultLockedEvent { Reason = Str("reason") },
             "ssh.used" or "ssh.refused" => new SshUsedEvent
             {
                 Use = SshUse.FromJson(e),
@@ -102,25 +102,25 @@ public static class CoreEventParser
             },
             "ssh.keys" => new SshKeysEvent
             {
-                State = Id("state"),
+                State = Str("state"),
                 Count = (int)JsonRead.Long(e, "count"),
-                KeysState = Id("keys_state"),
-                Reason = Id("reason"),
+                KeysState = Str("keys_state"),
+                Reason = Str("reason"),
                 ExpiresAt = JsonRead.Long(e, "expires_at"),
             },
             "ssh.keys_needed" => new SshKeysNeededEvent { Client = SshText.Procs(e) },
             "ssh.agent" => new SshAgentEvent
             {
-                State = Id("state"),
-                Pipe = Id("pipe"),
-                Error = Id("error"),
+                State = Str("state"),
+                Pipe = Str("pipe"),
+                Error = Str("error"),
             },
             _ when type.StartsWith("update.", StringComparison.Ordinal)
                 => new UpdateEvent
                 {
-                    VersionName = Id("version_name"),
+                    VersionName = Str("version_name"),
                     Mandatory = JsonRead.Bool(e, "mandatory"),
-                    Code = Id("code"),
+                    Code = Str("code"),
                 },
             _ => new UnknownEvent(),
         };
@@ -131,7 +131,7 @@ public static class CoreEventParser
             Id = string.IsNullOrEmpty(id) ? null : id,
         };
 
-        string Id(string name) => JsonRead.Str(e, name);
+        string Str(string name) => JsonRead.Str(e, name);
     }
 
     /// <summary>从 JSON 文本解析（逐行 NDJSON 时用）。</summary>

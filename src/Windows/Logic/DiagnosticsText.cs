@@ -4,7 +4,7 @@ using System.Text;
 using System.Text.Json;
 
 /// <summary>
-/// 「复制诊断」的文本(DESIGN §8) —— 写在逻辑层,测得到,别落在样板 UI 里。
+/// 「复制诊断」的文本 —— 写在逻辑层,测得到,别落在样板 UI 里。
 /// 只含大概状态,不含密钥、口令、公钥指纹。
 /// </summary>
 public static class DiagnosticsText

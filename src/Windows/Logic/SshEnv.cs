@@ -22,12 +22,12 @@ public static class SshEnv
         if (string.IsNullOrWhiteSpace(command)) return false;
         // Whitespace is trimmed first, then quotes, and only at the two ends. A quoted path
         // followed by arguments therefore matches none of the comparisons below.
-        var first = command.Trim().Trim('"', '\'').Replace('\\', '/');
+        var path = command.Trim().Trim('"', '\'').Replace('\\', '/');
         // The form without ".exe" matches only under this exact path. Any other drive or Windows
         // folder needs the "/System32/OpenSSH/ssh.exe" ending.
-        return first.Equals(WindowsSshCommand, StringComparison.OrdinalIgnoreCase)
-            || first.Equals("C:/WINDOWS/System32/OpenSSH/ssh", StringComparison.OrdinalIgnoreCase)
-            || first.EndsWith("/System32/OpenSSH/ssh.exe", StringComparison.OrdinalIgnoreCase);
+        return path.Equals(WindowsSshCommand, StringComparison.OrdinalIgnoreCase)
+            || path.Equals("C:/WINDOWS/System32/OpenSSH/ssh", StringComparison.OrdinalIgnoreCase)
+            || path.EndsWith("/System32/OpenSSH/ssh.exe", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>从探测结果里找出环境问题。</summary>

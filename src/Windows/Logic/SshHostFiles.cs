@@ -47,9 +47,9 @@ public sealed class SshHostFiles(string sshFolder)
     {
         if (!SshHostForm.IsAlias(alias)) throw new ArgumentException("无效的 SSH 别名。");
         var edits = new List<FileEdit>();
-        var mainIdentityFile = Path.GetFullPath(Path.Combine(_folder, "config"));
+        var mainConfig = Path.GetFullPath(Path.Combine(_folder, "config"));
         var found = false;
-        foreach (var block in activeBlocks.Append(new SourceBlock(mainIdentityFile, 0)).GroupBy(b => Path.GetFullPath(b.File), StringComparer.OrdinalIgnoreCase))
+        foreach (var block in activeBlocks.Append(new SourceBlock(mainConfig, 0)).GroupBy(b => Path.GetFullPath(b.File), StringComparer.OrdinalIgnoreCase))
         {
             if (!IsUnderSshFolder(block.Key)) continue;
             var before = Read(block.Key) ?? throw new IOException("原 SSH 配置文件已不存在。");
@@ -86,7 +86,7 @@ public sealed class SshHostFiles(string sshFolder)
                 lines[index] = lines[index].Insert(position, " !" + alias);
                 lines.InsertRange(index, ["Host " + alias + eol, .. kept]);
             }
-            if (block.Key.Equals(mainIdentityFile, StringComparison.OrdinalIgnoreCase))
+            if (block.Key.Equals(mainConfig, StringComparison.OrdinalIgnoreCase))
             {
                 // This extends wrappers written by an earlier takeover: marker, Match rule, one
                 // identity line, "Match all". Adding ",!alias" to the rule keeps the shared
@@ -120,7 +120,7 @@ public sealed class SshHostFiles(string sshFolder)
             var after = string.Join("\n", lines);
             // The main config is always listed, even when unchanged, so that it is backed up and
             // checked for concurrent changes in ApplyTakeover.
-            if (after != before || block.Key.Equals(mainIdentityFile, StringComparison.OrdinalIgnoreCase)) edits.Add(new FileEdit(block.Key, before, after));
+            if (after != before || block.Key.Equals(mainConfig, StringComparison.OrdinalIgnoreCase)) edits.Add(new FileEdit(block.Key, before, after));
         }
         // At least one header must name the alias exactly; wildcard matches alone are not enough.
         if (!found) throw new IOException("找不到可安全接管的明确 Host 别名。请检查 ~/.ssh 或使用新别名。");

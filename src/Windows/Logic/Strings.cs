@@ -69,7 +69,7 @@ public static class Strings
         return parts.Count == 0 ? "没有任何变化。" : string.Join("，", parts) + "。";
     }
     public static string ImportedCsv(int logins, int notes) => $"已导入 {logins} 个网站登录、{notes} 条笔记。";
-    public static string ImportedBitwarden(int a, int b, int c) => $"已导入 {a} 个条目，更新 {b} 个，跳过 {c} 个。";
+    public static string ImportedBitwarden(int imported, int updated, int skipped) => $"已导入 {imported} 个条目，更新 {updated} 个，跳过 {skipped} 个。";
     public static string ExportCsvConfirmPrompt => $"确实要导出明文，请输入“{ExportForm.CsvConfirmWord}”";
     public static string ExportDoneAt(string path) => $"已导出到：\n{path}";
 

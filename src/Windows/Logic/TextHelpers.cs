@@ -22,7 +22,7 @@ public static class Formatting
         => (double.IsNaN(fraction) ? 0 : (int)Math.Round(Math.Clamp(fraction, 0, 1) * 100)) + "%";
 }
 
-/// <summary>User text for core error codes (CORE-PROTOCOL §5). Unknown codes are named in the text.</summary>
+/// <summary>User text for core error codes. Unknown codes are named in the text.</summary>
 public static class ErrorMessages
 {
     public static string ForCode(string code) => code switch
