@@ -10,7 +10,7 @@ using LorbeLia.Windows.Views;
 namespace LorbeLia.Windows.Services;
 
 /// <summary>
-/// 托盘模式的整体外壳。生命周期跟托盘图标一样长，跟主窗口是否打开无关（规格："关闭主窗口 = 托盘图标仍在"）。
+/// 托盘模式的整体外壳。生命周期跟托盘图标一样长，跟主窗口是否打开无关（"关闭主窗口 = 托盘图标仍在"）。
 /// </summary>
 internal sealed class ShellController : IDisposable
 {
@@ -448,7 +448,7 @@ internal sealed class ShellController : IDisposable
                 string staged = UpdateApplier.Stage(ready, App.StagingDir);
                 // The agent is paused before the applier starts. If launching fails, it is resumed
                 // and the error is rethrown.
-                bool agentPaused = Ssh.PrepareUpdate(true);
+                Ssh.PrepareUpdate(true);
                 try
                 {
                     // Only the launch matters here. The using disposes this app's handle to the
@@ -609,12 +609,12 @@ internal sealed class ShellController : IDisposable
             case SshUsedEvent used:
                 // Nothing is returned when no balloon is due.
                 if (_sshNotifier.OnUse(used.Use, now) is { } useNote)
-                    Balloon(useNote.Item1, useNote.Item2, () => ShowMainWindow(MainPage.Settings));
+                    Balloon(useNote.Title, useNote.Body, () => ShowMainWindow(MainPage.Settings));
                 SshChanged?.Invoke();
                 break;
             case SshKeysNeededEvent needed:
                 if (_sshNotifier.OnKeysNeeded(needed.Client, now) is { } neededNote)
-                    Balloon(neededNote.Item1, neededNote.Item2, () => ShowMainWindow(MainPage.Vault));
+                    Balloon(neededNote.Title, neededNote.Body, () => ShowMainWindow(MainPage.Vault));
                 break;
             case SshKeysEvent or SshAgentEvent:
                 _ = RefreshSshStatusAsync();
@@ -638,7 +638,7 @@ internal sealed class ShellController : IDisposable
     public async Task<string?> UndoGitSshAsync()
     {
         string current = (await SshEnvProbe.RunAsync("git",
-            new[] { "config", "--global", "--get", "core.sshCommand" })).Item2;
+            new[] { "config", "--global", "--get", "core.sshCommand" })).StdOut;
         string? ours = Prefs.GitSshCommandSet;
         // The value is removed only while it still equals what was written here. If the user
         // changed it, it is left alone and no error is returned.
@@ -768,7 +768,7 @@ internal sealed class ShellController : IDisposable
         catch (Exception ex) { AppLog.Error("vault locked subscriber", ex); }
     }
 
-    // ── 系统锁定事件（规格 · 锁定触发器）──
+    // ── 系统锁定事件（锁定触发器）──
 
     private void OnSessionSwitch(object? sender, Microsoft.Win32.SessionSwitchEventArgs e)
     {

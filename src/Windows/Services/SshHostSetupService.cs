@@ -169,11 +169,11 @@ internal sealed class SshHostSetupService(SshApi ssh, string sshFolder, string s
         await EditLock.WaitAsync();
         try
         {
-            var id = _files.Identity(setup.Form.Alias) ?? throw new System.IO.IOException(
+            var identity = _files.Identity(setup.Form.Alias) ?? throw new System.IO.IOException(
                 "找不到已验证的别名配置。");
-            await CheckEffectiveAsync(setup.Form, id);
+            await CheckEffectiveAsync(setup.Form, identity);
             var loaded = (await KeysAsync()).Keys.SingleOrDefault(k => k.EntryId ==
-                id.PublicId);
+                identity.PublicId);
             if (loaded?.Fingerprint != setup.NewKey || !loaded.Loaded)
                 throw new InvalidOperationException("请先解锁密码库，确保这把新密钥已加载。");
             // A plain login is checked first, so the revoke script only ever runs over a session
