@@ -97,7 +97,7 @@ internal sealed class AgentSettingsCard : Card
         finally { _actions.IsEnabled = true; }
     }
 
-    private async Task ShowConnectionAsync(string name, string value, bool grok)
+    private async Task ShowConnectionAsync(string name, string token, bool grok)
     {
         var copy = DialogKit.Btn(grok ? "复制 HTTP 标头值" : "复制连接令牌", 130, "primary");
         var close = DialogKit.Btn("完成");
@@ -123,7 +123,7 @@ internal sealed class AgentSettingsCard : Card
             // For Grok the copied text is the full Authorization header value, so "Bearer " is
             // prefixed. A null result shows the copied message; any other result is shown as
             // returned.
-            status.Text = await _shell.CopySensitiveTextAsync(grok ? $"Bearer {value}" : value, $"{name} 连接令牌", 30, false)
+            status.Text = await _shell.CopySensitiveTextAsync(grok ? $"Bearer {token}" : token, $"{name} 连接令牌", 30, false)
                 ?? "已复制，30 秒后自动清除。";
         };
         close.Click += (_, _) => dialog.Close();

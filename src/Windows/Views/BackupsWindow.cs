@@ -18,13 +18,13 @@ internal static class BackupsWindow
     {
         // Declared before the controls exist so the local functions and handlers below can capture
         // them. Each one is assigned before the window is shown.
-        var w = null! as VaultWindow;
-        var status = null! as StatusBar;
-        var list = null! as ListBox;
-        var empty = null! as EmptyState;
-        var now = null! as Button;
-        var verify = null! as Button;
-        var preview = null! as Button;
+        VaultWindow w = null!;
+        StatusBar status = null!;
+        ListBox list = null!;
+        EmptyState empty = null!;
+        Button now = null!;
+        Button verify = null!;
+        Button preview = null!;
         bool restored = false;
 
         // No fixed height; a min keeps a few rows visible.
@@ -115,9 +115,8 @@ internal static class BackupsWindow
         // taken — usually the current one, but not if the master secret was changed since).
         async Task<VaultCreds?> AskPassword(string actionHint)
         {
-            var r = await AskCredsDialog.AskAsync(w, shell, "验证备份", actionHint,
-                                                  "主密码", false);
-            return r;
+            return await AskCredsDialog.AskAsync(w, shell, "验证备份", actionHint,
+                                                 "主密码", false);
         }
 
         verify.Click += async (_, _) =>
@@ -130,8 +129,8 @@ internal static class BackupsWindow
             status.Busy("请稍候…");
             var r = await shell.VaultCallAsync(a => a.BackupVerify(row.Name, creds));
             if (!r.Ok) { status.Say(r.Error ?? "密码库操作失败。", false); return; }
-            var v = r.Value;
-            status.Say(Strings.BackupVerified(v.Entries, v.Groups, v.InTrash, StampText.Local(v.ModifiedAt)), true);
+            var verified = r.Value;
+            status.Say(Strings.BackupVerified(verified.Entries, verified.Groups, verified.InTrash, StampText.Local(verified.ModifiedAt)), true);
         };
 
         preview.Click += async (_, _) =>
@@ -151,7 +150,7 @@ internal static class BackupsWindow
             if (!r.Ok) { status.Say(r.Error ?? "密码库操作失败。", false); return; }
             // Clears the busy indicator before the nested dialog takes over.
             status.Hide();
-            if (await RestorePreviewWindow.ShowAsync(w!, shell, row.Name, real, r.Value))
+            if (await RestorePreviewWindow.ShowAsync(w, shell, row.Name, real, r.Value))
             {
                 // Set only when the nested dialog reports a completed restore.
                 restored = true;

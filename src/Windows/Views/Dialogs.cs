@@ -8,7 +8,7 @@ using Avalonia.Threading;
 using Lumen.UI;
 using LorbeLia.Windows.Logic;
 using LorbeLia.Windows.Services;
-using Lucine = Lumen.UI.Controls;
+using LumenControls = Lumen.UI.Controls;
 
 namespace LorbeLia.Windows.Views;
 
@@ -16,7 +16,7 @@ namespace LorbeLia.Windows.Views;
 internal sealed class PasswordGenerator : StackPanel
 {
     private readonly ShellController _shell;
-    private readonly Lucine.SegmentedControl _mode;
+    private readonly LumenControls.SegmentedControl _mode;
     private readonly Slider _length;
     private readonly Slider _words;
     private readonly TextBlock _lengthText;
@@ -31,7 +31,7 @@ internal sealed class PasswordGenerator : StackPanel
     private readonly CheckBox _number;
     private readonly TextBox _result;
     private readonly StrengthBar _bar;
-    private readonly Lucine.InfoBar _error;
+    private readonly LumenControls.InfoBar _error;
     private readonly Button _use;
     private readonly StackPanel _passwordPane;
     private readonly StackPanel _passphrasePane;
@@ -44,12 +44,12 @@ internal sealed class PasswordGenerator : StackPanel
         _shell = shell;
         Spacing = 14;
         Width = 440;
-        _mode = new Lucine.SegmentedControl { Classes = { "block" } };
-        _mode.Items.Add(new Lucine.SegmentedItem { Content = "随机密码" });
-        _mode.Items.Add(new Lucine.SegmentedItem { Content = "口令短语" });
+        _mode = new LumenControls.SegmentedControl { Classes = { "block" } };
+        _mode.Items.Add(new LumenControls.SegmentedItem { Content = "随机密码" });
+        _mode.Items.Add(new LumenControls.SegmentedItem { Content = "口令短语" });
         _mode.SelectedIndex = 0;
 
-        _length = new Slider { Minimum = 8, Maximum = 64, Value = 20, TickFrequency = 1, IsSnapToTickEnabled = true, SmallChange = 1, LargeChange = 4 };
+        _length = new Slider { Minimum = GeneratorOptions.MinLength, Maximum = GeneratorOptions.MaxLength, Value = 20, TickFrequency = 1, IsSnapToTickEnabled = true, SmallChange = 1, LargeChange = 4 };
         _lengthText = Ui.Text("", "medium");
         var classes = new WrapPanel { Orientation = Orientation.Horizontal };
         _lower = new CheckBox { Content = "小写字母", IsChecked = true };
@@ -68,7 +68,7 @@ internal sealed class PasswordGenerator : StackPanel
         _passwordPane.Children.Add(classes);
         _passwordPane.Children.Add(_ambiguous);
 
-        _words = new Slider { Minimum = 3, Maximum = 20, Value = 6, TickFrequency = 1, IsSnapToTickEnabled = true, SmallChange = 1, LargeChange = 2 };
+        _words = new Slider { Minimum = GeneratorOptions.MinWords, Maximum = GeneratorOptions.MaxWords, Value = 6, TickFrequency = 1, IsSnapToTickEnabled = true, SmallChange = 1, LargeChange = 2 };
         _wordsText = Ui.Text("", "medium");
         _separator = new TextBox { Text = "-", Width = 60, MaxLength = 8 };
         _capitalize = new CheckBox { Content = "首字母大写", IsChecked = true };
@@ -82,7 +82,7 @@ internal sealed class PasswordGenerator : StackPanel
 
         _result = new TextBox { IsReadOnly = true, FontSize = 16, TextWrapping = TextWrapping.Wrap, MinHeight = 44, IsUndoEnabled = false, Classes = { "mono" } };
         _bar = new StrengthBar(34);
-        _error = new Lucine.InfoBar { Severity = Lucine.Severity.Error, IsOpen = false };
+        _error = new LumenControls.InfoBar { Severity = LumenControls.Severity.Error, IsOpen = false };
 
         // The task is discarded. Errors are shown through the InfoBar inside RegenerateAsync.
         var regenerate = Ui.Button(AppIcons.Of(Lumen.UI.Icons.IconKind.Refresh), "重新生成", () => _ = RegenerateAsync(), "ghost");
@@ -111,8 +111,8 @@ internal sealed class PasswordGenerator : StackPanel
         foreach (var box in new[] { _lower, _upper, _digits, _symbols }) box.IsCheckedChanged += async (_, _) => await ClassChangedAsync();
         foreach (var box in new[] { _ambiguous, _capitalize, _number }) box.IsCheckedChanged += async (_, _) => await OptionsChangedAsync();
         _separator.TextChanged += async (_, _) => await OptionsChangedAsync();
-        cancel.Click += (_, _) => Lucine.Dialog.Close(this, null);
-        _use.Click += (_, _) => Lucine.Dialog.Close(this, _result.Text);
+        cancel.Click += (_, _) => LumenControls.Dialog.Close(this, null);
+        _use.Click += (_, _) => LumenControls.Dialog.Close(this, _result.Text);
         // Generates each time the dialog enters the visual tree, so every showing starts with a
         // fresh value.
         AttachedToVisualTree += async (_, _) => await RegenerateAsync();
@@ -129,7 +129,7 @@ internal sealed class PasswordGenerator : StackPanel
         var dialog = new PasswordGenerator(shell);
         // Cancel closes with null and an empty result is turned into null, so callers get either a
         // non-empty password or null.
-        return await Lucine.Dialog.ShowAsync(dialog, anchor) is string s && !string.IsNullOrEmpty(s) ? s : null;
+        return await LumenControls.Dialog.ShowAsync(dialog, anchor) is string s && !string.IsNullOrEmpty(s) ? s : null;
     }
 
     /// <summary>
@@ -204,7 +204,7 @@ internal sealed class PasswordGenerator : StackPanel
 }
 
 /// <summary>A navigation item that carries its page as tag.</summary>
-internal sealed class NavPage : Lucine.NavItem, System.ComponentModel.INotifyPropertyChanged
+internal sealed class NavPage : LumenControls.NavItem, System.ComponentModel.INotifyPropertyChanged
 {
     private int _count;
 

@@ -381,8 +381,8 @@ internal sealed class EntryDetailPane : Border
             actions.Children.Add(Ui.IconButton(AppIcons.Of(IconKind.ExternalLink), "打开", () =>
             {
                 // A non-null result is an error message to show to the user.
-                string? opened = _shell.OpenWebUrl(row.KnownValue);
-                if (opened != null) _ = VaultUi.ErrorAsync(this, opened, "出错了");
+                string? error = _shell.OpenWebUrl(row.KnownValue);
+                if (error != null) _ = VaultUi.ErrorAsync(this, error, "出错了");
             }, "sm"));
         }
         if (row.CanCopy)
@@ -497,27 +497,27 @@ internal sealed class EntryDetailPane : Border
             Ui.Text("提供给 SSH 代理", "medium"),
             badge,
         }};
-        var copyLabel = new StackPanel { Spacing = 3, Children =
+        var agentLabel = new StackPanel { Spacing = 3, Children =
         {
             agent,
             Ui.Text("打开后，ssh、git 等程序能直接用这把钥匙登录，私钥不出密码库。", "caption", "tertiary").With(t => t.TextWrapping = TextWrapping.Wrap),
             Ui.Text(k.LastUsedAt > 0 ? Strings.SshLastUsed(StampText.Local(k.LastUsedAt)!) : "还没有被使用过", "caption", "tertiary"),
         }};
-        var copyRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 8) };
-        copyRow.Children.Add(copyLabel);
+        var agentRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 8) };
+        agentRow.Children.Add(agentLabel);
         Grid.SetColumn(toggle, 1);
-        copyRow.Children.Add(toggle);
-        var copyPanel = new StackPanel { Spacing = 6, Children = { copyRow } };
+        agentRow.Children.Add(toggle);
+        var agentPanel = new StackPanel { Spacing = 6, Children = { agentRow } };
         // Shown only when the key is offered to the agent, the platform supports the agent and the
         // agent is not listening.
         if (k.Agent && state.Supported && !state.Listening)
         {
-            copyPanel.Children.Add(new InfoBar { Severity = Severity.Info, IsOpen = true, IsClosable = false, Message = "SSH 代理还没开启，这把钥匙暂时不会提供给 ssh。" });
-            copyPanel.Children.Add(Ui.TextButton("开启 SSH 代理", () => _ = EnableAgentAsync(), "soft", "sm")
+            agentPanel.Children.Add(new InfoBar { Severity = Severity.Info, IsOpen = true, IsClosable = false, Message = "SSH 代理还没开启，这把钥匙暂时不会提供给 ssh。" });
+            agentPanel.Children.Add(Ui.TextButton("开启 SSH 代理", () => _ = EnableAgentAsync(), "soft", "sm")
                 .With(b => b.Margin = new Thickness(0, 0, 0, 8)));
         }
-        if (k.Usable) copyPanel.Children.Add(BuildHosts(k));
-        panel.Children.Add(Section(copyPanel));
+        if (k.Usable) agentPanel.Children.Add(BuildHosts(k));
+        panel.Children.Add(Section(agentPanel));
 
         var actions = new WrapPanel { Orientation = Orientation.Horizontal };
         if (k.Usable)
@@ -630,9 +630,9 @@ internal sealed class EntryDetailPane : Border
 
     private async Task ExportAsync(SshKeyInfo k)
     {
-        var packages = await _shell.VaultCallAsync(a => a.Status());
+        var status = await _shell.VaultCallAsync(a => a.Status());
         // KeyFile is passed as false when the status call fails.
-        await SshExportWindow.ShowAsync(VaultUi.OwnerOf(this), _shell, k, packages.Ok && packages.Value!.KeyFile);
+        await SshExportWindow.ShowAsync(VaultUi.OwnerOf(this), _shell, k, status.Ok && status.Value!.KeyFile);
     }
 
     private async Task NormalizeAsync(SshKeyInfo k, bool needsPassphrase)

@@ -125,14 +125,14 @@ internal static class ImportWindow
                 var result = await shell.VaultCallAsync(api => api.ImportBitwardenJson(file));
                 go.IsEnabled = true;
                 if (!result.Ok) { error.Say(result.Error ?? "密码库操作失败。", false); return; }
-                message = Strings.ImportedBitwarden(result.Value.Item1, result.Value.Item2, result.Value.Item3);
+                message = Strings.ImportedBitwarden(result.Value.Imported, result.Value.Updated, result.Value.Skipped);
             }
             else
             {
                 var result = await shell.VaultCallAsync(api => api.ImportCsv(file));
                 go.IsEnabled = true;
                 if (!result.Ok) { error.Say(result.Error ?? "密码库操作失败。", false); return; }
-                message = Strings.ImportedCsv(result.Value.Item1, result.Value.Item2);
+                message = Strings.ImportedCsv(result.Value.LoginEntries, result.Value.NoteEntries);
             }
             done = true;
             // The status bar gets only the first line, for example "导入完成". The full text goes to

@@ -170,7 +170,7 @@ internal static class HealthWindow
         // failure the list stays empty and only the error shows.
         w.Opened += async (_, _) =>
         {
-            var r = await shell.VaultCallAsync(r => r.Health());
+            var r = await shell.VaultCallAsync(a => a.Health());
             if (!r.Ok) { summary.Severity = Severity.Error; summary.Message = r.Error ?? "密码库操作失败。"; return; }
             var h = r.Value;
             var groups = HealthView.Groups(h).ToList();
@@ -230,7 +230,7 @@ internal static class VaultSettingsWindow
 
         w.Opened += async (_, _) =>
         {
-            var st = await shell.VaultCallAsync(e => e.Status());
+            var st = await shell.VaultCallAsync(a => a.Status());
             // If status fails, the fields stay empty and only the error is shown.
             if (!st.Ok) { result.Severity = Severity.Error; result.Message = st.Error ?? ""; result.IsOpen = true; return; }
             autolock.Text = st.Value.AutolockS.ToString(inv);

@@ -19,14 +19,14 @@ internal static class RestorePreviewWindow
     {
         // Declared up front so the local functions and handlers can capture them. All are assigned
         // before the window is shown.
-        var w = null! as VaultWindow;
-        var radios = null! as Dictionary<RestoreMode, RadioButton>;
-        var hint = null! as TextBlock;
-        var confirmField = null! as FormField;
-        var restore = null! as Button;
+        VaultWindow w = null!;
+        Dictionary<RestoreMode, RadioButton> radios = null!;
+        TextBlock hint = null!;
+        FormField confirmField = null!;
+        Button restore = null!;
         var checks = new List<CheckBox>();
-        var error = null! as StatusBar;
-        var confirmBox = null! as TextBox;
+        StatusBar error = null!;
+        TextBox confirmBox = null!;
         var selection = new RestoreSelection(preview);
         bool done = false;
         // The restore call last started; the window can close while it is still running.

@@ -108,8 +108,8 @@ internal sealed class SettingsPage : UserControl
         _autoUpdate.IsCheckedChanged += async (_, _) =>
         {
             if (_loading) return;
-            string? fp = await _shell.SetAutoUpdateAsync(_autoUpdate.IsChecked ?? false);
-            if (fp is not null) Fail(fp);
+            string? error = await _shell.SetAutoUpdateAsync(_autoUpdate.IsChecked ?? false);
+            if (error is not null) Fail(error);
             RefreshLive();
         };
         Grid.SetColumn(_updateButton, 1);
@@ -294,7 +294,7 @@ internal sealed class SettingsPage : UserControl
     {
         var u = _shell.Update;
         _updateText.Text = UpdateView.Text(u);
-        // restrained: only the "update needed" wording stays red.
+        // Only the "update needed" wording stays red.
         _updateText.Classes.Set("danger",
             u.Mandatory && (u.State == "available" || u.State == "ready"));
         _updateButton.Content = UpdateView.ButtonText(u);

@@ -84,7 +84,7 @@ internal sealed class SshGenerateWindow
             });
 
             s.Children.Add(_titleField);
-            s.Children.Add(new FormField { Label = $"注释（写进公钥末尾）", Content = _comment });
+            s.Children.Add(new FormField { Label = "注释（写进公钥末尾）", Content = _comment });
             s.Children.Add(_agent);
             s.Children.Add(_error);
         });

@@ -29,7 +29,7 @@ internal sealed class SshImportWindow
     private readonly InfoBar _error = new() { Severity = Severity.Error, IsOpen = false };
     private readonly Button _import, _close;
     private readonly List<Row> _rows = [];
-    private int _ok;
+    private int _importedCount;
 
     private SshImportWindow(ShellController shell, string groupId)
     {
@@ -69,7 +69,7 @@ internal sealed class SshImportWindow
             foreach (var path in paths ?? []) await w.AddAsync(SshSource.File(path), Path.GetFileName(path));
         };
         await w._window.ShowModalAsync(owner);
-        return w._ok;
+        return w._importedCount;
     }
 
     private async Task PickAsync()
@@ -148,14 +148,14 @@ internal sealed class SshImportWindow
             var title = row.Info.Comment.Length > 0 ? row.Info.Comment : row.Source.Path.Length > 0 ? row.Name : "SSH 密钥";
             var attachment = row.Source.Path.Length > 0 ? row.Name : "";
             var r = await _shell.SshCallAsync(a => a.Import(row.Source, pass, title, _groupId, agent, attachment));
-            if (r.Ok) { row.Done = true; row.Status = "已导入"; row.StatusKind = "success"; row.Pass.Text = ""; _ok++; }
+            if (r.Ok) { row.Done = true; row.Status = "已导入"; row.StatusKind = "success"; row.Pass.Text = ""; _importedCount++; }
             else if (r.Code == "SSH_KEY_DUPLICATE") { row.Done = true; row.Status = "已在密码库"; row.StatusKind = ""; }
             else { row.Status = r.Error; row.StatusKind = "danger"; failed++; }
         }
         Render();
-        _summary.Text = Strings.SshMigrateDone(_ok, failed);
-        if (_ok > 0) await _shell.RefreshSshStatusAsync();
-        if (_ok > 0) _close.Content = "完成";
+        _summary.Text = Strings.SshMigrateDone(_importedCount, failed);
+        if (_importedCount > 0) await _shell.RefreshSshStatusAsync();
+        if (_importedCount > 0) _close.Content = "完成";
     }
 
     /// <summary>One key file or pasted key; its passphrase box lives as long as the window.</summary>

@@ -52,12 +52,12 @@ internal sealed class SshMigrateWindow
         body.Children.Add(_list);
         body.Children.Add(_recycle);
         body.Children.Add(_error);
-        var footer = new DockPanel();
+        var dock = new DockPanel();
         var buttons = DialogKit.ButtonRow(_close, _recycleButton, _import);
         DockPanel.SetDock(buttons, Dock.Bottom);
-        footer.Children.Add(buttons);
-        footer.Children.Add(new ScrollViewer { Content = body, Padding = new Thickness(0, 0, 8, 0) });
-        _window = DialogKit.Create(shell, "把 ~/.ssh 的密钥移进密码库", 700, footer, 640, false);
+        dock.Children.Add(buttons);
+        dock.Children.Add(new ScrollViewer { Content = body, Padding = new Thickness(0, 0, 8, 0) });
+        _window = DialogKit.Create(shell, "把 ~/.ssh 的密钥移进密码库", 700, dock, 640, false);
         _close.Click += (_, _) => _window.Close();
         // 密钥口令留在可见的文本框里；窗口一关立刻抹掉，不能等垃圾回收。
         _window.Closed += (_, _) => { foreach (var r in _rows) r.Pass.Text = ""; };
@@ -155,9 +155,9 @@ internal sealed class SshMigrateWindow
         grid.Children.Add(body);
         // A badge shows the status from this session first, then whether the key is already in the
         // vault, then any scan problem. A row with none of these gets no badge.
-        Badge badge = row.Status.Length > 0 ? SshUi.Badge(row.Status, row.StatusKind)
+        Badge? badge = row.Status.Length > 0 ? SshUi.Badge(row.Status, row.StatusKind)
             : item.InVaultAlready ? SshUi.Badge("已在密码库", "")
-            : item.Problem.Length > 0 ? SshUi.Badge("跳过", "danger") : null!;
+            : item.Problem.Length > 0 ? SshUi.Badge("跳过", "danger") : null;
         if (badge is not null) { Grid.SetColumn(badge, 2); grid.Children.Add(badge); }
         var stack = new StackPanel { Spacing = 6 };
         stack.Children.Add(grid);
@@ -219,10 +219,10 @@ internal sealed class SshMigrateWindow
         _summary.Text = Strings.SshMigrateDone(ok, skipped);
         UpdateButtons();
         await Task.Delay(400);
-        var self = await _shell.SshCallAsync(a => a.SelfTest());
+        var selfTest = await _shell.SshCallAsync(a => a.SelfTest());
         // A failed self-test gives an empty set instead of stopping, and the recycle checks still
         // run against it.
-        var available = self.Ok ? self.Value.Fingerprints : [];
+        var available = selfTest.Ok ? selfTest.Value.Fingerprints : [];
         foreach (var row in _rows.Where(r => r.ImportedId.Length > 0))
         {
             // Duplicates get no fingerprint back from the import, so the fingerprint from the scan

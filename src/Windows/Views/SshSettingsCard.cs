@@ -47,8 +47,8 @@ internal sealed class SshSettingsCard : Card
         _forwarding.IsCheckedChanged += async (_, _) =>
         {
             if (_loading) return;
-            var on = _forwarding.IsChecked == true ? "on" : "off";
-            var error = await _shell.CallAsync(api => api.SettingsSet("ssh_allow_forwarding", on));
+            var value = _forwarding.IsChecked == true ? "on" : "off";
+            var error = await _shell.CallAsync(api => api.SettingsSet("ssh_allow_forwarding", value));
             if (error is not null) _shell.ShowStatus(error, StatusKind.Error);
             // Status is re-read even after a failed write, so the control can reflect what the
             // agent actually holds.

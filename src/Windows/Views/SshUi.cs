@@ -171,7 +171,7 @@ internal sealed class SshHostsWindow
             var aliases = string.Join("、", group.Select(t => t.Alias));
             var binding = target.Binding;
             var key = binding.Length > 0 ? target.KnownHost : "无法从配置确定服务器标识，可手动填写主机密钥指纹。";
-            var fingerprint = new CheckBox { Content = new StackPanel
+            var box = new CheckBox { Content = new StackPanel
             {
                 Children =
                 {
@@ -179,9 +179,9 @@ internal sealed class SshHostsWindow
                     Ui.Text(key, "caption", "secondary").With(t => t.TextWrapping = Avalonia.Media.TextWrapping.Wrap),
                 },
             }, IsEnabled = binding.Length > 0, IsChecked = binding.Length > 0 && pins.Remove(binding) };
-            if (target.HostName.Length > 0) ToolTip.SetTip(fingerprint, $"{target.HostName} · {target.Port}");
-            _rows.Add((fingerprint, binding, $"{aliases} {target.HostName} {target.KnownHost}"));
-            _list.Children.Add(fingerprint);
+            if (target.HostName.Length > 0) ToolTip.SetTip(box, $"{target.HostName} · {target.Port}");
+            _rows.Add((box, binding, $"{aliases} {target.HostName} {target.KnownHost}"));
+            _list.Children.Add(box);
         }
         // Whatever no row claimed goes back into the manual box, so a rule is never lost on
         // reload.
@@ -209,7 +209,7 @@ internal sealed class SshHostsWindow
     {
         var hosts = Selected().ToList();
         // A list over 32 entries or with any bad line keeps the dialog open and sets no result.
-        if (hosts.Count > 32 || SshHosts.FirstInvalid(hosts) is not null)
+        if (hosts.Count > SshHosts.Max || SshHosts.FirstInvalid(hosts) is not null)
         {
             _field.Error = "有一行不是主机名、[主机]:端口或 SHA256 指纹，或者超过了 32 个。";
             return;

@@ -309,8 +309,8 @@ internal sealed class VaultLockPanel : ScrollViewer
         // start while one is running.
         if (_busy) return;
         // _strengthLabel is null while the password is empty or before the first reply arrives.
-        // Only the error text (Item1) is used here.
-        string? error = CreateVaultForm.Check(_createCreds.Password, _createConfirm.Password, _strengthLabel).Item1;
+        // Only the error text is used here.
+        string? error = CreateVaultForm.Check(_createCreds.Password, _createConfirm.Password, _strengthLabel).Error;
         if (error is not null) { _createError.Message = error; _createError.IsOpen = true; return; }
         _createError.IsOpen = false;
         VaultCreds creds = _createCreds.Creds;

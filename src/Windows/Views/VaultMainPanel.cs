@@ -370,7 +370,7 @@ internal sealed class VaultMainPanel : Grid
         _empty.IsVisible = rows.Count == 0;
         UpdateToolbar();
 
-        // If nothing ended up selected, make sure @detail is cleared — otherwise its
+        // If nothing ended up selected, make sure _detail is cleared — otherwise its
         // countdown timer keeps ticking and eventually locks the vault out from under us.
         if (target is null) await _detail.ShowAsync(null);
         else if (_detail.CurrentId != target.Id) await _detail.ShowAsync(target.Id);

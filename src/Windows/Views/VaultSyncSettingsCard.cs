@@ -108,7 +108,7 @@ internal sealed class VaultSyncSettingsCard : Card
             await window.ShowModalAsync(VaultUi.OwnerOf(this)); password.Text = ""; if (key.Length == 0) return;
         }
         // Create mode sends an empty key.
-        await RunAsync("sync.enable", new { @mode = join ? "join" : "create", @key });
+        await RunAsync("sync.enable", new { mode = join ? "join" : "create", key });
     }
 
     private async Task PairAsync(bool requester)
@@ -143,13 +143,13 @@ internal sealed class VaultSyncSettingsCard : Card
             {
                 // Approval sends the code currently on screen, so it is tied to what the user
                 // compared.
-                var value = await _shell.SessionCallAsync(method, method == "sync.pair_approve" ? new { @pin = compare } : null);
+                var payload = await _shell.SessionCallAsync(method, method == "sync.pair_approve" ? new { pin = compare } : null);
                 // The window may have closed during the await, so ignore late results.
                 if (closed) return;
-                var state = JsonRead.Str(value, "state");
-                compare = JsonRead.Str(value, "code");
+                var state = JsonRead.Str(payload, "state");
+                compare = JsonRead.Str(payload, "code");
                 code.Text = compare;
-                var name = JsonRead.Str(value, "device");
+                var name = JsonRead.Str(payload, "device");
                 // "connected" ends the requester side and "sent" ends the approver side.
                 if (state is "connected" or "sent")
                 {

@@ -127,19 +127,19 @@ internal sealed class SshHostSetupWindow
         SetBusy(true);
         try
         {
-            var f = await _setup.ReadAliasAsync(choice.Alias);
+            var form = await _setup.ReadAliasAsync(choice.Alias);
             _bootstrap = choice.Alias;
-            _hostKeyAlias = f.HostKeyAlias;
+            _hostKeyAlias = form.HostKeyAlias;
             // A managed alias is edited in place under its own name. An unmanaged alias serves
             // only as the login source and gets a derived new name, unless the keep-alias box is
             // ticked.
             _alias.IsReadOnly = choice.Managed;
             _alias.Text = choice.Managed ? choice.Alias : NewName(choice.Alias);
             _keepAlias.IsVisible = !choice.Managed;
-            _host.Text = f.Host;
-            _user.Text = f.User;
-            _port.Text = f.Port.ToString();
-            _jump.Text = f.Jump;
+            _host.Text = form.Host;
+            _user.Text = form.User;
+            _port.Text = form.Port.ToString();
+            _jump.Text = form.Jump;
             _keys.SelectedIndex = 0;
         }
         catch (Exception ex) when (Expected(ex)) { Say(ex.Message, Severity.Error); }
@@ -204,13 +204,13 @@ internal sealed class SshHostSetupWindow
 
     async Task RevokeAsync()
     {
-        if (_busy || _provisioned is not { } setup) return;
-        var target = setup.Form;
+        if (_busy || _provisioned is not { } provisioned) return;
+        var target = provisioned.Form;
         if (!await VaultUi.ConfirmAsync(_window,
-            $"从 {target.User}@{target.Host}:{target.Port} 移除旧公钥 {setup.OldKey} 的授权？\n仍使用旧公钥连接这台机器的客户端将需要改用新密钥。",
+            $"从 {target.User}@{target.Host}:{target.Port} 移除旧公钥 {provisioned.OldKey} 的授权？\n仍使用旧公钥连接这台机器的客户端将需要改用新密钥。",
             "移除旧 SSH 授权", "移除这把旧公钥", true)) return;
         SetBusy(true);
-        try { await _setup.RevokePreviousAsync(setup); _revoke.IsVisible = false; Say("已从此账号的授权文件移除旧公钥。仍可运行 ssh " + target.Alias + "。", Severity.Success); }
+        try { await _setup.RevokePreviousAsync(provisioned); _revoke.IsVisible = false; Say("已从此账号的授权文件移除旧公钥。仍可运行 ssh " + target.Alias + "。", Severity.Success); }
         catch (Exception ex) when (Expected(ex)) { Say(ex.Message, Severity.Error); }
         finally { SetBusy(false); }
     }
