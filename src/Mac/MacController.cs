@@ -430,7 +430,7 @@ internal sealed partial class MacController : IDisposable
     // one implementation shared by both platforms. Method names match the
     // cross-platform contract.
     //
-    // VaultApi BRIDGE errors carry codes on the wire; VaultCallAsync<T>
+    // VaultApi errors carry codes on the wire; VaultCallAsync<T>
     // converts exactly here so the pages never see CoreException.
 
     public async Task<VaultResult<T>> VaultCallAsync<T>(Func<VaultApi, T> call)
@@ -464,9 +464,9 @@ internal sealed partial class MacController : IDisposable
             return true;
         });
 
-// ---- vault lifecycle: keepalives, idle/lock/background, shutdown ----
+    // ---- vault lifecycle: keepalives, idle/lock/background, shutdown ----
 
-private void InitVault()
+    private void InitVault()
     {
         // Clears leftovers before anything new is opened.
         PurgeOpenedAttachments(); // orphan dirs from a crash are swept on launch

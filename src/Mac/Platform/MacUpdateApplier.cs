@@ -13,7 +13,7 @@ static class MacUpdateApplier
     private const int MaxEntries = 20000;
 
     /// <summary>Unpacks the package into a new folder under stagingDir and returns the staged
-    /// LorbeLia.app. The entries are checked first, with the limits UpdateApplier.Stage uses.</summary>
+    /// LorbeLia.app. The entries are checked first against a count and a size limit.</summary>
     public static string Stage(string readyPath, string stagingDir)
     {
         var dir = Path.Combine(stagingDir, Guid.NewGuid().ToString("N"));

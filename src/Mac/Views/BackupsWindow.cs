@@ -73,8 +73,8 @@ internal static class BackupsWindow
             Say("请稍候…", true);
             var r = await shell.VaultCallAsync(a => a.BackupVerify(row.Name, creds));
             if (!r.Ok) { Say(r.Error ?? "密码库操作失败。", false); return; }
-            var v = r.Value!;
-            Say(Strings.BackupVerified(v.Entries, v.Groups, v.InTrash, StampText.Local(v.ModifiedAt)), true);
+            var verified = r.Value!;
+            Say(Strings.BackupVerified(verified.Entries, verified.Groups, verified.InTrash, StampText.Local(verified.ModifiedAt)), true);
         };
         preview.Click += async (_, _) =>
         {

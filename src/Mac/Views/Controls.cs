@@ -74,12 +74,12 @@ internal sealed class CredsBox : StackPanel
         _error.IsVisible = !string.IsNullOrEmpty(message);
     }
 
-    /// <summary>Empties the password; with masked (the default) the key file is forgotten too, leaving
+    /// <summary>Empties the password; with forgetKeyFile (the default) the key file is forgotten too, leaving
     /// the box blank. A failed unlock passes false so only the password has to be typed again.</summary>
-    public void Clear(bool masked = true)
+    public void Clear(bool forgetKeyFile = true)
     {
         _password.Text = "";
-        if (masked) SetKeyFile(null, null);
+        if (forgetKeyFile) SetKeyFile(null, null);
     }
 
     private async Task PickKeyFileAsync()

@@ -529,14 +529,13 @@ sealed class EntryDetailPane : Border
             });
             panel.Children.Add(line);
         }
-        var expander = new Expander
+        return new Expander
         {
             Header = $"历史版本 ({_history.Count})",
             Content = panel,
             Margin = new Avalonia.Thickness(0, 0, 0, 8),
             HorizontalAlignment = HorizontalAlignment.Stretch,
         };
-        return expander;
     }
 
     // ---- reveal / copy ------------------------------------------------

@@ -440,12 +440,11 @@ internal sealed class EntryEditorWindow : Window
                 var chip = new Button { Content = suggestion };
                 chip.Click += (_, _) =>
                 {
-                    var name = suggestion;
                     // A suggestion adds a row only if no row already has that name, compared
                     // trimmed and ignoring case.
-                    if (!_rows.Any(r => string.Equals((r.Name.Text ?? "").Trim(), name, StringComparison.OrdinalIgnoreCase)))
+                    if (!_rows.Any(r => string.Equals((r.Name.Text ?? "").Trim(), suggestion, StringComparison.OrdinalIgnoreCase)))
                     {
-                        AddFieldRow(new DraftField { Name = name });
+                        AddFieldRow(new DraftField { Name = suggestion });
                     }
                 };
                 _suggestionPanel.Children.Add(chip);

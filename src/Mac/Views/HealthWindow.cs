@@ -29,12 +29,12 @@ internal static class HealthWindow
 
         w.Opened += async (_, _) =>
         {
-            var r = await shell.VaultCallAsync(a => a.Health());
-            if (!r.Ok) { summary.Text = r.Error ?? "密码库操作失败。"; summary.Foreground = VaultUi.ErrorBrush; return; }
-            var h = r.Value!;
-            var groups = HealthView.Groups(h);
+            var result = await shell.VaultCallAsync(a => a.Health());
+            if (!result.Ok) { summary.Text = result.Error ?? "密码库操作失败。"; summary.Foreground = VaultUi.ErrorBrush; return; }
+            var report = result.Value!;
+            var groups = HealthView.Groups(report);
             summary.Foreground = groups.Count > 0 ? VaultUi.WarnBrush : VaultUi.OkBrush;
-            summary.Text = HealthView.Summary(h) + (h.WithoutTotp > 0 ? "\n" + Strings.HealthWithoutTotp(h.WithoutTotp) : "");
+            summary.Text = HealthView.Summary(report) + (report.WithoutTotp > 0 ? "\n" + Strings.HealthWithoutTotp(report.WithoutTotp) : "");
             foreach (var g in groups)
             {
                 var rows = Ui.Column(2,

@@ -22,7 +22,7 @@ internal static class ImportWindow
         RadioButton kdbx = null!, csv;
         CredsBox creds = null!;
         TextBlock csvNote = null!, error;
-        string path = null;
+        string? path = null;
         TextBlock pathText = null!;
         Button go;
 

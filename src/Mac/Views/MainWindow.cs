@@ -176,16 +176,16 @@ sealed class MainWindow : Window
 
         // This is a snapshot for this build. A state change triggers a rebuild that reads it
         // again.
-        var u = _shell.Update;
-        var check = Ui.Button(UpdateView.ButtonText(u), async () =>
-            Report(await _shell.UpdateActionAsync(u.ButtonAction)),
-            u.ButtonAction != UpdateInfo.Action.Check);
-        check.IsVisible = u.ButtonAction != UpdateInfo.Action.None;
+        var update = _shell.Update;
+        var updateButton = Ui.Button(UpdateView.ButtonText(update), async () =>
+            Report(await _shell.UpdateActionAsync(update.ButtonAction)),
+            update.ButtonAction != UpdateInfo.Action.Check);
+        updateButton.IsVisible = update.ButtonAction != UpdateInfo.Action.None;
         var autoUpdate = new CheckBox
         {
             Content = "自动下载更新",
-            IsChecked = u.Auto,
-            IsEnabled = u.Enabled,
+            IsChecked = update.Auto,
+            IsEnabled = update.Enabled,
         };
         autoUpdate.IsCheckedChanged += async (_, _) =>
         {
@@ -205,8 +205,8 @@ sealed class MainWindow : Window
                         Ui.Dim("关闭后不再弹出更新和 SSH 密钥使用的提示。"))))),
             Ui.Card(Ui.Column(8,
                 Ui.Text("更新", size: 14, weight: Avalonia.Media.FontWeight.SemiBold),
-                Ui.Text(UpdateView.Text(u)),
-                Ui.Row(check, autoUpdate))),
+                Ui.Text(UpdateView.Text(update)),
+                Ui.Row(updateButton, autoUpdate))),
             Ui.Card(Ui.Column(4,
                 Ui.Text("关于", size: 14, weight: Avalonia.Media.FontWeight.SemiBold),
                 Ui.Dim(Strings.AboutVersion(BuildInfo.VersionName)),

@@ -44,8 +44,8 @@ internal sealed class PasswordGeneratorWindow : Window
 
         _modePassword = new RadioButton { Content = "随机密码", IsChecked = true, GroupName = "gen-mode" };
         _modePassphrase = new RadioButton { Content = "口令短语", GroupName = "gen-mode" };
-        _length = new Slider { Minimum = 8, Maximum = 64, Value = 20, TickFrequency = 1, IsSnapToTickEnabled = true, SmallChange = 1, LargeChange = 4 };
-        _words = new Slider { Minimum = 3, Maximum = 20, Value = 6, TickFrequency = 1, IsSnapToTickEnabled = true, SmallChange = 1, LargeChange = 2 };
+        _length = new Slider { Minimum = GeneratorOptions.MinLength, Maximum = GeneratorOptions.MaxLength, Value = 20, TickFrequency = 1, IsSnapToTickEnabled = true, SmallChange = 1, LargeChange = 4 };
+        _words = new Slider { Minimum = GeneratorOptions.MinWords, Maximum = GeneratorOptions.MaxWords, Value = 6, TickFrequency = 1, IsSnapToTickEnabled = true, SmallChange = 1, LargeChange = 2 };
         _lengthText = new TextBlock();
         _wordsText = new TextBlock();
         _lower = new CheckBox { Content = "小写字母", IsChecked = true };

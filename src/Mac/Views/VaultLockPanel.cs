@@ -155,7 +155,7 @@ internal sealed class VaultLockPanel : ScrollViewer
     {
         _unlockCreds.Clear();
         _createCreds.Clear();
-        _createConfirm.Clear(masked: false);
+        _createConfirm.Clear(forgetKeyFile: false);
         _tick.Stop();
         _rate.Clear();
     }
@@ -173,7 +173,7 @@ internal sealed class VaultLockPanel : ScrollViewer
         _unlockCreds.ShowError(null);
 
         var result = await _shell.VaultCallAsync(a => a.Unlock(creds));
-        _unlockCreds.Clear(masked: false);
+        _unlockCreds.Clear(forgetKeyFile: false);
         SetBusy(false);
 
         if (result.Ok)
@@ -186,10 +186,10 @@ internal sealed class VaultLockPanel : ScrollViewer
             return;
         }
 
-        var o = UnlockOutcome.FromError(result.ErrorCode ?? "", result.RetryAfterSeconds);
+        var outcome = UnlockOutcome.FromError(result.ErrorCode ?? "", result.RetryAfterSeconds);
         _unlockStatus.Text = "";
-        _unlockCreds.ShowError(o.Message);
-        if (o.RetryAfterSeconds > 0) StartWait(o.RetryAfterSeconds);
+        _unlockCreds.ShowError(outcome.Message);
+        if (outcome.RetryAfterSeconds > 0) StartWait(outcome.RetryAfterSeconds);
         else _unlockCreds.FocusPassword();
     }
 
@@ -265,7 +265,7 @@ internal sealed class VaultLockPanel : ScrollViewer
 
         if (!result.Ok) { _createError.Text = result.Error ?? "密码库操作失败。"; _createError.IsVisible = true; return; }
         _createCreds.Clear();
-        _createConfirm.Clear(masked: false);
+        _createConfirm.Clear(forgetKeyFile: false);
         Succeeded?.Invoke(true);
     }
 }

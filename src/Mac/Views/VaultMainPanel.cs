@@ -96,8 +96,7 @@ internal sealed class VaultMainPanel : Grid
             // A container being recycled when the list is emptied is built with no item.
             if (n is null) return new Panel();
             // Each tree level indents by 12 px. A depth-2 group gets a 24 px left margin.
-            var tb = new TextBlock { Text = n.Name, Margin = new Thickness(n.Depth * 12, 0, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis };
-            return tb;
+            return new TextBlock { Text = n.Name, Margin = new Thickness(n.Depth * 12, 0, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis };
         });
         var groupButtons = new WrapPanel { ItemSpacing = 4, LineSpacing = 4, Margin = new Thickness(0, 0, 0, 4) };
         var addGroup = DialogKit.Btn("新建分组");

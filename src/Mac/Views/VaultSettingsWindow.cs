@@ -62,14 +62,14 @@ internal static class VaultSettingsWindow
         w.Opened += async (_, _) => await load();
         ok.Click += async (_, _) =>
         {
-            var (auto, formError) = VaultSettingsForm.ParseAutolock(autolock.Text ?? "");
+            var (auto, autoError) = VaultSettingsForm.ParseAutolock(autolock.Text ?? "");
             var (clear, clipError) = VaultSettingsForm.ParseClipClear(clip.Text ?? "");
             // Both fields are parsed, but only one message is shown, and the autolock error comes
             // first.
             if (auto == null || clear == null)
             {
                 result.Foreground = VaultUi.ErrorBrush;
-                result.Text = formError ?? clipError ?? "";
+                result.Text = autoError ?? clipError ?? "";
                 return;
             }
             // The `??` chain saves the clip setting only if the autolock setting succeeded, and
@@ -177,9 +177,9 @@ internal static class ChangeMasterWindow
             error.Text = "";
             // The credentials are taken before the awaited call, because all fields are cleared
             // afterwards, on success and on failure alike.
-            var cur = current.Creds;
-            var nw = next.Creds;
-            var result = await shell.VaultCallAsync(api => api.ChangeMaster(cur, nw, ""));
+            var currentCreds = current.Creds;
+            var nextCreds = next.Creds;
+            var result = await shell.VaultCallAsync(api => api.ChangeMaster(currentCreds, nextCreds, ""));
             current.Clear(true);
             next.Clear(true);
             confirm.Clear(false);
