@@ -116,7 +116,6 @@ internal static class BackupsWindow
     private static async Task<bool> RestoreAsync(Window owner, MacController shell, string backupName, VaultCreds? creds, RestorePreview preview)
     {
         var selection = new RestoreSelection(preview);
-        var done = false;
         // The restore call last started; the window can close while it is still running.
         Task<VaultResult<MergeStats>>? running = null;
         var checks = new List<CheckBox>();
@@ -182,17 +181,15 @@ internal static class BackupsWindow
             var r = await running;
             restore.IsEnabled = true;
             if (!r.Ok) { error.Text = r.Error ?? "密码库操作失败。"; return; }
-            done = true;
             var stats = StatsText.Describe(r.Value!);
             shell.ShowStatus("恢复完成：" + stats);
             await VaultUi.InfoAsync(w, "恢复完成\n" + stats);
             w.Close();
         };
         await VaultUi.ShowModalAsync(w, owner);
-        // A restore still running when the window was cancelled or closed is waited for, so the
-        // caller learns of it however the dialog was closed.
-        if (running is not null && (await running).Ok) done = true;
-        return done;
+        // The last restore started, finished or still running when the window was cancelled or
+        // closed, tells the caller whether a restore ran, however the dialog was closed.
+        return running is not null && (await running).Ok;
     }
 
     /// <summary>Asks for the credentials a backup was taken with; null when cancelled.</summary>

@@ -28,7 +28,6 @@ internal static class RestorePreviewWindow
         StatusBar error = null!;
         TextBox confirmBox = null!;
         var selection = new RestoreSelection(preview);
-        bool done = false;
         // The restore call last started; the window can close while it is still running.
         Task<VaultResult<MergeStats>>? running = null;
 
@@ -152,18 +151,14 @@ internal static class RestorePreviewWindow
             var r = await running;
             restore.IsEnabled = true;
             if (!r.Ok) { error.Say(r.Error ?? "密码库操作失败。", false); return; }
-            // Set as soon as the call succeeds, so the caller learns of the restore however this
-            // dialog is then closed.
-            done = true;
             shell.ShowStatus("恢复完成：" + StatsText.Describe(r.Value), StatusKind.Success);
             await VaultUi.InfoAsync(w, "恢复完成\n" + StatsText.Describe(r.Value), "LorbeLia");
             w.Close();
         };
 
         await w.ShowModalAsync(owner);
-        // A restore still running when the window was cancelled or closed is waited for, so the
-        // caller learns of it however the dialog was closed.
-        if (running is not null && (await running).Ok) done = true;
-        return done;
+        // The last restore started, finished or still running when the window was cancelled or
+        // closed, tells the caller whether a restore ran, however the dialog was closed.
+        return running is not null && (await running).Ok;
     }
 }
