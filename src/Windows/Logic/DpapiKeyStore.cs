@@ -37,7 +37,7 @@ public sealed class DpapiKeyStore
     public const string FileName = "devkey.dpapi";
     /// <summary>Each store writes through a temp name of its own, so two loads at once never write,
     /// read back, move or delete each other's copy.</summary>
-    private readonly string TempSuffix = ".tmp." + Guid.NewGuid().ToString("N");
+    private readonly string _tempSuffix = ".tmp." + Guid.NewGuid().ToString("N");
 
     private readonly IKeyProtector _protector;
 
@@ -140,7 +140,7 @@ public sealed class DpapiKeyStore
                 // is exactly the kind of thing that otherwise goes unnoticed.
                 //
                 // The exception type is kept (not the message): a DPAPI failure can name the blocked path.
-                SafeDelete(protectedPath + TempSuffix);
+                SafeDelete(protectedPath + _tempSuffix);
                 // Only the exception's type name goes into the warning. The key is still wiped by
                 // Done.
                 return Done(key, KeySource.PlaintextFallback,
@@ -170,7 +170,7 @@ public sealed class DpapiKeyStore
             {
                 // The other caller's move won, so its key is the vault's key. KeySource is Dpapi
                 // because this load did not create the file it returns. Its own temp copy is removed.
-                SafeDelete(protectedPath + TempSuffix);
+                SafeDelete(protectedPath + _tempSuffix);
                 return Done(ReadProtected(protectedPath), KeySource.Dpapi, warning: null);
             }
 
@@ -179,7 +179,7 @@ public sealed class DpapiKeyStore
         catch (Exception ex) when (ex is not DevKeyException)
         {
             // Do NOT fall back to plaintext for a brand-new key. Fail hard now and allow a future retry instead.
-            SafeDelete(protectedPath + TempSuffix);
+            SafeDelete(protectedPath + _tempSuffix);
             // A new key is never returned unprotected. The next start finds no protected file and
             // generates again.
             throw new DevKeyException(
@@ -252,7 +252,7 @@ public sealed class DpapiKeyStore
     /// <summary>Protect the key and persist it: temp file, then a non-overwriting move.</summary>
     private void WriteProtected(string path, byte[] key)
     {
-        var temp = path + TempSuffix;
+        var temp = path + _tempSuffix;
         var wrapped = _protector.Protect(key);
 
         // The temp name is this store's own, so another load's write cannot replace it here.
